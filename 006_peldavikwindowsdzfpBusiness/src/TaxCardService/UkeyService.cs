@@ -1,0 +1,34 @@
+using Newtonsoft.Json;
+using NLog;
+using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Contract.Enums;
+using peldavik.windows.dzfp.Contract.Models;
+using peldavik.windows.dzfp.Net.Helpers;
+
+namespace peldavik.windows.dzfp.Business.TaxCardService
+{
+    /// <summary>
+    /// Service for the UKey kind of tax device.
+    /// </summary>
+    public class UkeyService : BaseService
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        public override string FindDBFile(string strPath, string strNsrsbh)
+        {
+            string strDBFile;
+            // The database file name is picked by the installed invoicing software version under
+            // strPath; strNsrsbh is not used.
+            AppConfigHelper.GetInstance().GetBWSoftVersionAndDBfilename(strPath, out strDBFile);//根据版本找到开票软件
+            return strDBFile;
+        }
+
+        public override void IsSuccess(string file, string strFpqqlsh, string fplx, out DataRepairData dd)
+        {
+            // This device kind does no database check, so callers always get null and must allow
+            // for it.
+            dd = null;
+        }
+
+    }
+}

@@ -1,0 +1,12 @@
+namespace peldavik.windows.dzfp.Contract.Enums
+{
+    /// <summary>
+    /// Apply status values are set explicitly, so stored numbers stay fixed.
+    /// </summary>
+    public enum InvoiceApplyEnum
+    {
+        开票中=0,
+        开票失败=1,
+        等待发票上传=2,
+    }
+}

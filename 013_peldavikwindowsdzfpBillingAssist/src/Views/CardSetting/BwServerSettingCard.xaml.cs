@@ -1,0 +1,26 @@
+using NLog;
+using System.Collections.Generic;
+using System.Printing;
+using System.Windows;
+using System.Windows.Controls;
+using peldavik.windows.dzfp.BillingAssistant.Views.Components;
+using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Contract.Models;
+using static peldavik.windows.dzfp.Common.Constants.AppConstant.InvoiceConstant;
+
+namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
+{
+    public partial class BwServerSettingCard : UserControl
+    {
+        static Logger logger = LogManager.GetCurrentClassLogger();
+        private readonly List<ComboBox> printerComboBoxes = new List<ComboBox>();
+        /// <summary>
+        /// Layout comes entirely from XAML. It differs from UkeySettingCard only by having
+        /// BWServiceGroup in place of SkpszGroup.
+        /// </summary>
+        public BwServerSettingCard()
+        {
+            InitializeComponent();
+        }
+    }
+}

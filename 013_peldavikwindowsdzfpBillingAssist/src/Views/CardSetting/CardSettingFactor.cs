@@ -1,0 +1,10 @@
+using peldavik.windows.dzfp.BillingAssistant.Views.Hooks;
+
+
+namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
+{
+    public class CardSettingFactor
+    {
+
+    }
+}

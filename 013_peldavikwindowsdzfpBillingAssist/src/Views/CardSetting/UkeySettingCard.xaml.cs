@@ -1,0 +1,26 @@
+using System.Printing;
+using System.Windows;
+using System.Windows.Controls;
+using NLog;
+using System.Collections.Generic;
+using peldavik.windows.dzfp.Asset.Util;
+using peldavik.windows.dzfp.Contract.Models;
+using static peldavik.windows.dzfp.Common.Constants.AppConstant.InvoiceConstant;
+using peldavik.windows.dzfp.Common.Helpers;
+
+namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
+{
+    public partial class UkeySettingCard : UserControl
+    {
+        static Logger logger = LogManager.GetCurrentClassLogger();
+        private readonly List<ComboBox> printerComboBoxes = new List<ComboBox>();
+        /// <summary>
+        /// Layout comes entirely from XAML. SkpszGroup sits where BwServerSettingCard has
+        /// BWServiceGroup.
+        /// </summary>
+        public UkeySettingCard()
+        {
+            InitializeComponent();
+        }
+    }
+}

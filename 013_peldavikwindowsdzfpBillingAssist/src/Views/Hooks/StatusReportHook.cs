@@ -1,0 +1,32 @@
+using com.peldavik.fp.BreakLib;
+
+namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
+{
+    /// <summary>
+    /// Each event creates a new StatusReportClient; no client is kept between events.
+    /// </summary>
+    public class StatusReportHook : LifeCycleEvent
+    {
+        public void OnServiceOnline(LifeCycleArgs args)
+        {
+            new StatusReportClient().NotifyOnline();
+            
+        }
+
+        public void OnServiceWorking(LifeCycleArgs args)
+        {
+            new StatusReportClient().NotifyWorking();
+        }
+
+        public void OnServiceStoped(LifeCycleArgs args)
+        {
+            new StatusReportClient().NotifyStoped();
+        }
+
+        public void OnServiceOffline(LifeCycleArgs args)
+        {
+            new StatusReportClient().NotifyOffline();
+           
+        }
+    }
+}

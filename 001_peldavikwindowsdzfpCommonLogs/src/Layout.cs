@@ -1,14 +1,10 @@
 using NLog;
-using NLog.Common;
 using NLog.Config;
-using NLog.Layouts;
 using NLog.LayoutRenderers;
 using NLog.Targets;
 using Newtonsoft.Json;
 using System;
-using System.Linq;
 using System.Text;
-using peldavik.windows.dzfp.Common.Logs;
 
 namespace peldavik.windows.dzfp.Common.Logs
 {
@@ -37,11 +33,20 @@ namespace peldavik.windows.dzfp.Common.Logs
 
         public LogStorageTarget()
         {
-            // These values go to the reporter, not BaseURL, so changing BaseURL alone does not
-            // change where entries are sent.
             reporter.HOST = "https://logservice.example:443";
             reporter.PATH = "log-service/log";
             reporter.Start();
+        }
+
+        /// <summary>
+        /// BaseURL set in the NLog configuration decides where the reporter sends entries.
+        /// </summary>
+        protected override void InitializeTarget()
+        {
+            base.InitializeTarget();
+            var url = new Uri(BaseURL);
+            reporter.HOST = url.GetLeftPart(UriPartial.Authority);
+            reporter.PATH = url.AbsolutePath.TrimStart('/');
         }
 
         /// <summary>
@@ -56,9 +61,8 @@ namespace peldavik.windows.dzfp.Common.Logs
             // time with millisecond precision.
             holder.EventTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
             holder.ExceptionMessage = logMessage;
-            // StackTrace is only set when the logging rule captures stack traces; otherwise this
-            // dereference throws.
-            holder.ExceptionStackStr = logEvent.StackTrace.ToString();
+            // StackTrace is only set when the logging rule captures stack traces.
+            holder.ExceptionStackStr = logEvent.StackTrace?.ToString() ?? "[unknown]";
             holder.CallSiteClassName = "[ClassName] " + logEvent.CallerClassName;
             holder.CallSiteMethodName = "[Method] " + logEvent.CallerMemberName;
             holder.CallSiteLineNumber = "[LineNumber] " + logEvent.CallerLineNumber.ToString();
@@ -82,13 +86,14 @@ namespace peldavik.windows.dzfp.Common.Logs
     public class LogVersionRenderer : LayoutRenderer
     {
         /// <summary>
-        /// Static, so every rendered layout writes the same value; an unset value appends nothing.
+        /// Static, so every rendered layout writes the same value; unset, the client version set at
+        /// login is written.
         /// </summary>
         public static string Version;
 
         protected override void Append(StringBuilder builder, LogEventInfo logEvent)
         {
-            builder.Append(Version);
+            builder.Append(Version ?? LogContext.Instance.Holder.ClientVersion);
         }
     }
 }

@@ -151,13 +151,16 @@ namespace peldavik.windows.dzfp.DB
 
                 // The file named clientdb.dll is the SQLite database. The folder is created above
                 // because SQLite creates the file but not missing directories.
-                var connectionString = "Data Source=" + folder + "/clientdb.dll;Version=3;PRAGMA journal_mode=WAL";
+                var connectionString = "Data Source=" + folder + "/clientdb.dll;Version=3;Journal Mode=Wal";
 
                 var connection = new SQLiteConnection(connectionString);
                 if (connection.State != ConnectionState.Open)
                 {
                     connection.Open();
                 }
+                // ts、WarningTime 按写入的文本读出，不随系统区域格式化
+                connection.Flags |= SQLiteConnectionFlags.UseConnectionTypes;
+                connection.AddTypeMapping("DATETIME", DbType.String, false);
                 return connection;
             }
             catch (Exception ex)
@@ -924,8 +927,8 @@ namespace peldavik.windows.dzfp.DB
                     {
                         var result =
                             connection.Execute(
-                                "update Invoice_His set Status = @status, Ts=@ts where Fpqqlsh=@lsh",
-                                new { status = param.Status, ts = param.Ts, lsh = param.Fpqqlsh }, transaction: tran);
+                                "update Invoice_His set Status = @status, ErrorMsg = @msg, Ts=@ts where Fpqqlsh=@lsh",
+                                new { status = param.Status, msg = param.ErrorMsg, ts = param.Ts, lsh = param.Fpqqlsh }, transaction: tran);
                         logger.Info("更新历史数量：" + result);
                         tran.Commit();
                         // Commit happens before return, so true means the change is stored. A
@@ -1077,10 +1080,10 @@ namespace peldavik.windows.dzfp.DB
                             var tmp = applys.First();
                             if (tmp != null)
                             {
-                                // Only 处理中 or 已处理 requests are cleared. Other statuses are left in
+                                // Only 开票中 or Fail requests are cleared. Other statuses are left in
                                 // place. A null Status throws here and ends in the catch block,
                                 // which returns true.
-                                if (tmp.Status.Equals(InvoiceApplyEnum.PROCESSING.ToString()) || tmp.Status.Equals(InvoiceApplyEnum.PROCESSED.ToString()))
+                                if (tmp.Status.Equals(InvoiceApplyEnum.开票中.ToString()) || tmp.Status.Equals(InvoiceApplyEnum.Fail.ToString()))
                                 {
                                     if (connection.Execute(DeleteApplyOfLsh, new { lsh = apply.Fpqqlsh }, transaction: tran) > 1)
                                     {
@@ -1537,10 +1540,11 @@ namespace peldavik.windows.dzfp.DB
                         }
                         logger.Info("更新历史数量：" + update);
 
-                        // No history row for this serial yet, so the whole record is inserted.
-                        // jqbh is not stamped here and stays as the caller set it.
+                        // No history row for this serial yet, so the whole record is inserted,
+                        // stamped with the current device id like MoveApplyToHis.
                         if (update < 1)
                         {
+                            his.JQBH = AbstractTaxDevice.GetTaxDevice().TaxCardSettingId;
                             update = connection.Insert<InvoiceHis>(his, tran);
                             logger.Info("插入红字申请表上传请求：" + update);
                         }

@@ -1,3 +1,4 @@
+using EVNOLIO.Print;
 namespace DranoRia
 {
     /// <summary>

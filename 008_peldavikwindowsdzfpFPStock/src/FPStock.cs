@@ -56,11 +56,11 @@ namespace peldavik.windows.dzfp.FPStock
 
                     RemainFPItems.ForEach(p =>
                     {
-                        // An invoice is counted against every volume of the same type whose number
-                        // range holds it, so overlapping ranges are all lowered. Numbers are
+                        // An invoice is counted against every volume of the same invoice code whose
+                        // number range holds it, so overlapping ranges are all lowered. Numbers are
                         // compared as integers, so leading zeros do not matter; a non-numeric
                         // number throws and is only logged.
-                        if (p.FPLX == InvTypeCode && int.Parse(InvNum) >= int.Parse(p.FPHMStart) && int.Parse(InvNum) <= int.Parse(p.FPHMEnd))
+                        if (p.FPDM == InvTypeCode && int.Parse(InvNum) >= int.Parse(p.FPHMStart) && int.Parse(InvNum) <= int.Parse(p.FPHMEnd))
                         {
                             p.RemainNums--;
                         }
@@ -418,7 +418,7 @@ namespace peldavik.windows.dzfp.FPStock
             {
                 foreach (InvVolumeApp It in datas.items)
                 {
-                    if (It.FPLX.Equals("增值税普通发票(卷票)"))
+                    if (It.FPLX.Equals("增值税普通发票(卷式)"))
                     {
                         FPVolumeInfo fpvolume = new FPVolumeInfo();
                         fpvolume.Fpdm = It.FPDM;
@@ -496,15 +496,17 @@ namespace peldavik.windows.dzfp.FPStock
         {
             logger.Info("发送空白票数据到税务云:" + strData);
 
-            // The sendInventory address is read first and used only when no syncBlankUrl entry
-            // exists. It must still be present, or the indexer throws before the fallback check
-            // runs.
-            string urlName = AppConfigHelper.GetInstance().NetAddr["sendInventory"].Url;
+            // The sendInventory address is used only when no syncBlankUrl entry exists.
+            string urlName;
 
             //判断app.config中是否存在syncBlankUrl数据
             if (AppConfigHelper.GetInstance().NetAddr != null && AppConfigHelper.GetInstance().NetAddr.ContainsKey("syncBlankUrl"))
             {
                 urlName = AppConfigHelper.GetInstance().NetAddr["syncBlankUrl"].Url;
+            }
+            else
+            {
+                urlName = AppConfigHelper.GetInstance().NetAddr["sendInventory"].Url;
             }
 
             RestRequest request = new RestRequest(urlName, Method.POST);

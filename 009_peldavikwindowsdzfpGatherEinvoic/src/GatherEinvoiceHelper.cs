@@ -7,15 +7,8 @@ using NLog;
 using System.Text.RegularExpressions;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.TaxDevice;
-using peldavik.windows.dzfp.Common.Input;
-using peldavik.windows.dzfp.Common.Const;
-using peldavik.windows.dzfp.Common.Utils;
 using Newtonsoft.Json;
-using peldavik.windows.dzfp.Common.Task;
-using peldavik.windows.dzfp.Common.Model;
 using RestSharp;
-using peldavik.windows.dzfp.Net;
-using peldavik.windows.dzfp.Common.Phantom;
 
 namespace peldavik.windows.dzfp.GatherEinvoice
 {

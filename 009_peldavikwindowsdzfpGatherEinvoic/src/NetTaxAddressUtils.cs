@@ -2,7 +2,6 @@ using NLog;
 using RestSharp;
 using System;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Net;
 using peldavik.windows.dzfp.Net.Rest;
 
 namespace peldavik.windows.dzfp.GatherEinvoice

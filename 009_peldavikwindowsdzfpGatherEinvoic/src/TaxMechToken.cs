@@ -12,8 +12,6 @@ using System.Diagnostics;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Contract.Models.GetTokenModel;
-using peldavik.windows.dzfp.Net;
-using peldavik.windows.dzfp.Net.PipeLine;
 using peldavik.windows.dzfp.Net.Rest;
 using System.Text;
 using EVNOLIO;
@@ -210,6 +208,7 @@ namespace peldavik.windows.dzfp.GatherEinvoice
         {
             lock (EVNOLIO.YYTaxDevice.CertLock) {
                 TokenActionList.Clear();
+                token = "";
                 //token方案走税控服务器
                 TokenActionList.Add(() => { return new TokenLocalHost().GetTokenFromTax(); });
                 //然后获取token

@@ -13,7 +13,6 @@ using GalaSoft.MvvmLight.Messaging;
 using peldavik.windows.dzfp.Common.Helpers;
 using EVNOLIO;
 using peldavik.windows.dzfp.Contract.Models.GetTokenModel;
-using peldavik.windows.dzfp.Net.Rest;
 
 namespace peldavik.windows.dzfp.GatherEinvoice
 {

@@ -230,8 +230,8 @@ namespace peldavik.windows.dzfp.TaxDevice
                         invVolumeApp.FPLX = "";
                         break;
                 }
-                // double.Parse throws on an empty limit and follows the current culture.
-                invVolumeApp.InvLimit = double.Parse(item.dzkpxe);
+                // An empty limit (JKSJCX failed) counts as 0; double.Parse follows the current culture.
+                invVolumeApp.InvLimit = string.IsNullOrEmpty(item.dzkpxe) ? 0 : double.Parse(item.dzkpxe);
                 invVolumeApp.SaledDate = "";
                 invVolumeApp.Status = (char)0;
                 invVolumeApp.FPDM = item.fpdm;
@@ -379,7 +379,7 @@ namespace peldavik.windows.dzfp.TaxDevice
                 // failed.
                 DatabaseException etah = new DatabaseException(databaseException.Message);
                 Fpxx fpxx = ConvertToFpxx<EVNOLIO.Print.Fpxx>(databaseException.Fp);
-                fpxx.Fplx = fplx;
+                if (fpxx != null) fpxx.Fplx = fplx;
                 etah.Fpxx = fpxx;
                 throw etah;
             }
@@ -614,7 +614,7 @@ namespace peldavik.windows.dzfp.TaxDevice
                             dw = itemList[i][EVNOLIO.Print.SPXX.单位],
                             ggxh = itemList[i][EVNOLIO.Print.SPXX.规格型号],
                             se = Convert.ToDouble(string.IsNullOrEmpty(itemList[i][EVNOLIO.Print.SPXX.SE]) ? "0" : itemList[i][EVNOLIO.Print.SPXX.SE]),
-                            sl = Convert.ToDouble(string.IsNullOrEmpty(itemList[i][EVNOLIO.Print.SPXX.SL]) ? "0" : itemList[i][EVNOLIO.Print.SPXX.SL]),
+                            sl = Convert.ToDouble(string.IsNullOrEmpty(itemList[i][EVNOLIO.Print.SPXX.SLV]) ? "0" : itemList[i][EVNOLIO.Print.SPXX.SLV]),
                             xmsl = Convert.ToDouble(string.IsNullOrEmpty(itemList[i][EVNOLIO.Print.SPXX.XMSL]) ? "0" : itemList[i][EVNOLIO.Print.SPXX.XMSL]),
                             spbm = itemList[i][EVNOLIO.Print.SPXX.编码],
                             xmdj = Convert.ToDouble(string.IsNullOrEmpty(itemList[i][EVNOLIO.Print.SPXX.XMDJ]) ? "0" : itemList[i][EVNOLIO.Print.SPXX.XMDJ]),

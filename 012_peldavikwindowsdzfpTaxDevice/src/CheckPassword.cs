@@ -21,7 +21,17 @@ namespace peldavik.windows.dzfp.TaxDevice
         /// <summary>
         /// 校验成功
         /// </summary>
-        Sussess
+        Sussess,
+
+        // 界面代码使用的别名
+        EMPTY_PWD = Empty_error,
+        PWD_ERR = Passwrod_error,
+        LOGIN_ERR = Error_unknown,
+        SUCCESS = Sussess,
+        CERT_PASSWORD_EMPTY = Empty_error,
+        CERT_PASSWORD_ERROR = Passwrod_error,
+        CERT_PASSWORD_OCX_NULL = Error_unknown,
+        CERT_PASSWORD_OK = Sussess
 
     }
 }

@@ -13,8 +13,8 @@ namespace peldavik.windows.dzfp.TaxDevice
     public class HXServerKey : AbstractTaxDevice
     {
         /// <summary>
-        /// Every card operation dereferences this field, and InitSetting leaves it as it is, so it
-        /// must be assigned before any card call.
+        /// Every card operation dereferences this field, so InitSetting must run before any card
+        /// call.
         /// </summary>
         private YYTaxCard yytaxCard;
 
@@ -45,7 +45,7 @@ namespace peldavik.windows.dzfp.TaxDevice
 
         public override void InitSetting(TaxCardSetting setting)
         {
-
+            yytaxCard = new YYTaxCard();
         }
 
         /// <summary>

@@ -489,7 +489,7 @@ namespace peldavik.windows.dzfp.TaxDevice
             {
                 DatabaseException databaseException = new DatabaseException(ex.Message);
                 var fpxx = ConvertToFpxx(ex.Fp);
-                fpxx.Fplx = fplx;
+                if (fpxx != null) fpxx.Fplx = fplx;
                 databaseException.Fpxx = fpxx;
                 throw databaseException;
             }
@@ -643,8 +643,7 @@ namespace peldavik.windows.dzfp.TaxDevice
 
         public override bool IsInited()
         {
-            // Returns true only while the card has not been created.
-            return yytaxCard == null;
+            return yytaxCard != null;
         }
 
         public override DateTime GetDeviceTime()

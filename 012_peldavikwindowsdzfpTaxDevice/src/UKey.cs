@@ -94,7 +94,7 @@ namespace peldavik.windows.dzfp.TaxDevice
                 {
                     // A named mutex, so this process and any other process using the same name
                     // serialise their access to the device.
-                    IntPtr handle = CreateMutex(IntPtr.Zero, false, "mutex_yyeinvoicev3_bw_operate");
+                    IntPtr handle = CreateMutex(IntPtr.Zero, false, "mutex_fenvovelv3_bw_operate");
                     if (handle == IntPtr.Zero)
                     {
                         throw new Exception("CreateMutex failed");
@@ -419,9 +419,7 @@ namespace peldavik.windows.dzfp.TaxDevice
                 DatabaseException ex = new DatabaseException(dbex.Message);
                 var fpxx = ConvertToFpxx(dbex.Fp);
                 ex.Fpxx = fpxx;
-                // Assumes the exception carries invoice data; a null Fp gives null from
-                // ConvertToFpxx and this line throws.
-                fpxx.Fplx = fplx;
+                if (fpxx != null) fpxx.Fplx = fplx;
                 throw ex;
             }
 
@@ -582,11 +580,10 @@ namespace peldavik.windows.dzfp.TaxDevice
                 rtnItem.ggxh = fpxx[i][YYTK.SPXX.ggxh];
                 rtnItem.se = Convert.ToDouble(string.IsNullOrEmpty(fpxx[i][YYTK.SPXX.se]) ? "0" : fpxx[i][YYTK.SPXX.se]);
                 rtnItem.sl = Convert.ToDouble(string.IsNullOrEmpty(fpxx[i][YYTK.SPXX.sl]) ? "0" : fpxx[i][YYTK.SPXX.sl]);
-                // xmsl is filled from the je field and xmje from the jsje field.
-                rtnItem.xmsl = Convert.ToDouble(string.IsNullOrEmpty(fpxx[i][YYTK.SPXX.je]) ? "0" : fpxx[i][YYTK.SPXX.je]);
+                rtnItem.xmsl = Convert.ToDouble(string.IsNullOrEmpty(fpxx[i][YYTK.SPXX.spsl]) ? "0" : fpxx[i][YYTK.SPXX.spsl]);
                 rtnItem.spbm = fpxx[i][YYTK.SPXX.spbm];
                 rtnItem.xmdj = Convert.ToDouble(string.IsNullOrEmpty(fpxx[i][YYTK.SPXX.dj]) ? "0" : fpxx[i][YYTK.SPXX.dj]);
-                rtnItem.xmje = Convert.ToDouble(string.IsNullOrEmpty(fpxx[i][YYTK.SPXX.jsje]) ? "0" : fpxx[i][YYTK.SPXX.jsje]);
+                rtnItem.xmje = Convert.ToDouble(string.IsNullOrEmpty(fpxx[i][YYTK.SPXX.je]) ? "0" : fpxx[i][YYTK.SPXX.je]);
                 rtnItem.kce = TryGetMXValue(fpxx[i], YYTK.SPXX.kce);
 
                 rtnFp.MXXX.Add(rtnItem);
@@ -659,12 +656,9 @@ namespace peldavik.windows.dzfp.TaxDevice
             return ret;
         }
 
-        /// <summary>
-        /// Returns true while yytaxCard is still null, that is, before InitSetting.
-        /// </summary>
         public override bool IsInited()
         {
-            return (null == this.yytaxCard);
+            return (null != this.yytaxCard);
         }
 
         public override DateTime GetDeviceTime()

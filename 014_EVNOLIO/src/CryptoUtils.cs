@@ -54,9 +54,7 @@ namespace EVNOLIO
                     offSet = i * maxLength;
                 }
 
-                // GetBuffer returns the stream's whole internal array, which can be longer than
-                // the bytes written.
-                return outStream.GetBuffer();
+                return outStream.ToArray();
             }
         }
 

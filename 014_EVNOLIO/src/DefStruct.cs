@@ -70,6 +70,12 @@ namespace EVNOLIO
         ///     检测成功
         /// </summary>
         Error_Success = 3,
+
+        skpkl_error = Error_Skpkl,
+        cert_success_but_skpkl_error = Error_Skpkl,
+        cert_error = Error_CertPassword,
+        unknown = Error_Unknown,
+        Success = Error_Success,
     }
 
     /// <summary>

@@ -273,6 +273,7 @@ namespace EVNOLIO
 
             // This loop repeats only for the "continue" cases below. Any other outcome breaks,
             // returns or throws.
+            int retry = 0;
             while (true)
             {
                 try
@@ -304,11 +305,11 @@ namespace EVNOLIO
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
                             // Codes 09c000 and 096a80 are treated as transient and the same
-                            // request is resent, with no limit on retries.
-                            if (BusinessMsg.Contains("09c000") || 
+                            // request is resent, at most 10 times as in Skpc.Operate.
+                            if ((BusinessMsg.Contains("09c000") || 
                                 BusinessMsg.Contains("096a80") || 
                                 BusinessCode.Contains("09c000") || 
-                                BusinessCode.Contains("096a80"))
+                                BusinessCode.Contains("096a80")) && retry++ < 10)
                             {
                                 continue;
                             }
@@ -391,7 +392,7 @@ namespace EVNOLIO
 			skpc.AddNode("cjhm", fpxx.clsbdh);
             skpc.AddNode("jshj", fpxx.jshj);
             skpc.AddNode("xhdwmc", fpxx.xfmc);
-            skpc.AddNode("nshsbh", fpxx.xfsh);
+            skpc.AddNode("nsrsbh", fpxx.xfsh);
             skpc.AddNode("dh", fpxx.xfdh);
             skpc.AddNode("zh", fpxx.xfzh);
             skpc.AddNode("dz", fpxx.xfdz);
@@ -427,6 +428,7 @@ namespace EVNOLIO
             skpc.AddNode("slsm_3", "0");
             skpc.AddNode("cjhmjyz", fpxx.jmmx);
 
+            int retry = 0;
             while (true)
             {
                 try
@@ -452,10 +454,10 @@ namespace EVNOLIO
                         {
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
-                            if (BusinessMsg.Contains("09c000") ||
+                            if ((BusinessMsg.Contains("09c000") ||
                                 BusinessMsg.Contains("096a80") ||
                                 BusinessCode.Contains("09c000") ||
-                                BusinessCode.Contains("096a80"))
+                                BusinessCode.Contains("096a80")) && retry++ < 10)
                             {
                                 continue;
                             }
@@ -562,6 +564,7 @@ namespace EVNOLIO
             skpc.AddNode("qmcs", fpxx.qmcs);
             skpc.AddNode("slsm_3", "0");
 
+            int retry = 0;
             while (true)
             {
                 try
@@ -586,10 +589,10 @@ namespace EVNOLIO
                         {
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
-                            if (BusinessMsg.Contains("09c000") ||
+                            if ((BusinessMsg.Contains("09c000") ||
                                 BusinessMsg.Contains("096a80") ||
                                 BusinessCode.Contains("09c000") ||
-                                BusinessCode.Contains("096a80"))
+                                BusinessCode.Contains("096a80")) && retry++ < 10)
                             {
                                 continue;
                             }

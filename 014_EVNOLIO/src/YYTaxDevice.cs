@@ -1558,11 +1558,10 @@ namespace EVNOLIO
 			}
 			catch (Exception ex)
 			{
-				// ex.Data["BusinessCode"] must be present. Otherwise ToString throws from inside
-				// the catch block and escapes this method. Codes starting with "09d1c" (compared
-				// in lower case) report the device's own message. "02000005" and "00000006" map to
-				// fixed password messages, and anything else returns Error_Unknown.
-				string text = ex.Data["BusinessCode"].ToString();
+				// Codes starting with "09d1c" (compared in lower case) report the device's own
+				// message. "02000005" and "00000006" map to fixed password messages, and anything
+				// else, including an exception without a device code, returns Error_Unknown.
+				string text = Convert.ToString(ex.Data["BusinessCode"]);
 				if (text.ToLower().StartsWith("09d1c"))
 				{
 					message = ex.Data["BusinessMsg"].ToString();

@@ -27,7 +27,7 @@ namespace peldavik.windows.dzfp.Business.IM
         {
             var setting = AppConfigHelper.GetInstance().Setting;
             logger.Info("开始检测IM配置");
-            if (string.IsNullOrEmpty(setting?.EquipmentCode) && setting.EquipmentCodeList.Count == 0)
+            if (setting == null || string.IsNullOrEmpty(setting.EquipmentCode) && (setting.EquipmentCodeList == null || setting.EquipmentCodeList.Count == 0))
             {
                 logger.Error("连接 IM 失败：设备号为空");
                 return false;

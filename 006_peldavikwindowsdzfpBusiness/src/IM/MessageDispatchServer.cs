@@ -33,7 +33,7 @@ namespace peldavik.windows.dzfp.Business.IM
         {
             get
             {
-                return client.IsConnected;
+                return isOutPut ? OutpUtclient.IsConnected : client.IsConnected;
             }
         }
 
@@ -42,6 +42,7 @@ namespace peldavik.windows.dzfp.Business.IM
         private RealtimeClient client = RealtimeClient.Instance;
         private RealtimeClient OutpUtclient = RealtimeClient.OutPutInstance;
         private HandlerRegistry handlerRegistry = new HandlerRegistry();
+        private bool isOutPut;
         /// <summary>
         /// Each message type maps to one handler instance, reused for every command of that type. A
         /// type with no registration makes dispatch fail and the command is echoed back by the
@@ -90,6 +91,7 @@ namespace peldavik.windows.dzfp.Business.IM
 
         public void StartOutPutIM(EnvironmentConfig config, string token, string nsrsbh, List<string> skpbhList)
         {
+            isOutPut = true;
             OutpUtclient.OnCommandReceived += Client_OnCommandReceived;
             OutpUtclient.OnConnected += Client_OnConnected;
             OutpUtclient.OnReConnected += Client_OnReConnected;
@@ -137,15 +139,20 @@ namespace peldavik.windows.dzfp.Business.IM
 
       
         /// <summary>
-        /// Handlers are detached from both clients so a later Start does not add duplicates. The
-        /// output sockets are stopped last, after their handlers are removed.
+        /// Handlers are detached from the channel this server started so a later Start does not add
+        /// duplicates; the other channel keeps running. The output sockets are stopped last, after
+        /// their handlers are removed.
         /// </summary>
         public void Stop()
         {
-            client.Disconnect();
-            client.RemoveAllCommandReceivedEvents();
-            client.OnConnected -= Client_OnConnected;
-            client.OnReConnected -= Client_OnReConnected;
+            if (!isOutPut)
+            {
+                client.Disconnect();
+                client.RemoveAllCommandReceivedEvents();
+                client.OnConnected -= Client_OnConnected;
+                client.OnReConnected -= Client_OnReConnected;
+                return;
+            }
 
             OutpUtclient.RemoveAllCommandReceivedEvents();
             OutpUtclient.OnConnected -= Client_OnConnected;

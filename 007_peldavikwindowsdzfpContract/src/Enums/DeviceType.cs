@@ -10,6 +10,14 @@ namespace peldavik.windows.dzfp.Contract.Enums
         Ukey,
         HXKey,
         BWKey,
-        Unknown
+        Unknown,
+
+        // 业务代码使用的别名
+        HX = HXTaxcard,
+        Huaxing = HXTaxcard,
+        BW = BWTaxcard,
+        Baiwang = BWTaxcard,
+        UKEY = Ukey,
+        Baiwang_Usb = Ukey
     }
 }

@@ -53,5 +53,33 @@ namespace peldavik.windows.dzfp.Contract.Enums
         撤销红字信息表失败,
 
         已撤销红字信息表,
+
+        Init,
+        Running,
+        Normal,
+        NormalAbnormal,
+        Success,
+        Succeed,
+        Fail,
+        Failed,
+
+        PRINTING,
+        PRINTED,
+        PRINT_FAILED,
+
+        REVOKING,
+        REVOKED,
+        REVOKE_FAILED,
+
+        红字信息表申请中,
+        红字信息表申请成功,
+        红字信息表申请失败,
+        红字信息表下载中,
+        红字信息表下载成功,
+        红字信息表下载失败,
+
+        InqueueUndoRedInfo,
+        FinishedUndoRedInfo,
+        UndoRedInfoFailed,
     }
 }

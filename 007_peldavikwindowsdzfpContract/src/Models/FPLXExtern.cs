@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
@@ -11,9 +10,8 @@ namespace peldavik.windows.dzfp.Contract.Models
     public static class FPLXExtern
     {
         /// <summary>
-        /// Built once when the type initialises. If FPLX ever has two names sharing one value, the
-        /// value is listed twice, Add throws, and every use of this class fails with a
-        /// TypeInitializationException.
+        /// Built once when the type initialises. Where FPLX has several names for one value, the
+        /// first declared name gives the entry.
         /// </summary>
         private static Dictionary<FPLX, string> dic = GetDic();
         public static string GetName(this FPLX fplx) 
@@ -24,27 +22,26 @@ namespace peldavik.windows.dzfp.Contract.Models
         }
         #region 私有
 
-        private static T GetAttribute<T>(Enum enumval) where T : System.Attribute
-        {
-            // Reads the attribute from the enum member's field. This only works for values that
-            // have a name, which is all GetEnumValues yields.
-            return System.Attribute.GetCustomAttribute(enumval.GetType().GetField(System.Enum.GetName(enumval.GetType(), enumval)), typeof(T)) as T;
-        }
         private static Dictionary<FPLX, string> GetDic()
         {
             Dictionary<FPLX, string> d = new Dictionary<FPLX, string>();
-            foreach (FPLX fplx in typeof(FPLX).GetEnumValues())
+            foreach (FieldInfo field in typeof(FPLX).GetFields(BindingFlags.Public | BindingFlags.Static))
             {
+                FPLX fplx = (FPLX)field.GetValue(null);
+                if (d.ContainsKey(fplx))
+                {
+                    continue;
+                }
                 // A member with a Description shows that text. One without it falls back to its
                 // enum name.
-                DescriptionAttribute g = GetAttribute<DescriptionAttribute>(fplx);
+                DescriptionAttribute g = field.GetCustomAttribute<DescriptionAttribute>();
                 if (g != null)
                 {
                     d.Add(fplx, g.Description);
                 }
                 else
                 {
-                    d.Add(fplx, fplx.GetType().GetEnumName(fplx));
+                    d.Add(fplx, field.Name);
                 }
             }
             return d;

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using Newtonsoft.Json;
 
 namespace peldavik.windows.dzfp.Contract.Models
 {

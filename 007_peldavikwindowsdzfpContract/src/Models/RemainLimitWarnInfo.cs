@@ -54,7 +54,7 @@ namespace peldavik.windows.dzfp.Contract.Models
                 case 11:
                     return "增值税专用发票(成品油)";
                 case 12:
-                    return "增值税普通发票(卷票)";
+                    return "增值税普通发票(卷式)";
                 default:
                     return "未知";
             }

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Newtonsoft.Json;
 
 namespace peldavik.windows.dzfp.Contract.Models
 {

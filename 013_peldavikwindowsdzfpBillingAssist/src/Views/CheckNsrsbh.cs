@@ -7,11 +7,9 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
     using System.Collections.Generic;
     using System.Linq;
     using peldavik.windows.dzfp.Asset.Controls;
-    using peldavik.windows.dzfp.Business.InvoiceOpenService;
     using peldavik.windows.dzfp.Business.TaxCardService;
     using peldavik.windows.dzfp.Common.Helpers;
     using peldavik.windows.dzfp.Contract.Models;
-    using peldavik.windows.dzfp.Contract.Request;
     using peldavik.windows.dzfp.Net.Rest;
     using peldavik.windows.dzfp.TaxDevice;
 

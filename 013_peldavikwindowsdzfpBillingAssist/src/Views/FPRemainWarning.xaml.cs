@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
-using peldavik.windows.dzfp.Log;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views
 {

@@ -10,7 +10,6 @@ using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.FPStock;
 using Newtonsoft.Json;
 using NLog;
-using peldavik.windows.dzfp.BillingAssistant.Common;
 using peldavik.windows.dzfp.Common.Helpers;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views

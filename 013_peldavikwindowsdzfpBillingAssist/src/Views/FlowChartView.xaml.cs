@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static peldavik.windows.dzfp.BillingAssistant.Common.DeterminateProgres;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views

@@ -11,7 +11,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
     /// <summary>
     /// HomeView.xaml 的交互逻辑
     /// </summary>
-    public partial class HomeView : Window
+    public partial class HomeView : WindowBase
     {
         private UsbDetector usbDetector;
         private WinSate winSate;

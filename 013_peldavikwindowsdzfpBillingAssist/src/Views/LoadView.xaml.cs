@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using NLog;
 using System.Threading.Tasks;
-using peldavik.windows.dzfp.Business.InvoiceOpenService;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.BillingAssistant.ViewModel;

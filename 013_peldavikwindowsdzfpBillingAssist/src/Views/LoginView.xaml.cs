@@ -5,25 +5,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using peldavik.windows.dzfp.Common.Commands;
-using peldavik.windows.dzfp.Contract.UI;
-using peldavik.windows.dzfp.Common.Utils;
 using peldavik.windows.dzfp.Monitor;
-using peldavik.windows.dzfp.DB.Common;
 using peldavik.windows.dzfp.Asset.Controls;
-using peldavik.windows.dzfp.Common.Function;
 using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.Common.Exceptions;
 using System.Windows.Forms;
-using peldavik.windows.dzfp.Asset.Common;
 
 using NLog;
-using Hardcodet.Wpf.TaskbarNotification;
 using peldavik.windows.dzfp.Asset;
-using peldavik.windows.dzfp.Business.CommonMgt;
 using System.Net.NetworkInformation;
-using peldavik.windows.dzfp.Log;
-using peldavik.windows.dzfp.Log.Modal;
 using com.peldavik.fp.BreakLib;
 
 #endregion Base
@@ -69,6 +58,14 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views {
         private void passwordBox1_GotFocus_1(object sender, RoutedEventArgs e)
         {
 
+        }
+
+        /// <summary>
+        /// 选择已保存的账号后填入其密码
+        /// </summary>
+        private void AccountCombox_SelectedChangeEvent(object sender, SelectionChangedEventArgs e)
+        {
+            (DataContext as LoginViewModel)?.ChangeUserCommand.Execute(sender);
         }
 
         /// <summary>

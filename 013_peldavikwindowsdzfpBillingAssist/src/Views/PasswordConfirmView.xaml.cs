@@ -1,9 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using peldavik.windows.dzfp.Common.Commands;
-using peldavik.windows.dzfp.Contract.UI;
-using peldavik.windows.dzfp.Common.Utils;
 using peldavik.windows.dzfp.Asset.Controls;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views

@@ -1,4 +1,3 @@
-using MahApps.Metro.IconPacks;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;

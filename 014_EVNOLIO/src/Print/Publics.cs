@@ -23,6 +23,14 @@ namespace EVNOLIO.Print
         DZZY = 52,
         JSFP = 41,
         ESC = 42,
+        /// <summary>
+        /// 同专用发票（不取校验码）
+        /// </summary>
+        EXFTY = ZYFP,
+        /// <summary>
+        /// 同电子专用发票（有版式文件）
+        /// </summary>
+        XJDZFP = DZZY,
     }
 
     /// <summary>
@@ -42,7 +50,11 @@ namespace EVNOLIO.Print
         NCP_SG = 9,
         JZ_50_15 = 10,
         CEZS = 11,
-        CPY = 12
+        CPY = 12,
+        /// <summary>
+        /// 未指定（新发票的初始值）
+        /// </summary>
+        NULL = 0
     }
 
     /// <summary>
@@ -76,6 +88,13 @@ namespace EVNOLIO.Print
         LSLVBS,
         KCE,
         HSDJ,
-        HSJE
+        HSJE,
+        单位 = JLDW,
+        规格型号 = GGXH,
+        编码 = FLBM,
+        XMSL = SL,
+        XMDJ = DJ,
+        XMJE = JE,
+        Kce = KCE
     }
 }

@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 using Quobject.SocketIoClientDotNet.Client;
 using peldavik.windows.dzfp.Common;
-using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.GatherEinvoice;
 using peldavik.windows.dzfp.Net.IM;
 using peldavik.windows.dzfp.Net.IM.MessageData;

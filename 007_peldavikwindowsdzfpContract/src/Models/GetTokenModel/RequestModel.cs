@@ -1,5 +1,3 @@
-using peldavik.windows.dzfp.Contract.Models;
-
 namespace peldavik.windows.dzfp.Contract.Models.GetTokenModel
 {
     public static class YYEinviocePipeLineServer

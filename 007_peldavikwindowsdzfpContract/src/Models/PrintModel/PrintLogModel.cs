@@ -24,10 +24,10 @@ namespace peldavik.windows.dzfp.Contract.Models.PrintModel
         [JsonProperty("ts")]
         public string ts { get; set; }
 
-        [JsonProperty("FPHM")]
+        [JsonProperty("FPDM")]
         public string fpdm { get; set; }
 
-        [JsonProperty("FPDM")]
+        [JsonProperty("FPHM")]
         public string fphm { get; set; }
 
         [JsonProperty("UserName")]

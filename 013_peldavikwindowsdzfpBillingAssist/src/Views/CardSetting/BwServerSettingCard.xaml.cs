@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using peldavik.windows.dzfp.BillingAssistant.Views.Components;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
-using static peldavik.windows.dzfp.Common.Constants.AppConstant.InvoiceConstant;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
 {

@@ -7,8 +7,6 @@ using System.Text;
 using System.Web;
 using System.Windows;
 using System.Windows.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
-using Microsoft.WindowsAPICodePack.Shell;
 using NLog;
 using Newtonsoft.Json.Linq;
 using peldavik.windows.dzfp.BillingAssistant.ViewModel;

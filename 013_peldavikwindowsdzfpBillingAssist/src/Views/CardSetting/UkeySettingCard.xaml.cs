@@ -3,9 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using NLog;
 using System.Collections.Generic;
-using peldavik.windows.dzfp.Asset.Util;
 using peldavik.windows.dzfp.Contract.Models;
-using static peldavik.windows.dzfp.Common.Constants.AppConstant.InvoiceConstant;
 using peldavik.windows.dzfp.Common.Helpers;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting

@@ -1,4 +1,4 @@
-namespace DranoRia
+namespace EVNOLIO
 {
     /// <summary>
     /// 发票领购信息类
@@ -37,5 +37,9 @@ namespace DranoRia
         /// 领购人员
         /// </summary>
         public string lgry;
+        /// <summary>
+        /// 单张发票开票限额
+        /// </summary>
+        public string dzkpxe;
     }
 }

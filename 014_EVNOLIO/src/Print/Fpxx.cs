@@ -4,18 +4,18 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-namespace DranoRia
+namespace EVNOLIO.Print
 {
     /// <summary>
     /// 通用发票信息
     /// </summary>
-    public class Fpxx
+    public partial class Fpxx
     {
         internal string kpzdbs;
         internal string skpkl;
         internal string keyno;
         internal string fpqqlsh;
-        internal string fplxdm;
+        internal string fplxdm { get { return FPLXToString(fplx); } }
         internal string qmz;
         internal string zfr;
         internal string fpzt;
@@ -124,7 +124,7 @@ namespace DranoRia
         public string zyspmc;
         public string zyspsm;
 
-        internal string qmcs = "0000004282000000";
+        internal string qmcs = _qmcs;
         internal string tspzbz = "00";
 
         /// <summary>

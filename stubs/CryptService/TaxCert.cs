@@ -1,0 +1,61 @@
+// Stand-in for the taxpayer's certificate (the CA certificate of the tax device) as the local crypto service and
+// the pipe helper hold it: its tax number, its password and its container type, the client hello and the
+// client auth of the tax-bureau handshake. The tax bureau stand-in checks the auth with Sign.
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace CryptService
+{
+    public class TaxCert
+    {
+        /// <summary>
+        /// 国密（SM2）容器类型；RSA 为 "1"
+        /// </summary>
+        public const string SM2ProvType = "2050";
+
+        public string Nsrsbh { get; set; }
+        public string Password { get; set; }
+        public string ProvType { get; set; } = SM2ProvType;
+
+        /// <summary>
+        /// 客户端问候：证书税号和随机数
+        /// </summary>
+        public string ClientHello()
+        {
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(Nsrsbh + "|" + Guid.NewGuid().ToString("N")));
+        }
+
+        /// <summary>
+        /// 用证书对服务端问候签名
+        /// </summary>
+        public string ClientAuth(string serverHello)
+        {
+            return Sign(Nsrsbh, serverHello);
+        }
+
+        public static string Sign(string nsrsbh, string data)
+        {
+            using (var sha = SHA256.Create())
+            {
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(nsrsbh + "|" + data)));
+            }
+        }
+
+        /// <summary>
+        /// 客户端问候中的证书税号，不是问候时为 null
+        /// </summary>
+        public static string HelloNsrsbh(string clientHello)
+        {
+            try
+            {
+                var parts = Encoding.UTF8.GetString(Convert.FromBase64String(clientHello)).Split('|');
+                return parts.Length == 2 && parts[0].Length > 0 ? parts[0] : null;
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -42,7 +42,7 @@ namespace peldavik.windows.dzfp.Business
         {
             // Type "5" is checked before Fpjz, so it always uses the motor-invoice helper, whether
             // electronic or paper.
-            if ("5".Equals(invoiceApply.Fplx))
+            if ("5".Equals(invoiceApply.Fplx.ToString()))
             {
                 return new PaperInvoiceMsgV2(new MotorInvoiceResultHelper(EquipmentCode));
             }
@@ -116,6 +116,11 @@ namespace peldavik.windows.dzfp.Business
         #region IPrintPaperInvoiceProcesser 成员
 
         public bool PrintInvoice(InvoiceApply invoiceApply, string msg = null, BatchFpItem item = null)
+        {
+            return true;
+        }
+
+        public bool PrintSalesList(InvoiceApply invoiceApply, BatchFpItem item = null)
         {
             return true;
         }

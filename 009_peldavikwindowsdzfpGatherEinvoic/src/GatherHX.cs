@@ -1,12 +1,13 @@
 using System;
 using System.Data;
 using System.Data.SQLite;
-using peldavik.windows.dzfp.DB;
+using System.IO;
+using peldavik.windows.dzfp.Helpers;
 
 namespace peldavik.windows.dzfp.GatherEinvoice
 {
     /// <summary>
-    /// 航信开票软件数据库的采集基类（数据库为开票软件目录下的 SQLite 文件）
+    /// 航信开票软件数据库的采集基类（数据库为开票软件目录下“税号.机器编号”目录中的 SQLite 文件）
     /// </summary>
     public abstract class GatherHX : GatherInoviceData
     {
@@ -31,10 +32,23 @@ namespace peldavik.windows.dzfp.GatherEinvoice
             return Query(sql, null);
         }
 
+        /// <summary>
+        /// 老版本在 Bin 下按“税号.机器编号”建目录，新版本在目录下建“税号.机器编号\bin”
+        /// </summary>
+        private string GetDBFile()
+        {
+            string folder = Nsrsbh + "." + Spbh;
+            if (HxConfigHelper.GetHxSoftFolder().Version == HxVersion.Old)
+            {
+                return Path.Combine(DBDir, "Bin", folder, HxConfigHelper.GetHXDBname());
+            }
+            return Path.Combine(DBDir, folder, "bin", HxConfigHelper.GetHXDBname());
+        }
+
         private DataTable Query(string sql, string kprq)
         {
-            string dbFile = DBHelper.FindDBFile(DBDir);
-            if (string.IsNullOrEmpty(dbFile))
+            string dbFile = GetDBFile();
+            if (!File.Exists(dbFile))
             {
                 logger.Error("未找到航信开票软件数据库，目录：" + DBDir);
                 return null;

@@ -58,13 +58,14 @@ namespace peldavik.windows.dzfp.TaxDevice
                     }
                     taxDevice.SetSoftFolder(helper.Setting?.SoftFolder);
                 }
-                // 登录校验口令之后才有口令，此时初始化一次
+                // 登录校验口令之后才有口令，此时初始化一次并开始上传离线发票
                 var pwd = helper.TaxcardPwd;
                 if (!taxDevice.IsInited() && pwd != null && !string.IsNullOrEmpty(pwd.CaPassword))
                 {
                     try
                     {
                         taxDevice.InitSetting(GetTaxCardSetting(helper, pwd));
+                        taxDevice.StartUpload();
                     }
                     catch (Exception e)
                     {

@@ -23,7 +23,7 @@ namespace CryptService
         /// </summary>
         public string ClientHello()
         {
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(Nsrsbh + "|" + Guid.NewGuid().ToString("N")));
+            return Hex(Encoding.UTF8.GetBytes(Nsrsbh + "|" + Guid.NewGuid().ToString("N")));
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace CryptService
         {
             using (var sha = SHA256.Create())
             {
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(nsrsbh + "|" + data)));
+                return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(nsrsbh + "|" + data)));
             }
         }
 
@@ -47,15 +47,28 @@ namespace CryptService
         /// </summary>
         public static string HelloNsrsbh(string clientHello)
         {
-            try
-            {
-                var parts = Encoding.UTF8.GetString(Convert.FromBase64String(clientHello)).Split('|');
-                return parts.Length == 2 && parts[0].Length > 0 ? parts[0] : null;
-            }
-            catch (FormatException)
+            if (string.IsNullOrEmpty(clientHello) || clientHello.Length % 2 != 0)
             {
                 return null;
             }
+            var bytes = new byte[clientHello.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                if (!byte.TryParse(clientHello.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber, null, out bytes[i]))
+                {
+                    return null;
+                }
+            }
+            var parts = Encoding.UTF8.GetString(bytes).Split('|');
+            return parts.Length == 2 && parts[0].Length > 0 ? parts[0] : null;
+        }
+
+        /// <summary>
+        /// 十六进制文本（表单里不需要转义）
+        /// </summary>
+        public static string Hex(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes).Replace("-", "");
         }
     }
 }

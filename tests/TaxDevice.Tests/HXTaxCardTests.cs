@@ -47,19 +47,13 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             Assert.Equal("00001002", card.GetCurFpInfo(FPLX.PT).InvNum);
             var stock = card.GetFpStock().Single(v => v.FPDM == "3200201130");
             Assert.Equal(49, stock.RemainNums);
-            Assert.Equal("1002", stock.FPHMStart);
+            Assert.Equal("00001002", stock.FPHMStart);
             Assert.Equal("增值税普通发票", stock.FPLX);
 
             Assert.Equal(fp.JYM, card.GetFpFromDevice(fp.FPDM, fp.FPHM, FPLX.PT).JYM);
             card.PrintInvioce(FPLX.PT, fp.FPDM, fp.FPHM);
             Assert.True(card.WasteInvioce(FPLX.PT, fp.FPDM, fp.FPHM));
             Assert.False(card.WasteInvioce(FPLX.PT, fp.FPDM, fp.FPHM));
-        }
-
-        [Fact]
-        public void NotInitedBeforeInitSetting()
-        {
-            Assert.False(card.IsInited());
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using SPXX = EVNOLIO.Print.SPXX;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
@@ -64,6 +66,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             Assert.True(device.IsInited());
             var fp = AbstractTaxDevice.GetTaxDevice().OpenInvoice(DeviceHome.Request("购方戊", "30.00", "3.90", "1"), FPLX.DZZP);
             Assert.Equal("032002000111", fp.FPDM);
+            Assert.Equal(DateTime.MinValue, device.GetFirstOffLineInv().OffTime);
         }
 
         [Fact]
@@ -102,6 +105,32 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             var setting = Assert.IsType<HXSetting>(AbstarctCardSetting.CreateInstance());
             Assert.Equal(DeviceHome.HXNsrsbh, setting.Nsrsbh);
             Assert.Equal(setting.Default_Directory, setting.Directory);
+        }
+
+        /// <summary>
+        /// 百望发票明细：税率取SLV，数量取SL（XMSL）
+        /// </summary>
+        [Fact]
+        public void BWInvoiceItemRateAndQuantity()
+        {
+            var bw = new EVNOLIO.Print.Fpxx
+            {
+                fpdm = "3200201130", fphm = "00001001", kprq = "20240105100000", je = "100", se = "13",
+                Mxxx = new List<Dictionary<SPXX, string>>
+                {
+                    new Dictionary<SPXX, string>
+                    {
+                        { SPXX.JLDW, "次" }, { SPXX.GGXH, "A" }, { SPXX.SE, "13" }, { SPXX.SL, "2" }, { SPXX.SLV, "0.13" },
+                        { SPXX.FLBM, "3040201" }, { SPXX.DJ, "50" }, { SPXX.JE, "100" }
+                    }
+                }
+            };
+
+            var item = Assert.Single(new BWTaxCard().ConvertToFpxx(bw).MXXX);
+
+            Assert.Equal(0.13, item.sl);
+            Assert.Equal(2, item.xmsl);
+            Assert.Equal(0, item.kce);
         }
 
         [Fact]

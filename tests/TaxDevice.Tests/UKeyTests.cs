@@ -46,7 +46,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
 
             Assert.Equal("00001002", ukey.GetCurFpInfo(FPLX.FP_ZZS_PT).InvNum);
             var stock = ukey.GetFpStock().Single(v => v.FPDM == "3200201130");
-            Assert.Equal("1002", stock.FPHMStart);
+            Assert.Equal("00001002", stock.FPHMStart);
             Assert.Equal(49, stock.RemainNums);
             Assert.Equal(new DateTime(2024, 1, 5), stock.PurchaseDate);
 

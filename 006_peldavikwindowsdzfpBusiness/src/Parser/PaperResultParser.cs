@@ -1,11 +1,8 @@
 using System;
 using System.Diagnostics;
-using peldavik.windows.dzfp.Common.Enums;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common.Log;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
-using CommonConstant = peldavik.windows.dzfp.Common.CommonConstant;
 using System.Text.RegularExpressions;
 
 namespace peldavik.windows.dzfp.Business.Parser

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common.Log;
+using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Contract.Models.PrintModel;
 using peldavik.windows.dzfp.Net.MQ;
@@ -14,6 +14,50 @@ namespace peldavik.windows.dzfp.Business.Print
     public static class BatchPrintHelper
     {
         private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+
+        /// <summary>
+        /// 批量打印由"PrintList"消息启动，首次使用本类时登记接收
+        /// </summary>
+        static BatchPrintHelper()
+        {
+            Messenger.Default.Register<InvoiceApply>(typeof(BatchPrintHelper), "PrintList", PrintList);
+        }
+
+        /// <summary>
+        /// 批量打印：与其他打印共用打印锁，逐张等打印队列空闲后打印（QDBZ为"1"时打印销货清单），
+        /// 出错时未打印的发票以状态"4"回传
+        /// </summary>
+        private static void PrintList(InvoiceApply apply)
+        {
+            BatchPrintInvoiceParam invoiceParam = JsonConvert.DeserializeObject<BatchPrintInvoiceParam>(apply.Data);
+            bool hasQD = invoiceParam.QDBZ == "1";
+            lock (Receive.ReceiveMsgFactory.lockPrintjob)
+            {
+                try
+                {
+                    IPrintPaperInvoiceProcessor processor = ProcesserFactory.GetPrintPaperInvoiceProcesser(apply.Fpjz, PrintType.Batch);
+                    foreach (var item in invoiceParam.invoiceDatas.Where(x => !x.IsPrint))
+                    {
+                        if (!CheckPrintQueue((FPLX)apply.Fplx, hasQD, out string errorMsg))
+                        {
+                            ProcessWhenFailed(invoiceParam.invoiceDatas, errorMsg);
+                            return;
+                        }
+                        item.IsPrint = hasQD ? processor.PrintSalesList(apply, item) : processor.PrintInvoice(apply, null, item);
+                        if (!item.IsPrint)
+                        {
+                            // 销货清单打印失败已由处理器提示，不回传
+                            return;
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    logger.Error("批量打印：" + ex.Message);
+                    ProcessWhenFailed(invoiceParam.invoiceDatas, ex.Message);
+                }
+            }
+        }
 
 
         /// <summary>

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common.Log;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Contract.Models.PrintModel;

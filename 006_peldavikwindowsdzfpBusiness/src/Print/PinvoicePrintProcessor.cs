@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common.Log;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;

@@ -6,7 +6,6 @@ using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.TaxDevice;
 using System.Xml;
-using peldavik.windows.dzfp.Common.Log;
 using peldavik.windows.dzfp.Business.Helper;
 using Newtonsoft.Json;
 

@@ -6,7 +6,6 @@ using System.Xml;
 using peldavik.windows.dzfp.Business.Helper;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common.Log;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.TaxDevice;
 

@@ -711,7 +711,7 @@ namespace peldavik.windows.dzfp.Business.Receive
                 logger.Info("打印预览。流水号：{0}；发票代码[{1}]，发票号码[{2}]。", apply.Fpqqlsh, invoiceParam.FpDm, invoiceParam.FpHm);
                 ShowPopMsg("收到新的打印预览，流水号：" + apply.Fpqqlsh + "；发票代码[" + invoiceParam.FpDm + "]，发票号码[" + invoiceParam.FpHm + "]。", "新消息");
                 //使用统一的锁在打印方法入口和打印请求发出判断
-                locktaken = Monitor.TryEnter(lockPrintjob);
+                locktaken = System.Threading.Monitor.TryEnter(lockPrintjob);
                 if (locktaken)
                 {
                     IPrintPaperInvoiceProcessor processor = ProcesserFactory.GetPrintPaperInvoiceProcesser(apply.Fpjz, PrintType.Single);
@@ -743,7 +743,7 @@ namespace peldavik.windows.dzfp.Business.Receive
                 // The lock is released only when this call took it. Calling Monitor.Exit without
                 // owning the lock would throw.
                 if (locktaken)
-                    Monitor.Exit(lockPrintjob);
+                    System.Threading.Monitor.Exit(lockPrintjob);
             }
         }
 
@@ -883,7 +883,7 @@ namespace peldavik.windows.dzfp.Business.Receive
                 Context context = GetContext(messageObj);
                 
 
-                IReceiveMsgProcessor processor = ProcesserFactory.GetReceiveMsgProcesser(apply, context.EquipmentCode);
+                IReceiveMsg processor = ProcesserFactory.GetReceiveMsgProcesser(apply, context.EquipmentCode);
                 processor.ProcessMsg(apply);
 
                 logger.Info("新开单据结束。流水号：" + apply.Fpqqlsh);

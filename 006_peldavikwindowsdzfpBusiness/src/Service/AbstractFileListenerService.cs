@@ -8,10 +8,8 @@ using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
 
-using peldavik.windows.dzfp.Net.Helpers;
 using peldavik.windows.dzfp.Net.MQ;
 using peldavik.windows.dzfp.Net.MQ.Connector;
-using peldavik.windows.dzfp.Net.Msg;
 
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Business.Service;
@@ -30,7 +28,7 @@ namespace peldavik.windows.dzfp.Business.Service
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private readonly RabbitMqService MqService;
         private readonly ITaxResultParser<TaxMechResult> _taxResultParser;
-        public List<string> ErrorMsg { get; set; }
+        public List<string> ErrorMsg { get; set; } = new List<string>();
 
         private volatile bool _shouldStop;
         private System.Threading.Thread _workerThread;

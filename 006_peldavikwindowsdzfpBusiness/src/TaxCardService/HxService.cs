@@ -3,12 +3,10 @@ using NLog;
 using System;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.AppConfig;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.HXDBReader;
 using peldavik.windows.dzfp.Helpers;
-using peldavik.windows.dzfp.Net.Helpers;
 using peldavik.windows.dzfp.TaxDevice;
 
 namespace peldavik.windows.dzfp.Business.TaxCardService
@@ -43,6 +41,14 @@ namespace peldavik.windows.dzfp.Business.TaxCardService
                 strDBFile = System.IO.Path.Combine(strPath, strNsrsbh1 + "." + strJqbh1, "bin", strBwName);
             }
             return strDBFile;
+        }
+
+        /// <summary>
+        /// 税控软件数据库只读，修复的发票不回写
+        /// </summary>
+        public override void RepariTaxSoftDB(DataRepairData dd, string fplx)
+        {
+            logger.Info("航信设备不回写税控软件数据库，流水号：" + dd?.fpqqlsh);
         }
 
         public override void IsSuccess(string file, string strFpqqlsh, string fplx, out DataRepairData dd)

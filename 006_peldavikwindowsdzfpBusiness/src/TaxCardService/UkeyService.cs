@@ -3,7 +3,6 @@ using NLog;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.Net.Helpers;
 
 namespace peldavik.windows.dzfp.Business.TaxCardService
 {
@@ -21,6 +20,14 @@ namespace peldavik.windows.dzfp.Business.TaxCardService
             // strPath; strNsrsbh is not used.
             AppConfigHelper.GetInstance().GetBWSoftVersionAndDBfilename(strPath, out strDBFile);//根据版本找到开票软件
             return strDBFile;
+        }
+
+        /// <summary>
+        /// 税控软件数据库只读，修复的发票不回写
+        /// </summary>
+        public override void RepariTaxSoftDB(DataRepairData dd, string fplx)
+        {
+            logger.Info("UKey设备不回写税控软件数据库，流水号：" + dd?.fpqqlsh);
         }
 
         public override void IsSuccess(string file, string strFpqqlsh, string fplx, out DataRepairData dd)

@@ -64,10 +64,10 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
 
         public HomeViewModel()
         {
-            Menus.Add(new MenuItemModel { MenuIcon = "\ue6cc", MenuHeader = "首页", TargetViewName = typeof(ChartView).FullName });
-            Menus.Add(new MenuItemModel { MenuIcon = "\ue6cc", MenuHeader = "打印日志", TargetViewName = typeof(PrintLogView).FullName });
-            Menus.Add(new MenuItemModel { MenuIcon = "\ue6cc", MenuHeader = "税控设置", TargetViewName = GetSettingCardName() });
-            Menus.Add(new MenuItemModel { MenuIcon = "\ue6cc", MenuHeader = "余量预警", TargetViewName = typeof(FPRemainWarning).FullName });
+            Menus.Add(new MenuItemModel { MenuHeader = "首页", TargetViewName = typeof(ChartView).FullName });
+            Menus.Add(new MenuItemModel { MenuHeader = "打印日志", TargetViewName = typeof(PrintLogView).FullName });
+            Menus.Add(new MenuItemModel { MenuHeader = "税控设置", TargetViewName = GetSettingCardName() });
+            Menus.Add(new MenuItemModel { MenuHeader = "余量预警", TargetViewName = typeof(FPRemainWarning).FullName });
 
             Messenger.Default.Register<string>(this, "NaviView", NaviMenuByName);
             Messenger.Default.Register<bool>(this, "StartAuth", _ => AuthStatus = "税局认证中");

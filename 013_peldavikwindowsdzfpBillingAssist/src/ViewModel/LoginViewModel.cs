@@ -587,7 +587,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
             string skpkl = settingHelper.TaxcardPwd.TaxPWD;
 
 
-            var result = CheckNsrsbh.BWCheckNsrsbh(settingHelper.TaxcardPwd.TaxPWD);
+            var result = AbstractTaxDevice.GetDeviceType() == Contract.Enums.DeviceType.HXTaxcard ? CheckNsrsbh.HXCheckNsrsbh() : CheckNsrsbh.BWCheckNsrsbh(settingHelper.TaxcardPwd.TaxPWD);
             if (!String.IsNullOrEmpty(result))
             {
                 this.ErrorMsg = "税号校验失败，原因：" + result;
@@ -663,7 +663,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
             //切换租户
             var url1 = AppConfigHelper.GetInstance().GetBaseUrl() + "/" 
                 + AppConfigHelper.GetInstance().NetAddr["swithcCorp"].Url + "?token=" + token;
-            b<string> cc = new b<string>(corpinfo.CordID);
+            var cc = new { CordID = corpinfo.CordID };
             var corpResult = NetHelper.HttpWebRequestByPost<SwitchCorpResult>(url1, JsonConvert.SerializeObject(cc));
             if (corpResult == null || !corpResult.Code.Equals("0000"))
             {

@@ -34,12 +34,14 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                 var bs = new Billingstation();
 
                 // Falls back to the first station when the setting is null or its code matches
-                // none; if the list is empty, bs is null and the loop throws.
+                // none; an empty list leaves the grid without data.
                 if (currentSetting != null)
                     bs = bss.FirstOrDefault(p => p.Stationcode == currentSetting.BillstationCode);
 
                 if (bs == null)
                     bs = bss.FirstOrDefault();
+                if (bs == null)
+                    return;
                 foreach (Taxmech tax in bs.Taxmeches)
                 {
                     Jqbhs.Add(tax.Mechcode);

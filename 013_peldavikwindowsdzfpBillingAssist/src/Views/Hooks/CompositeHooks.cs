@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
 {
     /// <summary>
-    /// Forwards only the four service events, to each hook in append order. An exception from one
-    /// hook stops the rest, because List.ForEach does not catch.
+    /// Forwards every event to each hook in append order. An exception from one hook stops the
+    /// rest, because List.ForEach does not catch.
     /// </summary>
     public class CompositeHooks : LifeCycleEvent
     {
@@ -34,22 +34,32 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
             hooks.Clear();
         }
 
-        public void OnServiceOnline(LifeCycleArgs args)
+        public override void OnFetchBillStations(LifeCycleArgs args)
+        {
+            hooks.ForEach(hook => hook.OnFetchBillStations(args));
+        }
+
+        public override void OnSwitchBillStation(LifeCycleArgs args)
+        {
+            hooks.ForEach(hook => hook.OnSwitchBillStation(args));
+        }
+
+        public override void OnServiceOnline(LifeCycleArgs args)
         {
             hooks.ForEach(hook => hook.OnServiceOnline(args));
         }
 
-        public void OnServiceWorking(LifeCycleArgs args)
+        public override void OnServiceWorking(LifeCycleArgs args)
         {
             hooks.ForEach(hook => hook.OnServiceWorking(args));
         }
 
-        public void OnServiceStoped(LifeCycleArgs args)
+        public override void OnServiceStoped(LifeCycleArgs args)
         {
             hooks.ForEach(hook => hook.OnServiceStoped(args));
         }
 
-        public void OnServiceOffline(LifeCycleArgs args)
+        public override void OnServiceOffline(LifeCycleArgs args)
         {
             hooks.ForEach(hook => hook.OnServiceOffline(args));
         }

@@ -5,12 +5,12 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
     /// </summary>
     public class LifeCycleEvent
     {
-        public void OnFetchBillStations(LifeCycleArgs args)
+        public virtual void OnFetchBillStations(LifeCycleArgs args)
         {
 
         }
 
-        public void OnSwitchBillStation(LifeCycleArgs args)
+        public virtual void OnSwitchBillStation(LifeCycleArgs args)
         {
 
         }
@@ -18,7 +18,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
         /// Called on service online
         /// </summary>
         /// <param name="args">Lifecycle args</param>
-        public void OnServiceOnline(LifeCycleArgs args)
+        public virtual void OnServiceOnline(LifeCycleArgs args)
         {
 
         }
@@ -27,7 +27,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
         /// Called on service working
         /// </summary>
         /// <param name="args">Lifecycle args</param>
-        public void OnServiceWorking(LifeCycleArgs args)
+        public virtual void OnServiceWorking(LifeCycleArgs args)
         {
 
         }
@@ -36,7 +36,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
         /// Called on service stopped
         /// </summary>
         /// <param name="args">Lifecycle args</param>
-        public void OnServiceStoped(LifeCycleArgs args)
+        public virtual void OnServiceStoped(LifeCycleArgs args)
         {
 
         }
@@ -45,7 +45,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
         /// Called on service offline.
         /// </summary>
         /// <param name="args">Lifecycle args</param>
-        public void OnServiceOffline(LifeCycleArgs args)
+        public virtual void OnServiceOffline(LifeCycleArgs args)
         {
 
         }

@@ -7,23 +7,23 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks
     /// </summary>
     public class StatusReportHook : LifeCycleEvent
     {
-        public void OnServiceOnline(LifeCycleArgs args)
+        public override void OnServiceOnline(LifeCycleArgs args)
         {
             new StatusReportClient().NotifyOnline();
             
         }
 
-        public void OnServiceWorking(LifeCycleArgs args)
+        public override void OnServiceWorking(LifeCycleArgs args)
         {
             new StatusReportClient().NotifyWorking();
         }
 
-        public void OnServiceStoped(LifeCycleArgs args)
+        public override void OnServiceStoped(LifeCycleArgs args)
         {
             new StatusReportClient().NotifyStoped();
         }
 
-        public void OnServiceOffline(LifeCycleArgs args)
+        public override void OnServiceOffline(LifeCycleArgs args)
         {
             new StatusReportClient().NotifyOffline();
            

@@ -1,0 +1,72 @@
+using System;
+using peldavik.windows.dzfp.Business.Parser;
+using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Contract.Enums;
+using peldavik.windows.dzfp.Contract.Interfaces;
+using peldavik.windows.dzfp.Contract.Models;
+using peldavik.windows.dzfp.Net.MQ;
+
+namespace peldavik.windows.dzfp.Business.Service
+{
+    /// <summary>
+    /// 监听税控软件生成的纸质发票开具日志（txt，取最后一行的开具结果）
+    /// </summary>
+    public class PaperFileListenerService : AbstractFileListenerService
+    {
+        public PaperFileListenerService(RabbitMqService mqService) : base(mqService)
+        {
+        }
+
+        protected override ITaxResultParser<TaxMechResult> InitTaxResultParser()
+        {
+            return new PaperResultParser();
+        }
+
+        /// <summary>
+        /// 结果目录：配置项PaperOutputFolder，未配置时为我的文档下的GardeVo\output\paper
+        /// </summary>
+        protected override string GetPaperOutputFolder()
+        {
+            AppConfigHelper.GetInstance().ConfigFile.TryGetValue("PaperOutputFolder", out string folder);
+            return string.IsNullOrEmpty(folder) ? Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\GardeVo\\output\\paper" : folder;
+        }
+
+        protected override bool IsSuccess(TaxMechResult invoiceResult)
+        {
+            return "1".Equals(invoiceResult.Returncode);
+        }
+
+        protected override bool IgnoreFile(string filename)
+        {
+            return !filename.EndsWith(".txt", StringComparison.OrdinalIgnoreCase);
+        }
+
+        protected override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
+        {
+            return new InvoiceReturnResult
+            {
+                Code = taxMechResult.Returncode,
+                Msg = taxMechResult.Returnmsg,
+                Content = content,
+                InvoiceType = InvoiceReturnResultEnum.PrintTicket.ToString()
+            };
+        }
+
+        protected override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
+        {
+            return new InvoiceHis
+            {
+                Fpqqlsh = taxMechResult.Fpqqlsh,//发票请求流水号
+                Fpdm = taxMechResult.FpDm,//发票代码
+                Fphm = taxMechResult.FpHm,//发票号码
+                Kprq = taxMechResult.Kprq,//开票日期
+                Data = content,//开具结果
+                Status = InvoiceHisEnum.Succeed.ToString(),//状态 开票成功
+                ErrorMsg = taxMechResult.Returnmsg,//错误信息
+                Ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),//时间戳
+                Fpjz = apply.Fpjz,
+                Fplx = apply.Fplx.ToString()
+            };
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using peldavik.windows.dzfp.Business;
+using peldavik.windows.dzfp.Business.IM;
+using peldavik.windows.dzfp.Business.Receive;
+using peldavik.windows.dzfp.Business.Service;
+using peldavik.windows.dzfp.Common;
+using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Contract.Interfaces;
+using peldavik.windows.dzfp.Monitor.monitor;
+using peldavik.windows.dzfp.Net.MQ;
+
+namespace peldavik.windows.dzfp.BillingAssistant
+{
+    /// <summary>
+    /// 登录后的后台服务：MQ接收、主IM与开票输出IM、开票结果文件监听、token监控、数据修复监控、失败回返消息重发
+    /// </summary>
+    public class BackgroundServices
+    {
+        /// <summary>
+        /// MQ与输出通道的指令共用一个接收入口（同一流水号的去重在其中）
+        /// </summary>
+        private readonly ReceiveMsgFactory receiver = new ReceiveMsgFactory();
+        private readonly TokenMonitor tokenMonitor = new TokenMonitor();
+        private readonly RepairMonitor repairMonitor = new RepairMonitor();
+        private readonly SendReturnMsgByHttp sendReturnMsg = new SendReturnMsgByHttp();
+        private CompositeService services;
+
+        public bool IsRunning { get; private set; }
+
+        public List<string> ErrorMsg => services?.ErrorMsg ?? new List<string>();
+
+        public BackgroundServices()
+        {
+            NoticeEventClass.ConsumerReceived = receiver.Consumer_Received;
+            repairMonitor.PropertyChanged += (s, e) => DataRepair.DoRepair();
+        }
+
+        public bool Start()
+        {
+            var mq = new RabbitMqService(receiver.Consumer_Received);
+            services = new CompositeService(new List<IService>
+            {
+                mq,
+                new InstantMessageService(),
+                new OutPutInstantMessageService(AppConfigHelper.GetInstance().Setting?.EquipmentCodeList),
+                new EinvoiceFileListenerService(mq),
+                new PaperFileListenerService(mq)
+            });
+            var started = services.Start();
+            tokenMonitor.Start();
+            NoticeEventClass.RestartTokenMonitor = tokenMonitor.Restart;
+            repairMonitor.Start();
+            sendReturnMsg.Do();
+            IsRunning = true;
+            return started;
+        }
+
+        public void Stop()
+        {
+            if (!IsRunning)
+            {
+                return;
+            }
+            services.Stop();
+            tokenMonitor.Stop();
+            repairMonitor.Stop();
+            sendReturnMsg.Stop();
+            IsRunning = false;
+        }
+    }
+}

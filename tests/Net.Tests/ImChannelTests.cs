@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using peldavik.windows.dzfp.Common;
+using peldavik.windows.dzfp.Contract.Models;
+using Platform;
+using Quobject.SocketIoClientDotNet.Client;
+using Xunit;
+
+namespace Net.Tests
+{
+    /// <summary>
+    /// B2 主通道与 B3 开票输出通道：socket.io 替身下发的指令经 MessageDispatchServer 到达处理器，ack 回到服务端
+    /// </summary>
+    public class ImChannelTests : IClassFixture<ImFixture>
+    {
+        private readonly ImFixture im;
+
+        public ImChannelTests(ImFixture im)
+        {
+            this.im = im;
+        }
+
+        private static object Command(string messageType, object data, string id = "1")
+        {
+            return new { context = new { id, messageType }, messageType, data };
+        }
+
+        [Fact]
+        public void HttpFormRelay_PostsFormToTargetAndAcksBase64Response()
+        {
+            var command = Command("vat-check", new
+            {
+                url = im.Platform.BaseUrl + "/" + PlatformServer.VatCheckPath,
+                Headers = new JObject { { "Content-Type", "application/x-www-form-urlencoded" }, { "User-Agent", "relay-test" }, { "X-Check", "7" } },
+                Body = "fpdm=031001900111&fphm=12345678"
+            }, "relay-1");
+
+            var ack = JObject.Parse(im.Emit("/", command));
+
+            Assert.Equal("relay-1", (string)ack["context"]["id"]);
+            Assert.Equal("vat-check-response", (string)ack["context"]["messageType"]);
+            Assert.Equal(200, (int)ack["data"]["statusCode"]);
+            Assert.StartsWith("JSESSIONID=", (string)ack["data"]["Headers"]["Set-Cookie"]);
+            var body = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)ack["data"]["response"])));
+            Assert.Equal("12345678", (string)body["fields"]["fphm"]);
+            var sent = im.Platform.ReceivedOn(PlatformServer.VatCheckPath).Last();
+            Assert.Equal("POST", sent.Method);
+            Assert.Equal("relay-test", sent.Headers["User-Agent"]);
+            Assert.Equal("7", sent.Headers["X-Check"]);
+        }
+
+        [Fact]
+        public void HttpFormRelay_UnreachableTarget_Acks408WithReason()
+        {
+            var command = Command("vat-check", new { url = "http://127.0.0.1:1/check", Headers = new JObject(), Body = "a=1" });
+
+            var ack = JObject.Parse(im.Emit("/", command));
+
+            Assert.Equal(408, (int)ack["data"]["statusCode"]);
+            Assert.False(string.IsNullOrEmpty((string)ack["data"]["response"]));
+        }
+
+        [Fact]
+        public void TokenNotify_RestartsTokenMonitorAndAcks()
+        {
+            int restarts = 0;
+            NoticeEventClass.RestartTokenMonitor = () => restarts++;
+
+            var ack = JObject.Parse(im.Emit("/", Command("token-notify", null)));
+
+            Assert.Equal(1, restarts);
+            Assert.Equal("token-notify-response", (string)ack["data"]["Type"]);
+            Assert.Null((string)ack["data"]["ErrorMsg"]);
+        }
+
+        [Fact]
+        public void SeatTaken_StopsServicesAndEchoesNotice()
+        {
+            string reason = null;
+            NoticeEventClass.StopServices = msg => reason = msg;
+            // 另一个助手以同一税号、设备号连上开票输出通道
+            var other = IO.Socket(im.SocketUrl + "/output-client", new IO.Options
+            {
+                ForceNew = true,
+                Query = new Dictionary<string, string> { { "token", "other" }, { "nsrsbh", ImFixture.Nsrsbh }, { "skpbh", ImFixture.Skpbh } }
+            });
+            try
+            {
+                Assert.True(TestEnv.WaitFor(() => reason != null));
+                Assert.Equal("当前开票点已被其他助手连接，请检查确认", reason);
+                Assert.True(TestEnv.WaitFor(() => im.Acks().Any(a => (string)a["command"]["messageType"] == "client-hand-reponse")));
+                var ack = JObject.Parse((string)im.Acks().Last(a => (string)a["command"]["messageType"] == "client-hand-reponse")["ack"]);
+                Assert.Equal("client-hand-reponse", (string)ack["context"]["messageType"]);
+                Assert.Equal(ImFixture.Skpbh, (string)ack["data"]["skpbh"]);
+            }
+            finally
+            {
+                other.Close();
+            }
+        }
+
+        [Theory]
+        [InlineData("vat-sign")]
+        [InlineData("client-hello")]
+        [InlineData("client-auth")]
+        public void PipeCommands_WithoutPipeServer_AckTheError(string messageType)
+        {
+            var data = messageType == "vat-sign"
+                ? (object)new { dataToBeSigned = "abc", signAlgId = "1", dwFlag = "0" }
+                : new { Data = "server-packet" };
+
+            var ack = JObject.Parse(im.Emit("/", Command(messageType, data)));
+
+            if (messageType == "vat-sign")
+            {
+                Assert.Equal("vat-sign-response", (string)ack["context"]["messageType"]);
+                Assert.Equal(500, (int)ack["data"]["ErrCode"]);
+                Assert.False(string.IsNullOrEmpty((string)ack["data"]["ErrMsg"]));
+            }
+            else
+            {
+                Assert.Equal(messageType + "-response", (string)ack["data"]["Type"]);
+                Assert.False(string.IsNullOrEmpty((string)ack["data"]["ErrorMsg"]));
+            }
+        }
+
+        [Fact]
+        public void UnknownCommand_IsEchoedBack()
+        {
+            var command = Command("no-such-type", new { a = 1 });
+
+            var ack = im.Emit("/", command);
+
+            Assert.Equal("no-such-type", (string)JObject.Parse(ack)["messageType"]);
+            Assert.Equal(1, (int)JObject.Parse(ack)["data"]["a"]);
+        }
+
+        [Fact]
+        public void OutputCommand_ReachesConsumerReceivedAsContextAndData()
+        {
+            var received = new List<Dictionary<string, object>>();
+            NoticeEventClass.ConsumerReceived = msg => received.Add(msg);
+            var command = new
+            {
+                context = new { id = "out-1", messageType = "invoice-output", type = "NewInvoice", nsrsbh = ImFixture.Nsrsbh, equipmentCode = ImFixture.Skpbh },
+                messageType = "invoice-output",
+                data = new { fpqqlsh = "LSH-OUT-1", fpjz = "0", fplx = 1 }
+            };
+
+            var ack = im.Emit("/output-client", command);
+
+            var msg = Assert.Single(received);
+            var context = JsonConvert.DeserializeObject<Context>((string)msg["context"]);
+            Assert.Equal("NewInvoice", context.Type);
+            Assert.Equal("out-1", context.Id);
+            Assert.Equal(ImFixture.Skpbh, context.EquipmentCode);
+            Assert.Equal("LSH-OUT-1", (string)JObject.Parse((string)msg["data"])["fpqqlsh"]);
+            Assert.NotNull(JObject.Parse(ack));
+        }
+
+        [Fact]
+        public void StoppingOutputChannel_LeavesMainChannelRunning()
+        {
+            im.OutPut.Stop();
+            try
+            {
+                Assert.False(im.OutPut.IsRunning);
+                Assert.True(im.Main.IsRunning);
+                Assert.Equal("token-notify-response", (string)JObject.Parse(im.Emit("/", Command("token-notify", null)))["data"]["Type"]);
+            }
+            finally
+            {
+                var ready = new System.Threading.ManualResetEventSlim();
+                im.OutPut.OnServiceReady += ready.Set;
+                im.OutPut.Start();
+                ready.Wait(10000);
+                im.OutPut.OnServiceReady -= ready.Set;
+            }
+        }
+    }
+}

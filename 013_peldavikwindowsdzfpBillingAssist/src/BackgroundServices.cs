@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using peldavik.windows.dzfp.BillingAssistant.Views.Hooks;
 using peldavik.windows.dzfp.Business;
 using peldavik.windows.dzfp.Business.IM;
 using peldavik.windows.dzfp.Business.Receive;
@@ -23,6 +24,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
         private readonly TokenMonitor tokenMonitor = new TokenMonitor();
         private readonly RepairMonitor repairMonitor = new RepairMonitor();
         private readonly SendReturnMsgByHttp sendReturnMsg = new SendReturnMsgByHttp();
+        private readonly CompositeHooks hooks = new CompositeHooks();
         private CompositeService services;
 
         public bool IsRunning { get; private set; }
@@ -32,6 +34,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
         public BackgroundServices()
         {
             NoticeEventClass.ConsumerReceived = receiver.Consumer_Received;
+            hooks.Append(new StatusReportHook());
             repairMonitor.PropertyChanged += (s, e) => DataRepair.DoRepair();
         }
 
@@ -52,6 +55,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
             repairMonitor.Start();
             sendReturnMsg.Do();
             IsRunning = true;
+            hooks.OnServiceOnline(LifeCycleArgs.Empty);
             return started;
         }
 
@@ -66,6 +70,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
             repairMonitor.Stop();
             sendReturnMsg.Stop();
             IsRunning = false;
+            hooks.OnServiceStoped(LifeCycleArgs.Empty);
         }
     }
 }

@@ -45,28 +45,27 @@ namespace EVNOLIO
         }
 
         /// <summary>
-        /// 逐个票种读取未上传发票（FPSC czlx 0），上传后把回执写回税控盘（czlx 1）
+        /// 逐个票种逐张读取未上传发票（FPSC czlx 0），上传后把回执写回税控盘（czlx 1）
         /// </summary>
         internal void DoUpload()
         {
             foreach (string fplxdm in Util.SplitByLength(_skpxx.fplxdm, 3))
             {
-                FPSC fpsc = FPSC.Operate(_skpxx.nsrsbh, _skpxx.skpbh, _password, fplxdm, "1", "0", _certPassword);
-                if (fpsc.fpzs <= 0)
+                FPSC fpsc;
+                while ((fpsc = FPSC.Operate(_skpxx.nsrsbh, _skpxx.skpbh, _password, fplxdm, "1", "0", _certPassword)).fpzs > 0)
                 {
-                    continue;
-                }
-                XmlNode output = check(post("FPSC", fpsc.fpmx));
+                    XmlNode output = check(post("FPSC", fpsc.fpmx));
 
-                Skpc skpc = new Skpc("FPSC", "发票上传");
-                skpc.AddNode("nsrsbh", _skpxx.nsrsbh);
-                skpc.AddNode("skpbh", _skpxx.skpbh);
-                skpc.AddNode("skpkl", _password);
-                skpc.AddNode("fplxdm", fplxdm);
-                skpc.AddNode("fpzs", fpsc.fpzs.ToString());
-                skpc.AddNode("czlx", "1");
-                skpc.AddNode("fpmx", output.SelectSingleNode("DATA").InnerText);
-                skpc.Operate();
+                    Skpc skpc = new Skpc("FPSC", "发票上传");
+                    skpc.AddNode("nsrsbh", _skpxx.nsrsbh);
+                    skpc.AddNode("skpbh", _skpxx.skpbh);
+                    skpc.AddNode("skpkl", _password);
+                    skpc.AddNode("fplxdm", fplxdm);
+                    skpc.AddNode("fpzs", fpsc.fpzs.ToString());
+                    skpc.AddNode("czlx", "1");
+                    skpc.AddNode("fpmx", output.SelectSingleNode("DATA").InnerText);
+                    skpc.Operate();
+                }
             }
         }
 

@@ -78,7 +78,7 @@ static void fpkj(sqlite3 *db, const char *input)
             now("%Y%m%d%H%M%S", kprq, sizeof kprq);
             snprintf(buf, sizeof buf, "%s%s%s%s", fpdm, fphm, jshj, kprq);
             digest(buf, 4, skm);
-            digest(buf, 1, jym);
+            digest(buf, 2, jym);
             const char *a[] = { fplxdm, fpdm, fphm, kprq, strcmp(kplx, "1") ? "0" : "1", jshj, input };
             exec(db, "insert into fp(fplxdm, fpdm, fphm, kprq, fpzt, scbz, zfrq, zfr, qmz, jshj, ykfsje, input) values(?,?,?,?,?,'0','','','',?,'0',?)", 7, a);
             exec(db, "update stock set syfs=syfs-1 where rowid=(select rowid from stock where fplxdm=? and fpdm=? and syfs>0 limit 1)", 2, a);
@@ -135,7 +135,7 @@ static void fpcx(sqlite3 *db, const char *input)
             char buf[256], skm[80], jym[40];
             snprintf(buf, sizeof buf, "%s%s%s%s", fpdm, fphm, sqlite3_column_text(st, 8), kprq);
             digest(buf, 4, skm);
-            digest(buf, 1, jym);
+            digest(buf, 2, jym);
             ok();
             if (strcmp(cxlx, "2") == 0) {
                 char *xf = tag(input0, "xhdwsbh"), *gf = tag(input0, "ghdwsbh");

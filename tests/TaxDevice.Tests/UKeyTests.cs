@@ -90,7 +90,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
         }
 
         [Fact]
-        public void LicenceNotAcceptedByStandIn()
+        public void InitNeedsPasswordAndLicence()
         {
             Assert.False(ukey.Init(string.Empty, DeviceHome.Skpkl));
             Assert.Throws<Exception>(() => ukey.Init(string.Empty, string.Empty));

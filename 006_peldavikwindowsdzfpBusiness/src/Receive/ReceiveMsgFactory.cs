@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using peldavik.windows.dzfp.BWDBReader;
 using peldavik.windows.dzfp.Business.Print;
 using peldavik.windows.dzfp.Common;

@@ -196,6 +196,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
         {
             try
             {
+                compositeHooks.Append(new SharedContextHook());
                 InitlizeAccount();
                 InitlizeSetting();
                 loginWorker.DoWork += LoginWorker_DoWork;

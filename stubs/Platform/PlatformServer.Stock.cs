@@ -12,7 +12,7 @@ namespace Platform
         public const string InventoryPath = "invoiceclient-web/privateApi/inventory";
 
         /// <summary>
-        /// (税号, 税盘编号) -> 最近一次上报的空白票（上报体的 datas）
+        /// (税号, 税盘编号) -> 最近一次读取成功的空白票（上报体的 datas）；读取失败的上报只应答不保存
         /// </summary>
         public Dictionary<Tuple<string, string>, JObject> Stocks { get; } = new Dictionary<Tuple<string, string>, JObject>();
 
@@ -24,12 +24,17 @@ namespace Platform
 
         private PlatformResponse SaveStock(PlatformRequest req)
         {
-            var datas = JObject.Parse(req.Body)["datas"] as JObject;
+            var body = JObject.Parse(req.Body);
+            var datas = body["datas"] as JObject;
             var nsrsbh = (string)datas?["nsrsbh"];
             var taxMechCode = (string)datas?["taxMechCode"];
             if (string.IsNullOrEmpty(nsrsbh) || string.IsNullOrEmpty(taxMechCode) || !(datas["items"] is JArray))
             {
                 return Fail("9999", "空白票数据不正确");
+            }
+            if ((string)body["code"] != "0000")
+            {
+                return Ok(null);
             }
             lock (Stocks)
             {

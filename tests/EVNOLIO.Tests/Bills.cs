@@ -16,6 +16,14 @@ namespace EVNOLIO.Tests
 <XMJE>{je}</XMJE><SL>0.13</SL><SE>{se}</SE></COMMON_FPKJ_XMXX></COMMON_FPKJ_XMXXS></REQUEST_COMMON_FPKJ></business>";
         }
 
+        public static string Jdc(string clsbdh)
+        {
+            return $@"<business><body><sfzhm>320100199001010011</sfzhm><gfdwmc>李四</gfdwmc><gfdwsbh></gfdwsbh><jshj>113000.00</jshj><kpr>张三</kpr>
+<dz>南京</dz><dh>025-1</dh><khyh>银行</khyh><zh>1</zh><yfpdm></yfpdm><yfphm></yfphm><bhsj>100000.00</bhsj><zzsse>13000.00</zzsse><cllx>轿车</cllx>
+<cpxh>SVW7</cpxh><zzssl>0.13</zzssl><spbm>1090305010000000000</spbm><cd>上海</cd><clsbdh>{clsbdh}</clsbdh><fdjhm></fdjhm><jkzmsh></jkzmsh><sjdh></sjdh>
+<xcrs>5</xcrs><dw></dw><hgzh></hgzh></body></business>";
+        }
+
         public static string Pt(string djbh, string je = "100", string se = "13", string yfpdm = null, string yfphm = null)
         {
             string red = yfpdm == null ? "" : $"<KPLX>1</KPLX><YFP_DM>{yfpdm}</YFP_DM><YFP_HM>{yfphm}</YFP_HM>";

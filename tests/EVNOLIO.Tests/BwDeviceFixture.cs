@@ -15,6 +15,8 @@ namespace EVNOLIO.Tests
         public const string Skpbh = "661234567890";
         public const string Skpkl = "88888888";
         public const string CertPassword = "12345678";
+        /// <summary>税局车辆库里的一辆车</summary>
+        public const string Clsbdh = "LSVAA4182E2123456";
 
         public readonly string Dir;
         public readonly string Spool;
@@ -33,7 +35,11 @@ namespace EVNOLIO.Tests
             {
                 conn.Open();
                 new SQLiteCommand("create table device(k primary key, v);" +
-                    $"insert into device values('nsrsbh','{Nsrsbh}'),('nsrmc','测试销方'),('skpbh','{Skpbh}'),('skpkl','{Skpkl}'),('certpwd','{CertPassword}')", conn).ExecuteNonQuery();
+                    $"insert into device values('nsrsbh','{Nsrsbh}'),('nsrmc','测试销方'),('skpbh','{Skpbh}'),('skpkl','{Skpkl}'),('certpwd','{CertPassword}'),('fplxdm','004007026005');" +
+                    "create table stock(fplxdm, fpdm, qshm, zzhm, fpfs, syfs, lgrq, lgry);" +
+                    "insert into stock values('004','3200194130','00000001','00000050',50,50,'20240101','张三'),('007','3200194320','00000001','00000050',50,50,'20240101','张三')," +
+                    "('026','032001900111','00000001','00000050',50,50,'20240101','张三'),('005','132001920001','00000001','00000010',10,10,'20240101','张三');" +
+                    $"create table cl(clsbdh primary key, hgzh, fdjhm, cllx, jmmx);insert into cl values('{Clsbdh}','WCB00012345','FDJ8866','轿车','JM0001')", conn).ExecuteNonQuery();
             }
             // sq.txt 写在工作目录
             cwd = Environment.CurrentDirectory;

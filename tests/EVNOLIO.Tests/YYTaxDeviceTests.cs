@@ -81,6 +81,19 @@ namespace EVNOLIO.Tests
         }
 
         [Fact]
+        public void InvoiceJDC_FillsTheVehicleFromTheBureauCheck()
+        {
+            Fpxx fp = device.InvoiceJDC(Bills.Jdc(BwDeviceFixture.Clsbdh));
+
+            Assert.Equal("WCB00012345", fp.hgzh);
+            Assert.Equal("FDJ8866", fp.fdjhm);
+            Assert.Equal(BwDeviceFixture.Nsrsbh, fp.xfsh);
+            Assert.Equal(fp.fphm, bwDb($"select fphm from jdc_fpkj where cjhm='{BwDeviceFixture.Clsbdh}'"));
+            // 税局查不到的车不开票
+            Assert.ThrowsAny<Exception>(() => device.InvoiceJDC(Bills.Jdc("LSVAA0000E0000000")));
+        }
+
+        [Fact]
         public void GetFpFromDevice_ReadsTheIssuedInvoiceBack()
         {
             Fpxx fp = device.InvoiceDZ(Bills.Dz(djbh(), "200.00", "26.00"));
@@ -128,7 +141,7 @@ namespace EVNOLIO.Tests
             Assert.Equal(int.Parse(before.syfs) - 1, int.Parse(after.syfs));
             Assert.Equal(before.fpdm, after.fpdm);
             Assert.False(string.IsNullOrEmpty(after.dzkpxe));
-            Assert.Equal(3, device.GetFpStock().Select(v => v.fplxdm).Distinct().Count());
+            Assert.Equal(4, device.GetFpStock().Select(v => v.fplxdm).Distinct().Count());
         }
 
         [Fact]

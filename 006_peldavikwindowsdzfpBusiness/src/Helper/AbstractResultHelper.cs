@@ -95,7 +95,7 @@ namespace peldavik.windows.dzfp.Business.Helper
                 NewInvoiceApply.Fpqqlsh = taxMechResult.Fpqqlsh;
                 // Only the serial number, status, error text and timestamp are set on the new
                 // object. The update is keyed by Fpqqlsh.
-                NewInvoiceApply.Status = InvoiceApplyEnum.Failed.ToString();
+                NewInvoiceApply.Status = InvoiceApplyEnum.Fail.ToString();
 
                 var db = Db.GetInstance();
 
@@ -238,7 +238,7 @@ namespace peldavik.windows.dzfp.Business.Helper
             invoiceHis.Kprq = taxMechResult.Kprq;//开票日期
             invoiceHis.Data = content;//请求内容
             invoiceHis.Fpjz = peldavik.windows.dzfp.Common.Common.Dzfp;//单张票
-            invoiceHis.Status = InvoiceHisEnum.Succeed.ToString();//状态 开票成功
+            invoiceHis.Status = InvoiceHisEnum.正在生成版式文件.ToString();//状态 开票成功，正在生成版式文件
             invoiceHis.ErrorMsg = taxMechResult.Returnmsg;//错误信息
             invoiceHis.Ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");//时间戳
             invoiceHis.Fpjz = apply.Fpjz;
@@ -320,7 +320,6 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <returns></returns>
         protected override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
         {
-            // The status here is Failed even though this builder is reached from the success path.
             var invoiceHis = new InvoiceHis
             {
                 Fpqqlsh = taxMechResult.Fpqqlsh,//发票请求流水号
@@ -328,7 +327,7 @@ namespace peldavik.windows.dzfp.Business.Helper
                 Fphm = taxMechResult.FpHm,//发票号码
                 Kprq = taxMechResult.Kprq,//开票日期
                 Data = content,//请求内容
-                Status = InvoiceHisEnum.Failed.ToString(),//状态 开票失败
+                Status = InvoiceHisEnum.开票完成.ToString(),//状态 开票完成
                 ErrorMsg = taxMechResult.Returnmsg,//错误信息
                 Ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),//时间戳
                 Fpjz = apply.Fpjz,

@@ -48,6 +48,7 @@ namespace peldavik.windows.dzfp.Business.Print
                 printSuccessList.Add(new EnvoiceHis() { fpDm = item.FpDm, fpHm = item.FpHm });
                 PrintResult result = new PrintResult
                 {
+                    fpqqlsh = item.Fpqqlsh,
                     code = "0000",
                     msg = msg.ToString(),
                     status = "3",
@@ -75,9 +76,7 @@ namespace peldavik.windows.dzfp.Business.Print
             MqMessage<PrintResult> msg = new MqMessage<PrintResult>()
             {
                 Data = result,
-                Context = new Context()
-                {
-                },
+                Context = GetContext(),
             };
             MqHelper.GetInstance().SendReturnPrint(msg);
             NoticeEventClass.ShowPopMsg("已发送打印", "提示");

@@ -133,9 +133,7 @@ namespace peldavik.windows.dzfp.Business.Print
             MqMessage<PrintResult> msg = new MqMessage<PrintResult>()
             {
                 Data = result,
-                Context = new Context()
-                {
-                },
+                Context = GetContext(),
             };
             MqHelper.GetInstance().SendReturnPrint(msg);
 
@@ -163,9 +161,7 @@ namespace peldavik.windows.dzfp.Business.Print
             MqMessage<PrintResult> msg = new MqMessage<PrintResult>()
             {
                 Data = result,
-                Context = new Context()
-                {
-                },
+                Context = GetContext(),
             };
             MqHelper.GetInstance().SendReturnPrint(msg);
 

@@ -221,7 +221,7 @@ namespace peldavik.windows.dzfp.Business.Receive
                 var curfpdmhm = GetCurrentFPDMHM(invoiceApply.Fplx, out errmsg);
                 invoiceApply.PreFPDM = curfpdmhm.InvTypeCode;
                 invoiceApply.PreFPHM = curfpdmhm.InvNum;
-                invoiceApply.Status = InvoiceApplyEnum.收到开票申请.ToString();
+                invoiceApply.Status = InvoiceApplyEnum.开票中.ToString();
                 UpdateInoiceApply(invoiceApply);
                 // If there is no next invoice number, issuing would fail, so this stops before the
                 // input is archived or the print status is changed.

@@ -1195,9 +1195,9 @@ namespace peldavik.windows.dzfp.Business.Receive
             // These statuses mean the request was already handled. The stored result is resent to
             // the service under a new context id, and true is returned. The caller then goes on to
             // ProcessDbBeforeInvoice, which rejects a serial that already exists.
-            if (status == InvoiceHisEnum.Running.ToString() || status == InvoiceHisEnum.Normal.ToString()
+            if (history != null && (status == InvoiceHisEnum.正在生成版式文件.ToString() || status == InvoiceHisEnum.开票完成.ToString()
                 || status == InvoiceHisEnum.NormalAbnormal.ToString() || status == InvoiceHisEnum.Success.ToString() || status == InvoiceHisEnum.Fail.ToString()
-                || status == InvoiceHisEnum.Init.ToString())
+                || status == InvoiceHisEnum.Init.ToString()))
             {
                 var m = string.Empty;
                 // Fpjz "0" is reported as Success and every other medium as Fail.
@@ -1230,9 +1230,9 @@ namespace peldavik.windows.dzfp.Business.Receive
                 MqHelper.GetInstance().SendReturnMessage(message, new Dictionary<string, object> { { "fpqqlsh", history.Fpqqlsh } });
                 return true;
             }
-            // A New or Fail apply without a history status goes to repair first. A successful
+            // An in-process (开票中) or Fail apply without a history status goes to repair first. A successful
             // repair stops issuance.
-            if(status==InvoiceApplyEnum.New.ToString()|| status == InvoiceApplyEnum.Fail.ToString())
+            if(status==InvoiceApplyEnum.开票中.ToString()|| status == InvoiceApplyEnum.Fail.ToString())
             {
                 if(DataRepair.RepairBeforeOpenInvoice(newapply))
                 {

@@ -61,7 +61,7 @@ namespace peldavik.windows.dzfp.Business.Service
                 Fphm = taxMechResult.FpHm,//发票号码
                 Kprq = taxMechResult.Kprq,//开票日期
                 Data = content,//开具结果
-                Status = InvoiceHisEnum.Succeed.ToString(),//状态 开票成功
+                Status = InvoiceHisEnum.正在生成版式文件.ToString(),//状态 开票成功，正在生成版式文件
                 ErrorMsg = taxMechResult.Returnmsg,//错误信息
                 Ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),//时间戳
                 Fpjz = apply.Fpjz,

@@ -1,0 +1,8 @@
+// Test stand-in for WPF's PresentationFramework (Mono has none): only the type names the view models' fields name,
+// so the view models load under Mono; nothing here draws or runs a window.
+namespace System.Windows
+{
+    public class Window
+    {
+    }
+}

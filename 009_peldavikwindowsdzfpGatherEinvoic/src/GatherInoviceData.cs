@@ -50,8 +50,6 @@ namespace peldavik.windows.dzfp.GatherEinvoice
             GatherTime = gatherTime;
             Nsrsbh = nsrsbh;
             Spbh = spbh;
-            FpxxFileds = new Dictionary<string, string>();
-            MXFileds = new Dictionary<string, string>();
         }
 
         public abstract int GetCount(DateTime lastGatherTime);

@@ -4,7 +4,6 @@
 // check and removal, and the latest client version. Paths as in Config/NetConfig.txt.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Platform

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Dapper;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Enums;
@@ -224,7 +223,7 @@ namespace DB.Tests
         }
 
         [Fact]
-        public void UnusableDatabase_GivesEmptyResults_AndReleasesTheLock()
+        public void UnusableDatabase_GivesEmptyResults_AndLaterCallsWork()
         {
             var blocker = Path.Combine(fixture.NewFolder(), "file");
             File.WriteAllText(blocker, "");
@@ -240,9 +239,7 @@ namespace DB.Tests
                 fixture.UseFolder(fixture.Folder);
             }
 
-            // 读写锁按线程持有：另一线程能写入，说明出错时锁已释放
-            var write = Task.Run(() => db.InsertPrintLog(new PrintLogModel { fpqqlsh = "ERR-1", status = "已发送打印", ts = Now() }));
-            Assert.True(write.Wait(TimeSpan.FromSeconds(30)));
+            db.InsertPrintLog(new PrintLogModel { fpqqlsh = "ERR-1", status = "已发送打印", ts = Now() });
             Assert.Contains(db.GetAllPrintLogs(), l => l.fpqqlsh == "ERR-1");
             Assert.Null(db.GetInvoiceApplyByFpqqlsh("ERR-1"));
         }

@@ -207,6 +207,42 @@ namespace peldavik.windows.dzfp.GatherEinvoice.Tests
         }
 
         [Fact]
+        public void BWUsedCarInvoicesOfTheMonthAreGathered()
+        {
+            var dir = CreateBWDatabase();
+            var file = Path.Combine(dir, GatherEnv.Nsrsbh, "661234567899.db");
+            using (var conn = new SQLiteConnection("Data Source=" + file))
+            {
+                conn.Open();
+                // 开票软件的二手车发票表（日期存为文本）
+                Execute(conn, "drop table ESC_FPKJ");
+                Execute(conn, "create table ESC_FPKJ (FPDM, FPHM, YYLXDM, SKPBH, KPRQ, SKM, GF_DW, GF_DM, GF_DZ, GF_DH, XF_DW, XF_DM, XF_DZ, XF_DH, CPHM, DJZH, CLLX, CLSBH, CPXH, "
+                    + "ZRDCLGLS_MC, JSHJ, JY_PM_MC, JY_PM_DZ, JY_PM_SBH, JY_PM_YH_ZH, JY_PM_DH, ESC_MC, ESC_SBH, ESC_DZ, ESC_YH_ZH, ESC_DH, KPR, BZ, MFLX, KPBS, CGS_WSPZHM, ZZSBZ, "
+                    + "YK_FPDM, YK_FPHM, YXSE, YSL, YSE, WSZMBS, ZZS_WSPZHM, WYXSE, WYSL, WYSE, YFPDM, YFPHM, ZFBZ, zfrq, ZFSJ, ZFR, QMZ, QMCS, SWJG_DM, SWJG_MC, SSYF, FPZT, BBH, "
+                    + "SPBM, SCBM, MSLX, YHZCBZ, YHZC, BSQ, BSBZ, DYBZ, DJBZ, WKBZ, XFBZ, KZ1, KZ2, KZ3, KZ4, KZ5, KZ6, KPFNsrsbh)");
+                foreach (var row in new[] { new[] { "00004001", "2024-05-12 10:00:00", "0" }, new[] { "00004002", "2024-05-13 10:00:00", "1" }, new[] { "00004003", "2024-06-01 10:00:00", "0" } })
+                {
+                    Execute(conn, "insert into ESC_FPKJ (FPDM, FPHM, KPRQ, SKM, GF_DW, GF_DM, CLLX, CLSBH, CPXH, JSHJ, ESC_MC, ESC_SBH, ESC_DZ, ESC_DH, KPR, ZFBZ, SCBM) "
+                        + "values ('032002000155', @fphm, @kprq, 'skm', '买车人', '320100199001010022', '轿车', 'LVIN0002', 'XH-2', 85000, '二手车市场', @xfsh, '南京市', '025-2', '开票人', @zfbz, '1090306')",
+                        "@fphm", row[0], "@kprq", row[1], "@zfbz", row[2], "@xfsh", GatherEnv.Nsrsbh);
+                }
+            }
+            var start = new DateTime(2024, 5, 1);
+
+            var datas = new GatherESCBW(dir, start, start.AddMonths(1).AddSeconds(-1), GatherEnv.Nsrsbh, "661234567899", 15).GetEinvoiceDatas();
+
+            Assert.Equal(new[] { "00004001", "00004002" }, datas.Select(d => d.fpHm).OrderBy(h => h));
+            var car = datas.Single(d => d.fpHm == "00004001");
+            Assert.Equal("15", car.fplx);
+            Assert.Equal("N", car.zfbz);
+            Assert.Equal(85000, car.hjje);
+            Assert.Equal("二手车市场", car.xsfMc);
+            Assert.Equal("南京市 025-2", car.xsfDzdh);
+            Assert.Equal("LVIN0002", Assert.Single(car.items).detailMotor.cjhm);
+            Assert.Equal("Y", datas.Single(d => d.fpHm == "00004002").zfbz);
+        }
+
+        [Fact]
         public void HXVoidedSpecialInvoiceIsGatheredByItsType()
         {
             CreateHXDatabase();

@@ -13,10 +13,15 @@ namespace peldavik.windows.dzfp.Monitor.Tests
     [Collection("monitor")]
     public class MonitorTests
     {
-        [Fact]
-        public void RepairTickRaisesRepairAndTakesConfiguredInterval()
+        /// <summary>
+        /// 首次检查后按设置的秒数计时，设置不能用时为 60 秒
+        /// </summary>
+        [Theory]
+        [InlineData("5", 5000)]
+        [InlineData("abc", 60000)]
+        public void RepairTickRaisesRepairAndTakesConfiguredInterval(string setting, double interval)
         {
-            AppConfigHelper.GetInstance().ConfigFile["DataRepairInterval"] = "5";
+            AppConfigHelper.GetInstance().ConfigFile["DataRepairInterval"] = setting;
             var monitor = new RepairMonitor();
             var raised = new List<string>();
             monitor.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
@@ -27,7 +32,7 @@ namespace peldavik.windows.dzfp.Monitor.Tests
 
                 Assert.Equal(new[] { "Repair" }, raised);
                 var timer = (System.Timers.Timer)typeof(RepairMonitor).GetField("_timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(monitor);
-                Assert.Equal(5000, timer.Interval);
+                Assert.Equal(interval, timer.Interval);
             }
             finally
             {

@@ -58,9 +58,10 @@ namespace Net.Tests
             OutPutInstantMessageService.OnServiceReadyEvent outReady = () => ready.Signal();
             Main.OnServiceReady += mainReady;
             OutPut.OnServiceReady += outReady;
-            if (!Main.Start() || !OutPut.Start() || !ready.Wait(20000))
+            var m = Main.Start(); var o = OutPut.Start(); var w = ready.Wait(20000);
+            if (!m || !o || !w)
             {
-                throw new InvalidOperationException("实时通道未连上");
+                throw new InvalidOperationException("实时通道未连上" + m + o + w + ready.CurrentCount);
             }
             Main.OnServiceReady -= mainReady;
             OutPut.OnServiceReady -= outReady;

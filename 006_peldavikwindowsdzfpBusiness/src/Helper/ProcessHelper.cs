@@ -6,13 +6,13 @@ namespace peldavik.windows.dzfp.Business.Helper
     public static class ProcessHelper
     {
         /// <summary>
-        /// Exact, case-sensitive match on the process name without the ".exe" extension. It returns
-        /// true if any instance is running.
+        /// Match on the process name without the ".exe" extension. It returns true if any instance
+        /// is running; processes that exit during the lookup are skipped.
         /// </summary>
         public static bool CheckProcess(string processName)
         {
-            Process[] allProcesses = Process.GetProcesses();
-            return allProcesses.Any(x => x.ProcessName == processName);
+            Process[] allProcesses = Process.GetProcessesByName(processName);
+            return allProcesses.Any();
         }
     }
 }

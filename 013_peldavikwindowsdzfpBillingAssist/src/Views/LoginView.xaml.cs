@@ -65,7 +65,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views {
         /// </summary>
         private void AccountCombox_SelectedChangeEvent(object sender, SelectionChangedEventArgs e)
         {
-            (DataContext as LoginViewModel)?.ChangeUserCommand.Execute(sender);
+            (DataContext as ViewModel.LoginViewModel)?.ChangeUserCommand.Execute(sender);
         }
 
         /// <summary>

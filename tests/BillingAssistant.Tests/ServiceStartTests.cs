@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using peldavik.windows.dzfp.BillingAssistant;
+using peldavik.windows.dzfp.Common;
+using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Common.Print;
+using RabbitMQ.Client;
+using Xunit;
+
+namespace BillingAssistant.Tests
+{
+    /// <summary>
+    /// A4 登录后启动后台服务：队列上的指令与输出通道的指令都到达同一个分发入口（ReceiveMsgFactory）
+    /// </summary>
+    public class ServiceStartTests : IDisposable
+    {
+        private readonly string queue = "app-tests-in-" + Guid.NewGuid().ToString("N");
+        private readonly IConnection connection;
+        private readonly IModel channel;
+        private readonly BackgroundServices services = new BackgroundServices();
+
+        public ServiceStartTests()
+        {
+            TestEnv.Init();
+            AppConfigHelper.GetInstance().MqUri = "amqp://guest:guest@127.0.0.1:5672/?queue=" + queue;
+            connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@127.0.0.1:5672/") }.CreateConnection();
+            channel = connection.CreateModel();
+        }
+
+        public void Dispose()
+        {
+            services.Stop();
+            channel.QueueDelete(queue);
+            connection.Close();
+            NoticeEventClass.RestartPreviewMonitor = () => { };
+            PreviewGlobalValue.previewType = "";
+        }
+
+        [Fact]
+        public void AfterStart_QueuedCommandReachesDispatcher()
+        {
+            var restarted = 0;
+            NoticeEventClass.RestartPreviewMonitor = () => restarted++;
+
+            services.Start();
+
+            Assert.True(services.IsRunning);
+            var body = "{\"context\":{\"id\":\"c1\",\"type\":\"UpdatePreviewMonitor\",\"nsrsbh\":\"" + TestEnv.Nsrsbh + "\"},\"data\":\"Y\"}";
+            channel.BasicPublish("", queue, null, Encoding.UTF8.GetBytes(body));
+            Assert.True(TestEnv.WaitFor(() => restarted == 1));
+            Assert.Equal("PreviewHmdmResultPush", PreviewGlobalValue.previewType);
+
+            // 输出通道收到的指令走同一入口
+            NoticeEventClass.ConsumerReceived(new Dictionary<string, object>
+            {
+                { "context", "{\"id\":\"c2\",\"type\":\"UpdatePreviewMonitor\"}" },
+                { "data", "segment-preview" }
+            });
+            Assert.Equal(2, restarted);
+            Assert.Equal("PreviewHmdmResultV2Push", PreviewGlobalValue.previewType);
+
+            services.Stop();
+            Assert.False(services.IsRunning);
+            channel.BasicPublish("", queue, null, Encoding.UTF8.GetBytes(body));
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(2, restarted);
+        }
+    }
+}

@@ -31,7 +31,7 @@ namespace Business.Tests
             {
                 var xml = "<?xml version=\"1.0\" encoding=\"gbk\"?><business><RESPONSE_COMMON_FPKJ><FPQQLSH>" + lsh + "</FPQQLSH><FP_DM>032002000111</FP_DM><FP_HM>00000888</FP_HM>"
                     + "<KPRQ>20240105093000</KPRQ><RETURNCODE>0000</RETURNCODE><RETURNMSG>开具成功</RETURNMSG></RESPONSE_COMMON_FPKJ></business>";
-                File.WriteAllText(Path.Combine(folder, lsh + ".xml"), xml, Encoding.GetEncoding("GBK"));
+                Drop(folder, lsh + ".xml", xml);
 
                 var msg = TestEnv.Returned(lsh).Single();
                 Assert.Equal(ContextEnum.Invoice.ToString(), (string)msg["Context"]["type"]);
@@ -59,7 +59,7 @@ namespace Business.Tests
             Assert.True(listener.Start());
             try
             {
-                File.WriteAllText(Path.Combine(folder, "result.txt"), "[2024-01-05 09:30:00] 单据号:" + lsh + ",开具结果:0,开具失败原因:发票已用完" + Environment.NewLine, Encoding.GetEncoding("GBK"));
+                Drop(folder, "result.txt", "[2024-01-05 09:30:00] 单据号:" + lsh + ",开具结果:0,开具失败原因:发票已用完" + Environment.NewLine);
 
                 var msg = TestEnv.Returned(lsh).Single();
                 Assert.Equal(InvoiceReturnResultEnum.PrintTicket.ToString(), (string)msg["Data"]["InvoiceType"]);
@@ -71,6 +71,16 @@ namespace Business.Tests
             {
                 Assert.True(listener.Stop());
             }
+        }
+
+        /// <summary>
+        /// 税控软件写好结果文件后放入结果目录（先写在目录外，整个移入）
+        /// </summary>
+        private static void Drop(string folder, string name, string content)
+        {
+            var temp = Path.Combine(TestEnv.Root, name);
+            File.WriteAllText(temp, content, Encoding.GetEncoding("GBK"));
+            File.Move(temp, Path.Combine(folder, name));
         }
     }
 }

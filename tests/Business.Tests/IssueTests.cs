@@ -75,6 +75,17 @@ namespace Business.Tests
         }
 
         [Fact]
+        public void Motor_IssuedAndReportedAsMotorInvoice()
+        {
+            var next = AbstractTaxDevice.GetTaxDevice().GetCurFpInfo(FPLX.PaperMotor);
+
+            var his = TestEnv.Issue("1", 5);
+
+            Assert.Equal(next.InvNum, his.Fphm);
+            Assert.Equal(InvoiceReturnResultEnum.MoPrint.ToString(), (string)TestEnv.Returned(his.Fpqqlsh).Single()["Data"]["InvoiceType"]);
+        }
+
+        [Fact]
         public void DeviceError_MarksApplyFailedAndReportsFailure()
         {
             var lsh = TestEnv.NewSerial();

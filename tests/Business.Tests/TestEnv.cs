@@ -65,7 +65,8 @@ namespace Business.Tests
             {
                 "nsrsbh=" + Nsrsbh, "jqbh=499000000001", "skpbh=" + EquipmentCode, "certPassword=" + CertPassword,
                 "swjgdm=13201000000", "swjgmc=测试税务局", "offlineHours=72", "offlineLimit=1000000", "invLimit=99999.99",
-                "stock.PT=3200201130,1001,200,20240105", "stock.ZY=3200201140,2001,20,20240105", "stock.DZ=032002000111,1,200,20240105"
+                "stock.PT=3200201130,1001,200,20240105", "stock.ZY=3200201140,2001,20,20240105", "stock.DZ=032002000111,1,200,20240105",
+                "stock.JDC=132001920010,5001,20,20240105"
             });
             Environment.SetEnvironmentVariable("TAXDEVICE_HOME", DeviceHome);
             ConfigFileHelper.Folder = Path.Combine(Root, "config");
@@ -84,6 +85,8 @@ namespace Business.Tests
             {
                 new Billingstation { Stationcode = "station-1", Taxmeches = new List<Taxmech> { new Taxmech { Mechcode = EquipmentCode, Nsrsbh = Nsrsbh, Invoicetype = 1 } } }
             };
+            // 随程序发布的接口地址表
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "NetConfig.txt"), Path.Combine(ConfigFileHelper.Folder, "NetConfig.txt"));
             config.NetAddr = NetConfigHelper.GetMapFile("NetConfig.txt");
             config.RemainLimitWarn = new List<RemainLimitWarnInfo>();
             config.MqUri = "amqp://guest:guest@127.0.0.1:5672/?queue=" + Queue + "&returnQueue=" + ReturnQueue;
@@ -225,8 +228,16 @@ namespace Business.Tests
         /// </summary>
         public static InvoiceHis IssuePaper()
         {
+            return Issue("1", 3);
+        }
+
+        /// <summary>
+        /// 开具一张发票（介质、类型），返回其开票历史
+        /// </summary>
+        public static InvoiceHis Issue(string fpjz, int fplx)
+        {
             var lsh = NewSerial();
-            Send("NewInvoice", new { fpqqlsh = lsh, fpjz = "1", fplx = 3, data = InvoiceXml("购方丙", "80.00", "10.40") });
+            Send("NewInvoice", new { fpqqlsh = lsh, fpjz, fplx, data = InvoiceXml("购方丙", "80.00", "10.40") });
             Returned(lsh);
             return peldavik.windows.dzfp.DB.Db.GetInstance().GetInvoiceHisByFpqqlsh(lsh);
         }

@@ -87,8 +87,7 @@ namespace peldavik.windows.dzfp.Business.GetHmDmV2
                     var Setting = AppConfigHelper.GetInstance().Setting;
                     AppConfigHelper.GetInstance().SoftFolderType(Setting.SoftFolder);
 
-                    // A missing device only sends the failure. Execution then continues, and the
-                    // stock read below usually throws, so a second failure message is sent.
+                    // A missing device only sends the failure and stops here.
                     if (TaxDevice.AbstractTaxDevice.GetTaxDevice() == null)
                     {
                         GetFpHmDmV2Result GetFpHmDmV2Result = new GetFpHmDmV2Result
@@ -100,6 +99,7 @@ namespace peldavik.windows.dzfp.Business.GetHmDmV2
                         };
 
                         ProcessWhenFailed(GetFpHmDmV2Result);
+                        return;
                     }
 
                     var invVolumeAppsBW = ServiceDataContext.TaxDevice.GetFpStock();

@@ -59,11 +59,6 @@ namespace peldavik.windows.dzfp.Business.Helper
                 UpdateLocalDb(taxMechResult, content, out his);
 
                 logger.Info("回传开票结果至服务器。流水号：" + taxMechResult.Fpqqlsh);
-                // The return code and message are overwritten after the database step and before
-                // the send, so the server always receives "0000" with an empty message on success,
-                // whatever the device returned.
-                taxMechResult.Returncode = "0000";
-                taxMechResult.Returnmsg = "";
                 // 上传服务器 MQ Message 方式
                 DoSendReturnMessage(taxMechResult, content);
                 logger.Info("更新界面前。流水号：" + taxMechResult.Fpqqlsh);

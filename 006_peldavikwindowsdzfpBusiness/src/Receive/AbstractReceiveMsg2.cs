@@ -129,9 +129,7 @@ namespace peldavik.windows.dzfp.Business.Receive
         protected void ProcessWhenSuccess(Fpxx fpxx, InvoiceApply invoiceApply, string returncode, string msg, bool bPrint = true)
         {
             var res = ChangeToTaxMechResult(fpxx, invoiceApply.Fpqqlsh, returncode, msg);
-            // The content is always built with "0000" and an empty message, even when the result
-            // carries returncode 9999 and an error message.
-            var msgt = CreateContent(fpxx, invoiceApply.Fpqqlsh, "0000", "");
+            var msgt = CreateContent(fpxx, invoiceApply.Fpqqlsh, returncode, msg);
             ResultHelper.ProcessWhenSuccess(res, msgt);
             if (!bPrint)
                 return;
@@ -705,9 +703,9 @@ namespace peldavik.windows.dzfp.Business.Receive
             };
 
             List<item> itemmessage = new List<item>();
-            // Motor vehicle invoices have no item list on the device, so one item is built from
-            // the vehicle fields.
-            if (fplx == (int)FPLX.机动车发票)
+            // Motor vehicle and second-hand car invoices have no item list on the device, so one
+            // item is built from the vehicle fields.
+            if (fplx == (int)FPLX.机动车发票 || fplx == (int)FPLX.二手车发票)
             {
                 itemmessage = new List<item>() {
                     new item()

@@ -280,7 +280,7 @@ namespace peldavik.windows.dzfp.Business.RedInfoUpload
                 string resultXml = string.Empty;
 
                 string xxbxml;
-                if (ProcessBeforeUploadXXB(xxblsh,out xxbxml))
+                if (ProcessBeforeUploadXXB(model.Fpqqlsh,out xxbxml))
                 {
                     // The request number is the device's SKPBH followed by a 12-digit yyMMddHHmmss
                     // timestamp. Two uploads on the same device within the same second get the
@@ -307,6 +307,7 @@ namespace peldavik.windows.dzfp.Business.RedInfoUpload
                         InvalidInvoiceResult invalidInvoiceResult = BuildResult(model.Fpqqlsh, "9999", "不支持此发票种类的红字信息表", fpdm, fphm);
                         string returnXml = CreateContent(invalidInvoiceResult.Fpqqlsh, invalidInvoiceResult.Code, invalidInvoiceResult.Msg);
                         ProcessWhenFailed(context, invalidInvoiceResult, returnXml);
+                        return true;
                     }
                     
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;
@@ -109,6 +110,8 @@ namespace peldavik.windows.dzfp.Net.IM
                 ForceNew = true,
                 AutoConnect = false,
                 Reconnection = true,
+                // 只用 websocket：长轮询方式下同时打开的多个连接可能进不了各自的命名空间
+                Transports = ImmutableList.Create("websocket"),
                 Query = new Dictionary<string, string> { { "token", token }, { "nsrsbh", nsrsbh }, { "skpbh", skpbh } }
             };
             var s = IO.Socket(config.Url, options);

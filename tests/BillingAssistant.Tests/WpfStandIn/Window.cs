@@ -6,3 +6,11 @@ namespace System.Windows
     {
     }
 }
+
+namespace System.Windows.Markup
+{
+    public interface IStyleConnector
+    {
+        void Connect(int connectionId, object target);
+    }
+}

@@ -205,10 +205,11 @@ namespace YYTC
             {
                 bill.SetElementValue("ResBillNo", this["skpbh"] + (redForms.Count + 1).ToString().PadLeft(4, '0'));
                 bill.SetElementValue("StatusDM", "TZD0000");
+                bill.SetElementValue("StatusMC", "审核通过");
                 bill.SetElementValue("Date", DateTime.Now.ToString("yyyyMMdd"));
                 redForms.Add(bill);
             }
-            return Reply(bills.Count > 0 ? "00" : "-2", bills.Count > 0 ? "上传成功" : "没有红字信息表", bills);
+            return Reply(bills.Count > 0 ? "0000" : "-2", bills.Count > 0 ? "上传成功" : "没有红字信息表", bills);
         }
 
         public string DownloadXXB(string begin, string end, string xxbbh)

@@ -25,7 +25,7 @@ namespace Business.Tests
 
             var uploaded = TestEnv.Returned(lsh).Single();
             Assert.Equal(InvoiceReturnResultEnum.UPLOADREDINFO.ToString(), (string)uploaded["Data"]["InvoiceType"]);
-            // 成功与否按设备回复的 CODE（0000）判断；航信金税盘替身回复 "00"，这里只看设备给出的信息表编号
+            Assert.Equal("0000", (string)uploaded["Data"]["Code"]);
             Assert.Equal(lsh, Db.GetInstance().GetInvoiceHisByFpqqlsh(lsh).Fpqqlsh);
             var resBillNo = XDocument.Parse((string)uploaded["Data"]["Content"]).Descendants("ResBillNo").Single().Value;
 

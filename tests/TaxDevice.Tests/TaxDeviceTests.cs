@@ -149,7 +149,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
 
             key.PrintInvioce(FPLX.FPLX_ZZSPTFP, fp.FPDM, fp.FPHM);
             Assert.True(key.WasteInvioce(FPLX.FPLX_JSFP, fp.FPDM, fp.FPHM));
-            Assert.Contains("<CODE>00</CODE>", key.UploadXXB("<FPXT><INPUT><RedInvReqBill><ReqBillNo>1</ReqBillNo></RedInvReqBill></INPUT></FPXT>"));
+            Assert.Contains("<CODE>0000</CODE>", key.UploadXXB("<FPXT><INPUT><RedInvReqBill><ReqBillNo>1</ReqBillNo></RedInvReqBill></INPUT></FPXT>"));
 
             var ex = Assert.Throws<Exception>(() => key.OpenInvoice(DeviceHome.Request("购方己", "80.00", "10.40", "1"), FPLX.FPLX_ESCFP));
             Assert.StartsWith("暂不支持此票种开票：", ex.Message);

@@ -20,4 +20,13 @@ if [ -f stubs/SocketIoServer/package.json ] && [ ! -d stubs/SocketIoServer/node_
   (cd stubs/SocketIoServer && npm ci --no-audit --no-fund --silent)
 fi
 
-dotnet test peldavik.windows.dzfp.slnx "$@"
+log=$(mktemp)
+set +e
+dotnet test peldavik.windows.dzfp.slnx "$@" 2>&1 | tee "$log"
+rc=${PIPESTATUS[0]}
+set -e
+# one closing line for the whole run: "N passed, N failed"
+grep -E '^(Passed|Failed)!' "$log" | sed -E 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 \1/' |
+  awk '{p+=$1; f+=$2} END {printf "%d passed, %d failed\n", p, f}'
+rm -f "$log"
+exit $rc

@@ -27,17 +27,9 @@ namespace peldavik.windows.dzfp.DB
             }
             else
             {
-                //航信：目录由税号和机器编号组成，老版本在Bin下
+                //航信：目录由税号和机器编号组成
                 var td = AbstractTaxDevice.GetTaxDevice();
-                var strFolder = td.Nsrsbh + "." + td.TaxDeviceID;
-                if (HxConfigHelper.GetHxSoftFolder().Version == HxVersion.Old)
-                {
-                    strDBFile = Path.Combine(softFolder, "Bin", strFolder, HxConfigHelper.GetHXDBname());
-                }
-                else
-                {
-                    strDBFile = Path.Combine(softFolder, strFolder, "bin", HxConfigHelper.GetHXDBname());
-                }
+                strDBFile = HxConfigHelper.GetHXDBFile(softFolder, td.Nsrsbh, td.TaxDeviceID);
             }
             return File.Exists(strDBFile) ? strDBFile : "";
         }

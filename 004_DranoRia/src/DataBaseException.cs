@@ -1,6 +1,6 @@
 using System;
-
 using EVNOLIO.Print;
+
 namespace DranoRia
 {
     /// <summary>

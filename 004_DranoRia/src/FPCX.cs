@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using DranoRia;
-
 using EVNOLIO.Print;
+
 namespace DranoRia
 {
     internal class FPCX

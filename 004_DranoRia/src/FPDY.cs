@@ -1,5 +1,4 @@
 using System;
-using DranoRia;
 using System.Xml;
 using System.IO;
 

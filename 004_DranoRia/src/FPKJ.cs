@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
-
 using EVNOLIO.Print;
+
 namespace DranoRia
 {
     /// <summary>

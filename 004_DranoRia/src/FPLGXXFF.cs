@@ -1,5 +1,3 @@
-using DranoRia;
-
 namespace DranoRia
 {
     internal class FPLGXXFF

@@ -1,4 +1,5 @@
 using EVNOLIO.Print;
+
 namespace DranoRia
 {
     /// <summary>

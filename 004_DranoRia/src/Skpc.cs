@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Xml;
-using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 
 namespace DranoRia

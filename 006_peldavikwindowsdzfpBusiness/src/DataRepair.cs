@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using peldavik.windows.dzfp.Business.Helper;
 using peldavik.windows.dzfp.Business.Receive;
 using peldavik.windows.dzfp.Business.TaxCardService;
 using peldavik.windows.dzfp.Common.Helpers;

@@ -1,4 +1,3 @@
-using System;
 
 namespace peldavik.windows.dzfp.Business
 {

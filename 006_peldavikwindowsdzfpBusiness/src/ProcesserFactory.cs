@@ -1,11 +1,7 @@
-using System;
-using System.Linq;
 using peldavik.windows.dzfp.Business.Helper;
 using peldavik.windows.dzfp.Business.Invalid;
 using peldavik.windows.dzfp.Business.Print;
 using peldavik.windows.dzfp.Business.Receive;
-using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 

@@ -8,7 +8,6 @@ using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
-using peldavik.windows.dzfp.Net.Rest;
 using peldavik.windows.dzfp.TaxDevice;
 
 namespace peldavik.windows.dzfp.FPStock

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Contract.Models;
-using static peldavik.windows.dzfp.GatherEinvoice.GatherInoviceData;
 using System.Data;
 namespace peldavik.windows.dzfp.GatherEinvoice
 {

@@ -1,14 +1,10 @@
 using System;
 using System.IO;
 using Hxzt;
-using peldavik.windows.dzfp.HXDBReader;
-using peldavik.windows.dzfp.Contract;
 using NLog;
 using System.Text.RegularExpressions;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.TaxDevice;
-using Newtonsoft.Json;
-using RestSharp;
 
 namespace peldavik.windows.dzfp.GatherEinvoice
 {

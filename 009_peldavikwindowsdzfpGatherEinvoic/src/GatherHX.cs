@@ -32,22 +32,9 @@ namespace peldavik.windows.dzfp.GatherEinvoice
             return Query(sql, null);
         }
 
-        /// <summary>
-        /// 老版本在 Bin 下按“税号.机器编号”建目录，新版本在目录下建“税号.机器编号\bin”
-        /// </summary>
-        private string GetDBFile()
-        {
-            string folder = Nsrsbh + "." + Spbh;
-            if (HxConfigHelper.GetHxSoftFolder().Version == HxVersion.Old)
-            {
-                return Path.Combine(DBDir, "Bin", folder, HxConfigHelper.GetHXDBname());
-            }
-            return Path.Combine(DBDir, folder, "bin", HxConfigHelper.GetHXDBname());
-        }
-
         private DataTable Query(string sql, string kprq)
         {
-            string dbFile = GetDBFile();
+            string dbFile = HxConfigHelper.GetHXDBFile(DBDir, Nsrsbh, Spbh);
             if (!File.Exists(dbFile))
             {
                 logger.Error("未找到航信开票软件数据库，目录：" + DBDir);

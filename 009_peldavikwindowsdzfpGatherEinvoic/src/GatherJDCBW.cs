@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Contract.Models;
-using static peldavik.windows.dzfp.GatherEinvoice.GatherInoviceData;
 namespace peldavik.windows.dzfp.GatherEinvoice
 {
     /// <summary>

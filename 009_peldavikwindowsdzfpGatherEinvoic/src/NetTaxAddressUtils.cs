@@ -1,5 +1,4 @@
 using NLog;
-using RestSharp;
 using System;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Net.Rest;

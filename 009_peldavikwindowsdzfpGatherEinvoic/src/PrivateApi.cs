@@ -10,8 +10,6 @@ using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Net.Rest;
 using peldavik.windows.dzfp.TaxDevice;
-using System.ServiceProcess;
-using System.Diagnostics;
 using GetTokenModel = peldavik.windows.dzfp.Contract.Models.GetTokenModel;
 using PreviewFPMdoel = peldavik.windows.dzfp.Contract.Models.PreviewFPMdoel;
 namespace peldavik.windows.dzfp.GatherEinvoice

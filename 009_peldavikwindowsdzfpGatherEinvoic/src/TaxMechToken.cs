@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
@@ -8,13 +7,10 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using RestSharp;
 using System.Threading;
-using System.Diagnostics;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Contract.Models.GetTokenModel;
 using peldavik.windows.dzfp.Net.Rest;
 using System.Text;
-using EVNOLIO;
 
 namespace peldavik.windows.dzfp.GatherEinvoice
 {

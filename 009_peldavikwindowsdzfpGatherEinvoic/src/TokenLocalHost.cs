@@ -1,18 +1,14 @@
 using System;
-using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NLog;
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Net;
-using System.IO.Ports;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using GalaSoft.MvvmLight.Messaging;
 using peldavik.windows.dzfp.Common.Helpers;
 using EVNOLIO;
-using peldavik.windows.dzfp.Contract.Models.GetTokenModel;
 
 namespace peldavik.windows.dzfp.GatherEinvoice
 {

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json.Linq;
-using NLog;
 using Newtonsoft.Json;
 using peldavik.windows.dzfp.Contract.Models.GetTokenModel;
 using peldavik.windows.dzfp.Common.Helpers;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract;
 using peldavik.windows.dzfp.Contract.Models;
 using System.Data;
 using peldavik.windows.dzfp.Common;

@@ -1,12 +1,9 @@
-using Hxzt;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using peldavik.windows.dzfp.Contract.Models;
 using EVNOLIO;
-using static peldavik.windows.dzfp.TaxDevice.AbstractTaxDevice;
 
 namespace peldavik.windows.dzfp.TaxDevice
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using NLog;
 using YYTCSvr;
 
 namespace peldavik.windows.dzfp.TaxDevice

@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-
 namespace peldavik.windows.dzfp.TaxDevice
 {
     /// <summary>

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Text;
 using Hxzt;
 using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.TaxDevice.CardSetting;
-using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace peldavik.windows.dzfp.TaxDevice

@@ -96,8 +96,8 @@ namespace EVNOLIO
                 {
                     if (_instance == null)
                     {
-                        // The instance is published only after loadConfig succeeds, so a missing
-                        // or bad config file makes each call try again instead of caching a
+                        // The instance is published only after loadConfig succeeds, so a bad
+                        // config file makes each call try again instead of caching a
                         // half-loaded filter.
                         var tmpInstance = new ExceptionFilter();
                         tmpInstance.loadConfig();

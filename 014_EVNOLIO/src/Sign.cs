@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Runtime;
 using System.Runtime.InteropServices;
 
 using EVNOLIO.Print;

@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Management;
 using System.IO;
 using System.Xml;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.X509;
-using Org.BouncyCastle.Asn1;
-using EVNOLIO.Print;
 using System.Runtime.InteropServices;
 using System.Threading;
 

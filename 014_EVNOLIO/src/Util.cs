@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Data;
-
-using EVNOLIO.Print;
 using System.Linq;
-using System.Text;
 
 namespace EVNOLIO
 {

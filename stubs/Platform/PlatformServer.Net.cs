@@ -3,14 +3,11 @@
 // result messages and the tax-bureau page the IM HTTP form relay posts to.
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Platform
@@ -57,14 +54,6 @@ namespace Platform
         public string Corpid { get; set; } = "corp-1";
         public string Protocol { get; set; } = "mq";
         public JArray Billingstations { get; set; } = new JArray();
-
-        /// <summary>
-        /// 重发接口收到的结果消息
-        /// </summary>
-        public List<string> ReturnMessages
-        {
-            get { return ReceivedOn(ReturnMsgPath).Select(r => r.Body).ToList(); }
-        }
 
         private void RegisterNet()
         {

@@ -46,6 +46,12 @@ function send(client, command) {
   });
 });
 
+// Every connection also joins "/" on the server; a "/" socket is a main-channel client only when its connection
+// joined no other namespace.
+function channels() {
+  return clients.filter(c => c.nsp !== '/' || Object.keys(c.socket.client.nsps).every(n => n === '/'));
+}
+
 function reply(res, status, body) {
   res.writeHead(status, { 'Content-Type': 'application/json' });
   res.end(JSON.stringify(body));
@@ -53,7 +59,7 @@ function reply(res, status, body) {
 
 function control(req, res) {
   if (req.method === 'GET' && req.url === '/clients') {
-    return reply(res, 200, clients.map(({ id, nsp, token, nsrsbh, skpbh }) => ({ id, nsp, token, nsrsbh, skpbh })));
+    return reply(res, 200, channels().map(({ id, nsp, token, nsrsbh, skpbh }) => ({ id, nsp, token, nsrsbh, skpbh })));
   }
   if (req.method === 'GET' && req.url === '/acks') {
     return reply(res, 200, acks);
@@ -68,7 +74,7 @@ function control(req, res) {
       } catch (e) {
         return reply(res, 400, { error: e.message });
       }
-      const client = clients.find(c => c.nsp === (msg.nsp || '/') && (!msg.skpbh || c.skpbh === msg.skpbh));
+      const client = channels().find(c => c.nsp === (msg.nsp || '/') && (!msg.skpbh || c.skpbh === msg.skpbh));
       if (!client) {
         return reply(res, 404, { error: 'no client' });
       }

@@ -134,6 +134,24 @@ namespace YYTC
             }
         }
 
+        /// <summary>The invoice's lines keyed by a wrapper's item keys, given for dw, ggxh, se, sl, xmsl, spbm, xmdj, xmje
+        /// and kce (kce only where the line has one).</summary>
+        public static List<Dictionary<TKey, string>> Items<TKey>(Invoice inv, params TKey[] keys)
+        {
+            string[] names = { "dw", "ggxh", "se", "sl", "xmsl", "spbm", "xmdj", "xmje", "kce" };
+            return inv.Items.Select(line =>
+            {
+                var item = new Dictionary<TKey, string>();
+                for (int i = 0; i < names.Length; i++)
+                {
+                    string v;
+                    if (line.TryGetValue(names[i], out v) || i < names.Length - 1)
+                        item[keys[i]] = v ?? string.Empty;
+                }
+                return item;
+            }).ToList();
+        }
+
         /// <summary>Keeps the issued invoice in the tax software's folder; false when it can't be written.</summary>
         public bool Store(Invoice inv, string folder)
         {

@@ -164,17 +164,8 @@ namespace YYTC
 
         private Fpxx ToFpxx(DeviceState.Invoice inv)
         {
-            var items = inv.Items.Select(line =>
-            {
-                Func<string, string> get = k => { string v; return line.TryGetValue(k, out v) ? v : string.Empty; };
-                var item = new Dictionary<SPXX, string>
-                {
-                    { SPXX.ATTR_SPDW, get("dw") }, { SPXX.ATTR_SPXH, get("ggxh") }, { SPXX.ATTR_SPSE, get("se") }, { SPXX.ATTR_SPSL, get("sl") },
-                    { SPXX.ATTR_SPSL1, get("xmsl") }, { SPXX.ATTR_SPBM, get("spbm") }, { SPXX.ATTR_SPDJ, get("xmdj") }, { SPXX.ATTR_SPJE, get("xmje") }
-                };
-                if (line.ContainsKey("kce")) item[SPXX.ATTR_SE1] = line["kce"];
-                return item;
-            }).ToList();
+            var items = DeviceState.Items(inv, SPXX.ATTR_SPDW, SPXX.ATTR_SPXH, SPXX.ATTR_SPSE, SPXX.ATTR_SPSL, SPXX.ATTR_SPSL1, SPXX.ATTR_SPBM,
+                SPXX.ATTR_SPDJ, SPXX.ATTR_SPJE, SPXX.ATTR_SE1);
             return new Fpxx
             {
                 fplx = kinds[inv.Channel],

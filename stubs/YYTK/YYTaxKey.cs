@@ -184,17 +184,7 @@ namespace YYTK
 
         private Fpxx ToFpxx(DeviceState.Invoice inv)
         {
-            var items = inv.Items.Select(line =>
-            {
-                Func<string, string> get = k => { string v; return line.TryGetValue(k, out v) ? v : string.Empty; };
-                var item = new Dictionary<SPXX, string>
-                {
-                    { SPXX.dw, get("dw") }, { SPXX.ggxh, get("ggxh") }, { SPXX.se, get("se") }, { SPXX.sl, get("sl") },
-                    { SPXX.spsl, get("xmsl") }, { SPXX.spbm, get("spbm") }, { SPXX.dj, get("xmdj") }, { SPXX.je, get("xmje") }
-                };
-                if (line.ContainsKey("kce")) item[SPXX.kce] = line["kce"];
-                return item;
-            }).ToList();
+            var items = DeviceState.Items(inv, SPXX.dw, SPXX.ggxh, SPXX.se, SPXX.sl, SPXX.spsl, SPXX.spbm, SPXX.dj, SPXX.je, SPXX.kce);
             return new Fpxx
             {
                 fplx = kinds[inv.Channel],

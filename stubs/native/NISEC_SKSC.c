@@ -19,21 +19,6 @@ static FILE *out;
 
 static void ret(const char *code, const char *msg) { fprintf(out, "<returncode>%s</returncode><returnmsg>%s</returnmsg>", code, msg); }
 
-static int current(sqlite3 *db, const char *fplxdm, char *fpdm, char *fphm)
-{
-    sqlite3_stmt *st;
-    int found = 0;
-    sqlite3_prepare_v2(db, "select fpdm, qshm + fpfs - syfs from stock where fplxdm=? and syfs>0 order by rowid limit 1", -1, &st, NULL);
-    sqlite3_bind_text(st, 1, fplxdm, -1, SQLITE_TRANSIENT);
-    if (sqlite3_step(st) == SQLITE_ROW) {
-        strcpy(fpdm, (const char *)sqlite3_column_text(st, 0));
-        sprintf(fphm, "%08d", sqlite3_column_int(st, 1));
-        found = 1;
-    }
-    sqlite3_finalize(st);
-    return found;
-}
-
 static void gpxxcx(sqlite3 *db, const char *fplxdm)
 {
     char fpdm[32] = "", fphm[16] = "";

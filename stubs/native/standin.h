@@ -110,6 +110,22 @@ static char *dev(sqlite3 *db, const char *k)
     return q1(db, "select v from device where k=?", 1, &k);
 }
 
+/* 当前可用票段（stock 表）：号码 = 起始号 + 份数 - 剩余份数 */
+static int current(sqlite3 *db, const char *fplxdm, char *fpdm, char *fphm)
+{
+    sqlite3_stmt *st;
+    int found = 0;
+    sqlite3_prepare_v2(db, "select fpdm, qshm + fpfs - syfs from stock where fplxdm=? and syfs>0 order by rowid limit 1", -1, &st, NULL);
+    sqlite3_bind_text(st, 1, fplxdm, -1, SQLITE_TRANSIENT);
+    if (sqlite3_step(st) == SQLITE_ROW) {
+        strcpy(fpdm, (const char *)sqlite3_column_text(st, 0));
+        sprintf(fphm, "%08d", sqlite3_column_int(st, 1));
+        found = 1;
+    }
+    sqlite3_finalize(st);
+    return found;
+}
+
 /* 由文本算出的定长十六进制摘要（FNV-1a，n个64位段） */
 static void digest(const char *s, int n, char *out)
 {

@@ -22,7 +22,7 @@ namespace Business.Tests
         public void EInvoiceResultFile_MovesApplyToHistory_ReportsAndBacksUp()
         {
             var folder = Path.Combine(TestEnv.Root, "output-einvoice");
-            AppConfigHelper.GetInstance().ConfigFile["EinvoiceOutputFolder"] = folder;
+            AppConfigHelper.GetInstance().ConfigFile["OutputFolder"] = folder;
             var lsh = TestEnv.NewSerial();
             Db.GetInstance().InsertInvoiceApply(new[] { new InvoiceApply { Fpqqlsh = lsh, Fpjz = "0", Fplx = 1, Status = InvoiceApplyEnum.开票中.ToString(), Data = "<business/>", Ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") } });
             var listener = new EinvoiceFileListenerService(null);

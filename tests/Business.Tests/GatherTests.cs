@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Models;
 using Platform;
 using Xunit;
 

@@ -65,7 +65,7 @@ namespace Business.Tests
         {
             var config = AppConfigHelper.GetInstance();
             var folder = Path.Combine(TestEnv.Root, "group-einvoice");
-            config.ConfigFile["EinvoiceOutputFolder"] = folder;
+            config.ConfigFile["OutputFolder"] = folder;
             var uri = config.MqUri;
             config.MqUri = "amqp://guest:guest@127.0.0.1:1/?queue=none&returnQueue=none";
             var listener = new EinvoiceFileListenerService(null);

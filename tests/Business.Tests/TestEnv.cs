@@ -162,12 +162,7 @@ namespace Business.Tests
             List<JObject> found = null;
             WaitFor(() =>
             {
-                BasicGetResult got;
-                while ((got = channel.BasicGet(ReturnQueue, true)) != null)
-                {
-                    returned.Add(got);
-                }
-                found = returned.Where(r => Header(r) == fpqqlsh).Select(r => JObject.Parse(Encoding.UTF8.GetString(r.Body.ToArray()))).ToList();
+                found = Drain().Where(r => Header(r) == fpqqlsh).Select(r => JObject.Parse(Encoding.UTF8.GetString(r.Body.ToArray()))).ToList();
                 return found.Count >= count;
             }, timeoutMs);
             return found;
@@ -181,15 +176,23 @@ namespace Business.Tests
             List<JObject> found = null;
             WaitFor(() =>
             {
-                BasicGetResult got;
-                while ((got = channel.BasicGet(ReturnQueue, true)) != null)
-                {
-                    returned.Add(got);
-                }
-                found = returned.Select(r => JObject.Parse(Encoding.UTF8.GetString(r.Body.ToArray()))).Where(match).ToList();
+                found = Drain().Select(r => JObject.Parse(Encoding.UTF8.GetString(r.Body.ToArray()))).Where(match).ToList();
                 return found.Count >= count;
             }, timeoutMs);
             return found;
+        }
+
+        /// <summary>
+        /// 取走回传队列上新到的消息，连同之前取到的一起返回
+        /// </summary>
+        private static List<BasicGetResult> Drain()
+        {
+            BasicGetResult got;
+            while ((got = channel.BasicGet(ReturnQueue, true)) != null)
+            {
+                returned.Add(got);
+            }
+            return returned;
         }
 
         private static string Header(BasicGetResult r)

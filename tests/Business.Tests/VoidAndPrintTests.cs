@@ -1,9 +1,7 @@
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Contract.Enums;
-using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.Net.MQ;
 using Xunit;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Xunit;
-using EVNOLIO;
 using EVNOLIO.Print;
 using YYSqlite;
 

@@ -1,4 +1,3 @@
-using System.Linq;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.GatherEinvoice;

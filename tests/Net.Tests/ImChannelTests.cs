@@ -86,6 +86,7 @@ namespace Net.Tests
             var other = IO.Socket(im.SocketUrl + "/output-client", new IO.Options
             {
                 ForceNew = true,
+                Transports = System.Collections.Immutable.ImmutableList.Create("websocket"),
                 Query = new Dictionary<string, string> { { "token", "other" }, { "nsrsbh", ImFixture.Nsrsbh }, { "skpbh", ImFixture.Skpbh } }
             });
             try

@@ -23,13 +23,26 @@ namespace Net.Tests
         public const string Nsrsbh = "91310000MA1FL0XX1X";
         public const string Skpbh = "661234567890";
 
-        private readonly Process node;
-        public string SocketUrl { get; }
+        private Process node;
+        public string SocketUrl { get; private set; }
         public PlatformServer Platform { get; } = new PlatformServer();
         public InstantMessageService Main { get; } = new InstantMessageService();
         public OutPutInstantMessageService OutPut { get; } = new OutPutInstantMessageService(new List<string> { Skpbh });
 
         public ImFixture()
+        {
+            try
+            {
+                Start();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        private void Start()
         {
             TestEnv.Init();
             Platform.Start();
@@ -58,10 +71,9 @@ namespace Net.Tests
             OutPutInstantMessageService.OnServiceReadyEvent outReady = () => ready.Signal();
             Main.OnServiceReady += mainReady;
             OutPut.OnServiceReady += outReady;
-            var m = Main.Start(); var o = OutPut.Start(); var w = ready.Wait(20000);
-            if (!m || !o || !w)
+            if (!Main.Start() || !OutPut.Start() || !ready.Wait(20000))
             {
-                throw new InvalidOperationException("实时通道未连上" + m + o + w + ready.CurrentCount);
+                throw new InvalidOperationException("实时通道未连上");
             }
             Main.OnServiceReady -= mainReady;
             OutPut.OnServiceReady -= outReady;
@@ -105,6 +117,10 @@ namespace Net.Tests
             Main.Stop();
             OutPut.Stop();
             Platform.Dispose();
+            if (node == null)
+            {
+                return;
+            }
             if (!node.HasExited)
             {
                 node.Kill();

@@ -4,7 +4,10 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using peldavik.windows.dzfp.Business.Receive;
+using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Common.Print;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.Net.MQ;
@@ -37,6 +40,27 @@ namespace Net.Tests
             channel.QueueDelete(queue);
             channel.QueueDelete(returnQueue);
             connection.Close();
+        }
+
+        [Fact]
+        public void QueuedCommand_ReachesReceiveMsgFactory()
+        {
+            int restarts = 0;
+            NoticeEventClass.RestartPreviewMonitor = () => restarts++;
+            var service = new RabbitMqService(new ReceiveMsgFactory().Consumer_Received);
+            Assert.True(service.Start());
+            try
+            {
+                var body = "{\"context\":{\"id\":\"p1\",\"type\":\"UpdatePreviewMonitor\"},\"data\":\"segment-preview\"}";
+                channel.BasicPublish("", queue, null, Encoding.UTF8.GetBytes(body));
+
+                Assert.True(TestEnv.WaitFor(() => restarts == 1));
+                Assert.Equal("PreviewHmdmResultV2Push", PreviewGlobalValue.previewType);
+            }
+            finally
+            {
+                service.Stop();
+            }
         }
 
         [Fact]

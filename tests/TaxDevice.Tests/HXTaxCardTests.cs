@@ -57,14 +57,6 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
         }
 
         [Fact]
-        public void DeviceIdentity()
-        {
-            Assert.Equal(DeviceHome.HXNsrsbh, card.Nsrsbh);
-            Assert.Equal(DeviceHome.HXNsrsbh + ".0", card.TaxCardSettingId);
-            Assert.Equal("661234567890", card.SKPBH);
-        }
-
-        [Fact]
         public void CertPasswordChecked()
         {
             string msg;

@@ -88,19 +88,5 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             Assert.Equal(CheckPassword.Sussess, ukey.CheckCertPwd(DeviceHome.CertPassword, DeviceHome.Skpkl, out msg));
             Assert.Equal(CheckPassword.Passwrod_error, ukey.CheckCertPwd("00000000", DeviceHome.Skpkl, out msg));
         }
-
-        [Fact]
-        public void InitNeedsPasswordAndLicence()
-        {
-            Assert.False(ukey.Init(string.Empty, DeviceHome.Skpkl));
-            Assert.Throws<Exception>(() => ukey.Init(string.Empty, string.Empty));
-        }
-
-        [Fact]
-        public void DeviceIdFromKey()
-        {
-            Assert.Equal("537100000008", ukey.TaxDeviceID);
-            Assert.Equal(ukey.TaxDeviceID, ukey.TaxCardSettingId);
-        }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.Net.MQ;
 using peldavik.windows.dzfp.Net.MQ.Connector;
 using Newtonsoft.Json;

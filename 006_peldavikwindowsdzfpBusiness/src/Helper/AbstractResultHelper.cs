@@ -1,6 +1,5 @@
 using NLog;
 using System;
-using System.Diagnostics;
 using System.Collections.Generic;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
@@ -175,7 +174,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <param name="taxMechResult">开票结果</param>
         /// <param name="content">主数据内容</param>
         /// <returns></returns>
-        protected abstract InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply);
+        protected internal abstract InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply);
 
         /// <summary>
         /// 构建回传服务端信息
@@ -183,7 +182,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <param name="taxMechResult">开票结果</param>
         /// <param name="content">主数据内容</param>
         /// <returns></returns>
-        protected abstract InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content);
+        protected internal abstract InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content);
 
         /// <summary>
         /// 组装Context
@@ -224,7 +223,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <param name="taxMechResult"></param>
         /// <param name="content"></param>
         /// <returns></returns>
-        protected override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
+        protected internal override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
         {
             var invoiceHis = new InvoiceHis();
             invoiceHis.Fpqqlsh = taxMechResult.Fpqqlsh;//发票请求流水号
@@ -248,7 +247,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <param name="taxMechResult"></param>
         /// <param name="content"></param>
         /// <returns></returns>
-        protected override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
+        protected internal override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
         {
             // If construction throws, null is returned and the queue message is sent with null
             // Data.
@@ -286,7 +285,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <param name="taxMechResult"></param>
         /// <param name="content"></param>
         /// <returns></returns>
-        protected override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
+        protected internal override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
         {
             return new InvoiceReturnResult()
             {
@@ -313,7 +312,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <param name="taxMechResult"></param>
         /// <param name="content"></param>
         /// <returns></returns>
-        protected override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
+        protected internal override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
         {
             var invoiceHis = new InvoiceHis
             {
@@ -338,7 +337,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// <param name="taxMechResult"></param>
         /// <param name="content"></param>
         /// <returns></returns>
-        protected override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
+        protected internal override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
         {
             return new InvoiceReturnResult()
             {

@@ -6,14 +6,12 @@ using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Net.MQ;
 using Newtonsoft.Json;
 using peldavik.windows.dzfp.Contract.Models;
-using System.Collections.Concurrent;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.TaxDevice;
 using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Net.MQ.Connector;
 using peldavik.windows.dzfp.Common;
-using Quobject.SocketIoClientDotNet.Client;
 
 namespace peldavik.windows.dzfp.Business.Invalid
 {

@@ -1,4 +1,3 @@
-using System;
 using System.Xml.Linq;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Interfaces;

@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using System.Text.RegularExpressions;

@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Contract.Models.PrintModel;
-using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.Net.MQ;
 using peldavik.windows.dzfp.Net.MQ.Connector;
 using peldavik.windows.dzfp.TaxDevice;

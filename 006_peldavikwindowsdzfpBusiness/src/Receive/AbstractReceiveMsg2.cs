@@ -12,7 +12,6 @@ using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.TaxDevice;
 using peldavik.windows.dzfp.DB;
-using peldavik.windows.dzfp.FPStock;
 using System.IO;
 using peldavik.windows.dzfp.Business.TaxCardService;
 using peldavik.windows.dzfp.Contract.Enums;

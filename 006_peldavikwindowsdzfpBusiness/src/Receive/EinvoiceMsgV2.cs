@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.TaxDevice;
 using System.Xml;
 using peldavik.windows.dzfp.Business.Helper;

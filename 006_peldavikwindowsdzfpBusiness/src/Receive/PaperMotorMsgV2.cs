@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using NLog;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common;
-using peldavik.windows.dzfp.TaxDevice;
 using peldavik.windows.dzfp.Business.Helper;
 
 namespace peldavik.windows.dzfp.Business.Receive

@@ -14,7 +14,6 @@ using static peldavik.windows.dzfp.Common.NoticeEventClass;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 namespace peldavik.windows.dzfp.Business.RedInfoUpload
 {

@@ -1,7 +1,6 @@
 using NLog;
 using System.IO;
 using System;
-using System.Data.Common;
 
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Interfaces;
@@ -12,7 +11,6 @@ using peldavik.windows.dzfp.Net.MQ;
 using peldavik.windows.dzfp.Net.MQ.Connector;
 
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Business.Service;
 using peldavik.windows.dzfp.Common;
 using System.Collections.Generic;
 

@@ -1,7 +1,7 @@
 using System;
+using peldavik.windows.dzfp.Business.Helper;
 using peldavik.windows.dzfp.Business.Parser;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Net.MQ;
@@ -13,6 +13,11 @@ namespace peldavik.windows.dzfp.Business.Service
     /// </summary>
     public class EinvoiceFileListenerService : AbstractFileListenerService
     {
+        /// <summary>
+        /// 开票历史与回传内容同开票结果回调
+        /// </summary>
+        private readonly AbstractResultHelper resultHelper = new EInvoiceResultHelper();
+
         public EinvoiceFileListenerService(RabbitMqService mqService) : base(mqService)
         {
         }
@@ -23,11 +28,11 @@ namespace peldavik.windows.dzfp.Business.Service
         }
 
         /// <summary>
-        /// 结果目录：配置项EinvoiceOutputFolder，未配置时为我的文档下的GardeVo\output\einvoice
+        /// 结果目录：配置项OutputFolder，未配置时为我的文档下的GardeVo\output\einvoice
         /// </summary>
         protected override string GetPaperOutputFolder()
         {
-            AppConfigHelper.GetInstance().ConfigFile.TryGetValue("EinvoiceOutputFolder", out string folder);
+            AppConfigHelper.GetInstance().ConfigFile.TryGetValue("OutputFolder", out string folder);
             return string.IsNullOrEmpty(folder) ? Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\GardeVo\\output\\einvoice" : folder;
         }
 
@@ -43,30 +48,12 @@ namespace peldavik.windows.dzfp.Business.Service
 
         protected override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
         {
-            return new InvoiceReturnResult
-            {
-                Code = taxMechResult.Returncode,
-                Msg = taxMechResult.Returnmsg,
-                Content = content,
-                InvoiceType = InvoiceReturnResultEnum.EInvoice.ToString()
-            };
+            return resultHelper.BuildInvoiceReturnResult(taxMechResult, content);
         }
 
         protected override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
         {
-            return new InvoiceHis
-            {
-                Fpqqlsh = taxMechResult.Fpqqlsh,//发票请求流水号
-                Fpdm = taxMechResult.FpDm,//发票代码
-                Fphm = taxMechResult.FpHm,//发票号码
-                Kprq = taxMechResult.Kprq,//开票日期
-                Data = content,//开具结果
-                Status = InvoiceHisEnum.正在生成版式文件.ToString(),//状态 开票成功，正在生成版式文件
-                ErrorMsg = taxMechResult.Returnmsg,//错误信息
-                Ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),//时间戳
-                Fpjz = apply.Fpjz,
-                Fplx = apply.Fplx.ToString()
-            };
+            return resultHelper.BuildInvoiceHis(taxMechResult, content, apply);
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
+using peldavik.windows.dzfp.Business.Helper;
 using peldavik.windows.dzfp.Business.Parser;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Net.MQ;
@@ -13,6 +13,11 @@ namespace peldavik.windows.dzfp.Business.Service
     /// </summary>
     public class PaperFileListenerService : AbstractFileListenerService
     {
+        /// <summary>
+        /// 开票历史与回传内容同开票结果回调
+        /// </summary>
+        private readonly AbstractResultHelper resultHelper = new PInvoiceResultHelper();
+
         public PaperFileListenerService(RabbitMqService mqService) : base(mqService)
         {
         }
@@ -43,30 +48,12 @@ namespace peldavik.windows.dzfp.Business.Service
 
         protected override InvoiceReturnResult BuildInvoiceReturnResult(TaxMechResult taxMechResult, string content)
         {
-            return new InvoiceReturnResult
-            {
-                Code = taxMechResult.Returncode,
-                Msg = taxMechResult.Returnmsg,
-                Content = content,
-                InvoiceType = InvoiceReturnResultEnum.PrintTicket.ToString()
-            };
+            return resultHelper.BuildInvoiceReturnResult(taxMechResult, content);
         }
 
         protected override InvoiceHis BuildInvoiceHis(TaxMechResult taxMechResult, string content, InvoiceApply apply)
         {
-            return new InvoiceHis
-            {
-                Fpqqlsh = taxMechResult.Fpqqlsh,//发票请求流水号
-                Fpdm = taxMechResult.FpDm,//发票代码
-                Fphm = taxMechResult.FpHm,//发票号码
-                Kprq = taxMechResult.Kprq,//开票日期
-                Data = content,//开具结果
-                Status = InvoiceHisEnum.开票完成.ToString(),//状态 开票完成
-                ErrorMsg = taxMechResult.Returnmsg,//错误信息
-                Ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),//时间戳
-                Fpjz = apply.Fpjz,
-                Fplx = apply.Fplx.ToString()
-            };
+            return resultHelper.BuildInvoiceHis(taxMechResult, content, apply);
         }
     }
 }

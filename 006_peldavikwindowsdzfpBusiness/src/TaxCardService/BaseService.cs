@@ -1,4 +1,3 @@
-using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.TaxDevice;

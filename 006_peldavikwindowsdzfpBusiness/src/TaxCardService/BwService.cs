@@ -1,9 +1,6 @@
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.TaxDevice;
-using Newtonsoft.Json;
 using NLog;
-using peldavik.windows.dzfp.Common;
 
 namespace peldavik.windows.dzfp.Business.TaxCardService
 {

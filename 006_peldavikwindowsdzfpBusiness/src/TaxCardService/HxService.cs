@@ -1,9 +1,6 @@
-using Newtonsoft.Json;
 using NLog;
 using System;
-using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.HXDBReader;
 using peldavik.windows.dzfp.Helpers;

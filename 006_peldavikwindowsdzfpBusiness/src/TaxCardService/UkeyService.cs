@@ -1,7 +1,5 @@
-using Newtonsoft.Json;
 using NLog;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
 
 namespace peldavik.windows.dzfp.Business.TaxCardService

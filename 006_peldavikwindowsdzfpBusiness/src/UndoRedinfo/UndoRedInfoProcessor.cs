@@ -1,6 +1,4 @@
-using Newtonsoft.Json;
 using NLog;
-using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.Xml;
@@ -10,10 +8,8 @@ using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.TaxDevice;
 using Hxzt;
-using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Net.MQ;
 using peldavik.windows.dzfp.Net.MQ.Connector;
-using peldavik.windows.dzfp.Contract;
 
 namespace peldavik.windows.dzfp.Business.UndoRedinfo
 {

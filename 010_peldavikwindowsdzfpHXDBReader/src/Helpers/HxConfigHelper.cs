@@ -29,6 +29,19 @@ namespace peldavik.windows.dzfp.Helpers
             var old = Directory.Exists(bin) && Directory.GetDirectories(bin).Any(d => Path.GetFileName(d).Contains("."));
             return new HxSoftFolder { Version = old ? HxVersion.Old : HxVersion.New };
         }
+
+        /// <summary>
+        /// 纳税人（税号、机器编号）在开票软件目录下的发票数据库
+        /// </summary>
+        public static string GetHXDBFile(string softFolder, string nsrsbh, string jqbh)
+        {
+            var folder = nsrsbh + "." + jqbh;
+            if (GetHxSoftFolder().Version == HxVersion.Old)
+            {
+                return Path.Combine(softFolder, "Bin", folder, HXDBName);
+            }
+            return Path.Combine(softFolder, folder, "bin", HXDBName);
+        }
     }
 
     public class HxSoftFolder

@@ -1,6 +1,5 @@
 using Hxzt;
 using System.Collections.Generic;
-using peldavik.windows.dzfp.Contract;
 
 namespace peldavik.windows.dzfp.TaxDevice.CardSetting
 {

@@ -1,13 +1,3 @@
-using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-using Org.BouncyCastle.X509;
-using Org.BouncyCastle.Asn1;
-using System.Security.Principal;
-using Org.BouncyCastle.Math;
-using YYSqlite;
-
-
 namespace EVNOLIO.Print
 {
     /// <summary>

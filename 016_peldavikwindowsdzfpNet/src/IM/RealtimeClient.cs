@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using NLog;
 using Quobject.EngineIoClientDotNet.ComponentEmitter;
@@ -189,7 +190,9 @@ namespace peldavik.windows.dzfp.Net.IM
                 var request = args.Length > 0 && !(args[0] is IAck)
                     ? args[0] as string ?? JsonConvert.SerializeObject(args[0])
                     : null;
-                client.OnCommandReceived?.Invoke(request, args.LastOrDefault() as IAck);
+                var ack = args.LastOrDefault() as IAck;
+                // 指令在单独的线程里处理，长时间的处理（如代发 HTTP）不阻塞通道的收发与心跳
+                Task.Factory.StartNew(() => client.OnCommandReceived?.Invoke(request, ack), TaskCreationOptions.LongRunning);
             }
         }
     }

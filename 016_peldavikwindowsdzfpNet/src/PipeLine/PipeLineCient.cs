@@ -36,7 +36,8 @@ namespace peldavik.windows.dzfp.Net.PipeLine
             pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
             pipe.Connect(5000);
             reader = new StreamReader(pipe, encoding);
-            writer = new StreamWriter(pipe, new UTF8Encoding(false).WebName == encoding.WebName ? new UTF8Encoding(false) : encoding) { AutoFlush = true };
+            // UTF-8 不写 BOM
+            writer = new StreamWriter(pipe, encoding is UTF8Encoding ? new UTF8Encoding(false) : encoding) { AutoFlush = true };
         }
 
         /// <summary>

@@ -10,6 +10,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A4 首页统计：本地数据库的开票历史按类型与日期汇总
     /// </summary>
+    [Collection("app")]
     public class ChartTests
     {
         public ChartTests()

@@ -17,6 +17,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A3 登录：授权校验（对平台替身一律拒绝），以及授权之后的步骤：登录、开票点与MQ/socket地址、保存账号
     /// </summary>
+    [Collection("app")]
     public class LoginTests
     {
         private const string Account = "kp01";

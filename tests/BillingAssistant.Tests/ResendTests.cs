@@ -11,6 +11,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A6 回传失败的结果消息经 HTTP 重发，平台接受后标记为成功；平台拒收的仍为失败
     /// </summary>
+    [Collection("app")]
     public class ResendTests
     {
         public ResendTests()

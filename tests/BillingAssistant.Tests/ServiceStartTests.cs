@@ -13,6 +13,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A4 登录后启动后台服务：队列上的指令与输出通道的指令都到达同一个分发入口（ReceiveMsgFactory）
     /// </summary>
+    [Collection("app")]
     public class ServiceStartTests : IDisposable
     {
         private readonly string queue = "app-tests-in-" + Guid.NewGuid().ToString("N");

@@ -13,6 +13,24 @@ using Xunit;
 namespace BillingAssistant.Tests
 {
     /// <summary>
+    /// 全部测试类同属一个集合，集合结束时停止平台替身并删除临时目录
+    /// </summary>
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<AppCleanup>
+    {
+    }
+
+    public sealed class AppCleanup : IDisposable
+    {
+        public void Dispose()
+        {
+            TestEnv.Platform.Dispose();
+            Environment.SetEnvironmentVariable("TAXDEVICE_HOME", null);
+            try { Directory.Delete(TestEnv.Folder, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
     /// 测试共用的环境：临时配置目录（接口地址表指向平台替身）、航信金税盘替身、平台替身
     /// </summary>
     internal static class TestEnv
@@ -51,11 +69,6 @@ namespace BillingAssistant.Tests
             };
             File.WriteAllText(Path.Combine(config, "NetConfig.txt"), JsonConvert.SerializeObject(netAddr));
 
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                Platform.Dispose();
-                try { Directory.Delete(Folder, true); } catch (IOException) { }
-            };
         }
 
         public static void Init()

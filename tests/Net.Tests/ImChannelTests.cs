@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Contract.Models;
+using CryptService;
 using Platform;
 using Quobject.SocketIoClientDotNet.Client;
 using Xunit;
@@ -15,6 +16,7 @@ namespace Net.Tests
     /// <summary>
     /// B2 主通道与 B3 开票输出通道：socket.io 替身下发的指令经 MessageDispatchServer 到达处理器，ack 回到服务端
     /// </summary>
+    [Collection("net")]
     public class ImChannelTests : IClassFixture<ImFixture>
     {
         private readonly ImFixture im;
@@ -104,29 +106,48 @@ namespace Net.Tests
             }
         }
 
-        [Theory]
-        [InlineData("vat-sign")]
-        [InlineData("client-hello")]
-        [InlineData("client-auth")]
-        public void PipeCommands_WithoutPipeServer_AckTheError(string messageType)
+        [Fact]
+        public void Sign_ThroughPipe_AcksCertificateSignature()
         {
-            var data = messageType == "vat-sign"
-                ? (object)new { dataToBeSigned = "abc", signAlgId = "1", dwFlag = "0" }
-                : new { Data = "server-packet" };
+            var ack = JObject.Parse(im.Emit("/", Command("vat-sign", new { dataToBeSigned = "abc", signAlgId = "1", dwFlag = "0" }, "sign-1")));
 
-            var ack = JObject.Parse(im.Emit("/", Command(messageType, data)));
+            Assert.Equal("sign-1", (string)ack["context"]["id"]);
+            Assert.Equal("vat-sign-response", (string)ack["context"]["messageType"]);
+            Assert.Equal(0, (int)ack["data"]["ErrCode"]);
+            Assert.Equal(TaxCert.Sign(ImFixture.Nsrsbh, "abc"), (string)ack["data"]["signedResult"]);
+        }
 
-            if (messageType == "vat-sign")
-            {
-                Assert.Equal("vat-sign-response", (string)ack["context"]["messageType"]);
-                Assert.Equal(500, (int)ack["data"]["ErrCode"]);
-                Assert.False(string.IsNullOrEmpty((string)ack["data"]["ErrMsg"]));
-            }
-            else
-            {
-                Assert.Equal(messageType + "-response", (string)ack["data"]["Type"]);
-                Assert.False(string.IsNullOrEmpty((string)ack["data"]["ErrorMsg"]));
-            }
+        [Fact]
+        public void ClientHelloAndAuth_ThroughPipe_AckCertificateAnswers()
+        {
+            var hello = JObject.Parse(im.Emit("/", Command("client-hello", null)));
+            var auth = JObject.Parse(im.Emit("/", Command("client-auth", new { Data = "server-hello" })));
+
+            Assert.Equal("client-hello-response", (string)hello["data"]["Type"]);
+            Assert.Equal(ImFixture.Nsrsbh, TaxCert.HelloNsrsbh((string)hello["data"]["Data"]));
+            Assert.Equal("client-auth-response", (string)auth["data"]["Type"]);
+            Assert.Equal(TaxCert.Sign(ImFixture.Nsrsbh, "server-hello"), (string)auth["data"]["Data"]);
+        }
+
+        [Fact]
+        public void ClientAuth_WithoutServerPacket_AcksTheError()
+        {
+            var ack = JObject.Parse(im.Emit("/", Command("client-auth", null)));
+
+            Assert.Equal("client-auth-response", (string)ack["data"]["Type"]);
+            Assert.Null((string)ack["data"]["Data"]);
+            Assert.False(string.IsNullOrEmpty((string)ack["data"]["ErrorMsg"]));
+        }
+
+        [Fact]
+        public void ClientToken_WithoutTaxBureauLogin_AcksNoToken()
+        {
+            var ack = JObject.Parse(im.Emit("/", Command("client-token", null, "tok-1")));
+
+            Assert.Equal("client-token-response", (string)ack["context"]["messageType"]);
+            Assert.Equal("client-token-response", (string)ack["data"]["Type"]);
+            Assert.Equal("", (string)ack["data"]["Data"]);
+            Assert.Equal("没有获取到Token，税局认证失败", (string)ack["data"]["ErrorMsg"]);
         }
 
         [Fact]

@@ -22,6 +22,7 @@ namespace Net.Tests
     {
         public const string Nsrsbh = "91310000MA1FL0XX1X";
         public const string Skpbh = "661234567890";
+        public const string CaPassword = "12345678";
 
         private Process node;
         public string SocketUrl { get; private set; }
@@ -44,7 +45,9 @@ namespace Net.Tests
 
         private void Start()
         {
-            TestEnv.Init();
+            // 管道替身持有的证书
+            Environment.SetEnvironmentVariable("PIPELINE_CERT_NSRSBH", Nsrsbh);
+            Environment.SetEnvironmentVariable("PIPELINE_CERT_PASSWORD", CaPassword);
             Platform.Start();
             var port = FreePort();
             SocketUrl = "http://127.0.0.1:" + port;
@@ -61,7 +64,7 @@ namespace Net.Tests
             }
 
             var config = AppConfigHelper.GetInstance();
-            config.Setting = new InvoiceSetting { Nsrsbh = Nsrsbh, EquipmentCode = Skpbh, EquipmentCodeList = new List<string> { Skpbh } };
+            config.Setting = new InvoiceSetting { Nsrsbh = Nsrsbh, EquipmentCode = Skpbh, EquipmentCodeList = new List<string> { Skpbh }, CaPassword = CaPassword };
             config.Token = "im-token";
             config.NetAddr = new Dictionary<string, NetAddrItem> { { "instantMessageAddress", new NetAddrItem { Domain = SocketUrl } } };
             config.SocketAddress = SocketUrl + "/output-client";

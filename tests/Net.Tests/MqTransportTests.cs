@@ -20,6 +20,7 @@ namespace Net.Tests
     /// <summary>
     /// B1 的传输：真实的 RabbitMQ（test.sh 启动）上，指令队列 -> 接收方法，回传 -> 回传队列，发送失败 -> Invoice_ReturnMsg
     /// </summary>
+    [Collection("net")]
     public class MqTransportTests : IDisposable
     {
         private readonly string queue = "net-tests-in-" + Guid.NewGuid().ToString("N");
@@ -29,7 +30,6 @@ namespace Net.Tests
 
         public MqTransportTests()
         {
-            TestEnv.Init();
             AppConfigHelper.GetInstance().MqUri = "amqp://guest:guest@127.0.0.1:5672/?queue=" + queue + "&returnQueue=" + returnQueue;
             connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@127.0.0.1:5672/") }.CreateConnection();
             channel = connection.CreateModel();

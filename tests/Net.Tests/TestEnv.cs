@@ -3,32 +3,43 @@ using System.IO;
 using peldavik.windows.dzfp.Common.Helpers;
 using Xunit;
 
-// 实时通道客户端与 AppConfigHelper 都是进程内单例，测试依次运行
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Net.Tests
 {
     /// <summary>
-    /// 测试共用的配置目录（临时目录，进程结束时删除）
+    /// 测试共用的配置目录（临时目录，本地库 clientdb.dll 也在其中），全部测试结束后删除
     /// </summary>
+    public class ConfigFolderFixture : IDisposable
+    {
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "net-tests-" + Guid.NewGuid().ToString("N"));
+
+        public ConfigFolderFixture()
+        {
+            Directory.CreateDirectory(Folder);
+            ConfigFileHelper.Folder = Folder;
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// 实时通道客户端与 AppConfigHelper 都是进程内单例：全部测试在同一集合中依次运行
+    /// </summary>
+    [CollectionDefinition("net")]
+    public class NetCollection : ICollectionFixture<ConfigFolderFixture>
+    {
+    }
+
     internal static class TestEnv
     {
-        public static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "net-tests-" + Guid.NewGuid().ToString("N"));
-
-        static TestEnv()
-        {
-            Directory.CreateDirectory(ConfigFolder);
-            ConfigFileHelper.Folder = ConfigFolder;
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                try { Directory.Delete(ConfigFolder, true); } catch (IOException) { }
-            };
-        }
-
-        public static void Init()
-        {
-        }
-
         /// <summary>
         /// 仓库根目录（含 stubs 的上级目录）
         /// </summary>

@@ -11,10 +11,6 @@ namespace peldavik.windows.dzfp.Contract.Enums
         收到开票申请=3,
         等待离线发票上传=4,
         CreateProcess=5,
-        New=6,
-        PROCESSING=7,
-        PROCESSED=8,
         Fail=9,
-        Failed=10,
     }
 }

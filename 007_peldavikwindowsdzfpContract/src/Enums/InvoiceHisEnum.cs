@@ -55,13 +55,9 @@ namespace peldavik.windows.dzfp.Contract.Enums
         已撤销红字信息表,
 
         Init,
-        Running,
-        Normal,
         NormalAbnormal,
         Success,
-        Succeed,
         Fail,
-        Failed,
 
         PRINTING,
         PRINTED,

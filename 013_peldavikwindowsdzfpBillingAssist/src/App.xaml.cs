@@ -1,4 +1,3 @@
-using Hxzt;
 using Microsoft.Win32;
 using NLog;
 using System;

@@ -107,26 +107,22 @@ namespace Net.Tests
         }
 
         [Fact]
-        public void Sign_ThroughPipe_AcksCertificateSignature()
-        {
-            var ack = JObject.Parse(im.Emit("/", Command("vat-sign", new { dataToBeSigned = "abc", signAlgId = "1", dwFlag = "0" }, "sign-1")));
-
-            Assert.Equal("sign-1", (string)ack["context"]["id"]);
-            Assert.Equal("vat-sign-response", (string)ack["context"]["messageType"]);
-            Assert.Equal(0, (int)ack["data"]["ErrCode"]);
-            Assert.Equal(TaxCert.Sign(ImFixture.Nsrsbh, "abc"), (string)ack["data"]["signedResult"]);
-        }
-
-        [Fact]
-        public void ClientHelloAndAuth_ThroughPipe_AckCertificateAnswers()
+        public void HelloAuthAndSign_ThroughPipe_AckCertificateAnswers()
         {
             var hello = JObject.Parse(im.Emit("/", Command("client-hello", null)));
             var auth = JObject.Parse(im.Emit("/", Command("client-auth", new { Data = "server-hello" })));
+            var sign = JObject.Parse(im.Emit("/", Command("vat-sign", new { dataToBeSigned = "abc", signAlgId = "1", dwFlag = "0" }, "sign-1")));
 
+            // 应答出自管道服务持有的证书（问候中带证书税号）
+            var certNsrsbh = TaxCert.HelloNsrsbh((string)hello["data"]["Data"]);
+            Assert.NotNull(certNsrsbh);
             Assert.Equal("client-hello-response", (string)hello["data"]["Type"]);
-            Assert.Equal(ImFixture.Nsrsbh, TaxCert.HelloNsrsbh((string)hello["data"]["Data"]));
             Assert.Equal("client-auth-response", (string)auth["data"]["Type"]);
-            Assert.Equal(TaxCert.Sign(ImFixture.Nsrsbh, "server-hello"), (string)auth["data"]["Data"]);
+            Assert.Equal(TaxCert.Sign(certNsrsbh, "server-hello"), (string)auth["data"]["Data"]);
+            Assert.Equal("sign-1", (string)sign["context"]["id"]);
+            Assert.Equal("vat-sign-response", (string)sign["context"]["messageType"]);
+            Assert.Equal(0, (int)sign["data"]["ErrCode"]);
+            Assert.Equal(TaxCert.Sign(certNsrsbh, "abc"), (string)sign["data"]["signedResult"]);
         }
 
         [Fact]

@@ -6,13 +6,10 @@ using NLog;
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Input;
 using TaskEx = System.Threading.Tasks.Task;
 using peldavik.windows.dzfp.Asset;
 using peldavik.windows.dzfp.BillingAssistant.Views;
-using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
 namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
 {

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using peldavik.windows.dzfp.Asset;
-using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common.Model;
 

@@ -1,10 +1,6 @@
 using MahApps.Metro.Controls;
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;

@@ -3,14 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using peldavik.windows.dzfp.Asset.Controls;
 using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.FPStock;
-using Newtonsoft.Json;
 using NLog;
-using peldavik.windows.dzfp.Common.Helpers;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views
 {

@@ -1,7 +1,5 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using peldavik.windows.dzfp.Common.Modules;
 using peldavik.windows.dzfp.Monitor.monitor;

@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.TaxDevice;
 

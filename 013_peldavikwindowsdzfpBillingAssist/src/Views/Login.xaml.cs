@@ -1,7 +1,4 @@
 using Hxzt;
-using LiveCharts;
-using LiveCharts.Wpf;
-using NLog;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -18,31 +15,21 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
-using System.Windows.Threading;
 using peldavik.windows.dzfp.Asset;
 using peldavik.windows.dzfp.Asset.Controls;
-using peldavik.windows.dzfp.Business;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common.Logs;
 using peldavik.windows.dzfp.Common.Text;
 using peldavik.windows.dzfp.Contract.Event;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.GatherEinvoice;
-using peldavik.windows.dzfp.Monitor;
 using peldavik.windows.dzfp.Net.Rest;
 using com.peldavik.fp.BreakLib.Client;
 using peldavik.windows.dzfp.BillingAssistant.Exceptions;
-using GalaSoft.MvvmLight.Messaging;
 using Newtonsoft.Json;
 using System.Deployment.Application;
-using peldavik.windows.dzfp.BillingAssistant.Views;
 using System.ComponentModel;
-using System.Windows.Media.Animation;
-using System.Windows.Media.TextFormatting;
-using peldavik.windows.dzfp.Net;
-using peldavik.windows.dzfp.TaxDevice;
 
 
 

@@ -2,18 +2,9 @@
 
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
-using peldavik.windows.dzfp.Monitor;
-using peldavik.windows.dzfp.Asset.Controls;
 using peldavik.windows.dzfp.Contract.Models;
-using System.Windows.Forms;
 
-using NLog;
-using peldavik.windows.dzfp.Asset;
-using System.Net.NetworkInformation;
-using com.peldavik.fp.BreakLib;
 
 #endregion Base
 

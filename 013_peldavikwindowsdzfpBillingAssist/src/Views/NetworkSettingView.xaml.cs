@@ -2,7 +2,6 @@ using NLog;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using peldavik.windows.dzfp.Asset;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;

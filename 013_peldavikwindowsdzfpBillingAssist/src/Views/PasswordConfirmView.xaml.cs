@@ -1,7 +1,5 @@
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using peldavik.windows.dzfp.Asset.Controls;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views
 {

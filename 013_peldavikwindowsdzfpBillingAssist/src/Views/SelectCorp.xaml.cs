@@ -2,11 +2,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using peldavik.windows.dzfp.Asset;
 using peldavik.windows.dzfp.Asset.Controls;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Models;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views

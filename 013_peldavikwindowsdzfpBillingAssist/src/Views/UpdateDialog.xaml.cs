@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using peldavik.windows.dzfp.Asset;
-using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common.Model;
 using peldavik.windows.dzfp.Contract.Models;

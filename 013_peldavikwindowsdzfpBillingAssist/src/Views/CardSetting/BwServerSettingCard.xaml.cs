@@ -1,11 +1,6 @@
 using NLog;
 using System.Collections.Generic;
-using System.Printing;
-using System.Windows;
 using System.Windows.Controls;
-using peldavik.windows.dzfp.BillingAssistant.Views.Components;
-using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Contract.Models;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
 {

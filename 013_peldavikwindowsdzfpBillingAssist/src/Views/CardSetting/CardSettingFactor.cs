@@ -1,4 +1,3 @@
-using peldavik.windows.dzfp.BillingAssistant.Views.Hooks;
 
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting

@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
-using System.Windows;
 using System.Windows.Controls;
-using NLog;
 using Newtonsoft.Json.Linq;
-using peldavik.windows.dzfp.BillingAssistant.ViewModel;
-using peldavik.windows.dzfp.BillingAssistant.Views.Components;
 using peldavik.windows.dzfp.BillingAssistant.Views.Hooks;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common.Logs;

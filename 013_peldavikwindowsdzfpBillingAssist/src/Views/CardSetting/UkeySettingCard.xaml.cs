@@ -1,10 +1,6 @@
-using System.Printing;
-using System.Windows;
 using System.Windows.Controls;
 using NLog;
 using System.Collections.Generic;
-using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.Common.Helpers;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
 {

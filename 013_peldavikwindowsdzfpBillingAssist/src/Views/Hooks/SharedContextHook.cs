@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Net.Rest;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.Hooks

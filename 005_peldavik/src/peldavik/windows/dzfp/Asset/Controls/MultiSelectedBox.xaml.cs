@@ -10,10 +10,8 @@ namespace peldavik.windows.dzfp.Asset.Controls
     using System.Windows.Input;
     using System.Collections;
     using System.Collections.ObjectModel;
-    using System.Runtime.CompilerServices;
     using System.Linq;
     using System.Windows.Data;
-    using System.Reflection;
 
     /// <summary>
     /// MultiSelectedBox.xaml 的交互逻辑

@@ -22,8 +22,13 @@ fi
 
 log=$(mktemp)
 set +e
-dotnet test peldavik.windows.dzfp.slnx "$@" 2>&1 | tee "$log"
+# the test assemblies run one after another: several share the queue broker, the token pipe and fixed ports
+dotnet build peldavik.windows.dzfp.slnx 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
+if [ "$rc" -eq 0 ]; then
+  dotnet test peldavik.windows.dzfp.slnx --no-build -m:1 "$@" 2>&1 | tee -a "$log"
+  rc=${PIPESTATUS[0]}
+fi
 set -e
 # one closing line for the whole run: "N passed, N failed"
 grep -E '^(Passed|Failed)!' "$log" | sed -E 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 \1/' |

@@ -24,24 +24,10 @@ namespace LiveCharts
 
 namespace LiveCharts.Defaults
 {
-    public class ObservablePoint : INotifyPropertyChanged
+    public class ObservablePoint
     {
-        private double x;
-        private double y;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        public double X
-        {
-            get { return x; }
-            set { x = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(X))); }
-        }
-
-        public double Y
-        {
-            get { return y; }
-            set { y = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Y))); }
-        }
+        public double X { get; set; }
+        public double Y { get; set; }
     }
 }
 

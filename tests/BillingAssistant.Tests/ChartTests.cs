@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Business.Tests;
 using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
@@ -10,7 +11,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A4 首页统计：本地数据库的开票历史按类型与日期汇总
     /// </summary>
-    [Collection("app")]
+    [Collection("Business")]
     public class ChartTests
     {
         public ChartTests()

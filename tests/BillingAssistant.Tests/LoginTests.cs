@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
+using Business.Tests;
 using Newtonsoft.Json.Linq;
 using Platform;
 using peldavik.windows.dzfp.BillingAssistant.Exceptions;
@@ -17,7 +18,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A3 登录：授权校验（对平台替身一律拒绝），以及授权之后的步骤：登录、开票点与MQ/socket地址、保存账号
     /// </summary>
-    [Collection("app")]
+    [Collection("Business")]
     public class LoginTests
     {
         private const string Account = "kp01";

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Business.Tests;
 using Platform;
 using peldavik.windows.dzfp.BillingAssistant;
 using peldavik.windows.dzfp.Contract.Models;
@@ -11,7 +12,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A6 回传失败的结果消息经 HTTP 重发，平台接受后标记为成功；平台拒收的仍为失败
     /// </summary>
-    [Collection("app")]
+    [Collection("Business")]
     public class ResendTests
     {
         public ResendTests()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using Business.Tests;
 using peldavik.windows.dzfp.BillingAssistant;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
@@ -13,7 +14,7 @@ namespace BillingAssistant.Tests
     /// <summary>
     /// A4 登录后启动后台服务：队列上的指令与输出通道的指令都到达同一个分发入口（ReceiveMsgFactory）
     /// </summary>
-    [Collection("app")]
+    [Collection("Business")]
     public class ServiceStartTests : IDisposable
     {
         private readonly string queue = "app-tests-in-" + Guid.NewGuid().ToString("N");
@@ -25,6 +26,8 @@ namespace BillingAssistant.Tests
         {
             TestEnv.Init();
             AppConfigHelper.GetInstance().MqUri = "amqp://guest:guest@127.0.0.1:5672/?queue=" + queue;
+            // 两个IM通道连的是配置中的外部地址，本测试不启动它们（没有设备号时不连接）
+            AppConfigHelper.GetInstance().Setting.EquipmentCode = null;
             connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@127.0.0.1:5672/") }.CreateConnection();
             channel = connection.CreateModel();
         }
@@ -36,6 +39,7 @@ namespace BillingAssistant.Tests
             connection.Close();
             NoticeEventClass.RestartPreviewMonitor = () => { };
             PreviewGlobalValue.previewType = "";
+            AppConfigHelper.GetInstance().Setting.EquipmentCode = TestEnv.EquipmentCode;
         }
 
         [Fact]

@@ -2,6 +2,7 @@
 
 using System.Collections.Generic;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using peldavik.windows.dzfp.Contract.Models;
 

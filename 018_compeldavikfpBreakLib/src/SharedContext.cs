@@ -1,7 +1,8 @@
-// Stand-in for the in-house client status library com.peldavik.fp.BreakLib (not in the repo): the
-// context the program fills in for the status reports.
 namespace com.peldavik.fp.BreakLib.Client
 {
+    /// <summary>
+    /// 客户端状态上报的共享上下文：登录后由程序填写，上报时带上
+    /// </summary>
     public class SharedContext
     {
         public static SharedContext Instance { get; } = new SharedContext();

@@ -1,12 +1,15 @@
-// Stand-in for the in-house client status library com.peldavik.fp.BreakLib (not in the repo): the
-// status server can't be had, so each report is written to the trace output with the shared context.
-using System.Diagnostics;
+using NLog;
 using com.peldavik.fp.BreakLib.Client;
 
 namespace com.peldavik.fp.BreakLib
 {
+    /// <summary>
+    /// 客户端状态上报（上线、工作中、停止、离线）：状态服务的地址不在本程序中，状态连同共享上下文写入日志
+    /// </summary>
     public class StatusReportClient
     {
+        private static Logger logger = LogManager.GetCurrentClassLogger();
+
         public void NotifyOnline() { Report("online"); }
 
         public void NotifyWorking() { Report("working"); }
@@ -18,7 +21,7 @@ namespace com.peldavik.fp.BreakLib
         private static void Report(string status)
         {
             var c = SharedContext.Instance;
-            Trace.WriteLine($"client status {status}: corp={c.CorpId} user={c.UserId} taxcode={c.WorkingTaxCode} version={c.ClientVersion}");
+            logger.Info($"客户端状态 {status}: corp={c.CorpId} user={c.UserId} taxcode={c.WorkingTaxCode} device={c.TaxDeviceType} version={c.ClientVersion}");
         }
     }
 }

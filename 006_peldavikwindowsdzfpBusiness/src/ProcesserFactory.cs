@@ -40,7 +40,7 @@ namespace peldavik.windows.dzfp.Business
             // electronic or paper.
             if ("5".Equals(invoiceApply.Fplx.ToString()))
             {
-                return new PaperInvoiceMsgV2(new MotorInvoiceResultHelper(EquipmentCode));
+                return new PaperMotorMsgV2(new MotorInvoiceResultHelper(EquipmentCode));
             }
             else
             if (Einvoice.Equals(invoiceApply.Fpjz))

@@ -27,13 +27,22 @@ namespace YYTC
 
         internal class Invoice
         {
-            public string Channel, Fpdm, Fphm, Gfmc, Gfsh, Gfdzdh, Gfyhzh, Xfmc, Xfsh, Xfdzdh, Xfyhzh, Je, Se, Kpr, Skr, Fhr, Bz, Mw, Jym;
+            public string Channel, Fpdm, Fphm, Gfmc, Gfsh, Gfdzdh, Gfyhzh, Xfmc, Xfsh, Xfdzdh, Xfyhzh, Je, Se, Kpr, Skr, Fhr, Bz, Mw, Jym, Yfpdm, Yfphm;
             public DateTime Kprq;
+            public Dictionary<string, string> Car = new Dictionary<string, string>();
             public List<Dictionary<string, string>> Items = new List<Dictionary<string, string>>();
             public bool Wasted, Uploaded;
             public int Printed;
         }
 
+        /// <summary>明细行的项目与各格式中的节点名（电子发票|纸质发票）</summary>
+        private static readonly Dictionary<string, string> LineKeys = new Dictionary<string, string>
+        {
+            { "dw", "DW|Jldw" }, { "ggxh", "GGXH|Ggxh" }, { "se", "SE|Se" }, { "sl", "SL|Slv" }, { "xmsl", "XMSL|Sl" },
+            { "spbm", "SPBM|Spbm" }, { "xmdj", "XMDJ|Dj" }, { "xmje", "XMJE|Je" }, { "kce", "KCE|Kce" }
+        };
+        /// <summary>机动车发票的车辆项目（jdcbusiness/body 的节点名）</summary>
+        private static readonly string[] CarKeys = { "cllx", "cpxh", "cd", "clsbdh", "fdjhm", "jkzmsh", "sjdh", "xcrs", "dw", "hgzh" };
         private static readonly Dictionary<string, DeviceState> devices = new Dictionary<string, DeviceState>();
         private readonly Dictionary<string, string> values = new Dictionary<string, string>();
         public readonly List<Volume> Volumes = new List<Volume>();
@@ -109,22 +118,34 @@ namespace YYTC
                 var volume = Current(channel);
                 if (volume == null)
                     throw new Exception("没有可用的空白发票：" + channel);
-                var doc = XDocument.Parse(xml);
-                Func<string, string> find = n => doc.Descendants().Where(e => string.Equals(e.Name.LocalName, n, StringComparison.OrdinalIgnoreCase))
-                    .Select(e => e.Value).FirstOrDefault() ?? string.Empty;
                 var inv = new Invoice
                 {
                     Channel = channel,
                     Fpdm = volume.Fpdm,
                     Fphm = volume.Next.ToString().PadLeft(8, '0'),
                     Kprq = DateTime.Now,
-                    Gfmc = find("gmfMc"), Gfsh = find("gmfNsrsbh"), Gfdzdh = find("gmfDzdh"), Gfyhzh = find("gmfYhzh"),
-                    Xfmc = find("xsfMc"), Xfsh = this["nsrsbh"], Xfdzdh = find("xsfDzdh"), Xfyhzh = find("xsfYhzh"),
-                    Je = find("hjje"), Se = find("hjse"), Kpr = find("kpr"), Skr = find("skr"), Fhr = find("fhr"), Bz = find("bz"),
+                    Xfsh = this["nsrsbh"],
                     Uploaded = uploading
                 };
-                foreach (var line in doc.Descendants().Where(e => e.Elements().Any(c => c.Name.LocalName == "xmje")))
-                    inv.Items.Add(line.Elements().ToDictionary(c => c.Name.LocalName, c => c.Value));
+                // 请求报文按程序发出的格式读取（节点名区分大小写）：电子发票 business/REQUEST_COMMON_FPKJ，
+                // 纸质发票 Kp/Fpxx/Fpsj/Fp，机动车 business/body；明细行为 COMMON_FPKJ_XMXX 或 Sph
+                var doc = XDocument.Parse(xml);
+                Func<XElement, bool> isLine = e => e.Name.LocalName == "COMMON_FPKJ_XMXX" || e.Name.LocalName == "Sph";
+                var lines = doc.Descendants().Where(isLine).ToList();
+                Func<IEnumerable<XElement>, string, string> pick = (nodes, names) => nodes.Where(e => names.Split('|').Contains(e.Name.LocalName))
+                    .Select(e => e.Value.Trim()).FirstOrDefault() ?? string.Empty;
+                var head = doc.Descendants().Where(e => !e.HasElements && !e.Ancestors().Any(isLine)).ToList();
+                Func<string, string> find = names => pick(head, names);
+                foreach (var line in lines)
+                    inv.Items.Add(LineKeys.ToDictionary(k => k.Key, k => pick(line.Elements(), k.Value)));
+                Func<string, string, string> total = (names, key) => find(names) != string.Empty ? find(names)
+                    : inv.Items.Sum(i => { double v; double.TryParse(i[key], out v); return v; }).ToString("0.00");
+                inv.Gfmc = find("GMF_MC|Gfmc|gfdwmc|gfmc"); inv.Gfsh = find("GMF_NSRSBH|Gfsh|gfdwsbh"); inv.Gfdzdh = find("GMF_DZDH|Gfdzdh");
+                inv.Gfyhzh = find("GMF_YHZH|Gfyhzh"); inv.Xfmc = find("XSF_MC|Xfmc"); inv.Xfdzdh = find("XSF_DZDH|Xfdzdh"); inv.Xfyhzh = find("XSF_YHZH|Xfyhzh");
+                inv.Je = total("HJJE|bhsj", "xmje"); inv.Se = total("HJSE|zzsse", "se"); inv.Kpr = find("KPR|Kpr|kpr"); inv.Skr = find("SKR|Skr");
+                inv.Fhr = find("FHR|Fhr"); inv.Bz = find("BZ|Bz"); inv.Yfpdm = find("YFP_DM|yfpdm"); inv.Yfphm = find("YFP_HM|yfphm");
+                foreach (var key in CarKeys)
+                    inv.Car[key] = find(key);
                 var hash = new SHA1Managed().ComputeHash(Encoding.UTF8.GetBytes(inv.Fpdm + inv.Fphm + inv.Je + inv.Se + inv.Gfsh + this["nsrsbh"]));
                 inv.Mw = Convert.ToBase64String(hash);
                 inv.Jym = string.Concat(hash.Take(10).Select(b => (b % 100).ToString("00")));
@@ -145,7 +166,7 @@ namespace YYTC
                 for (int i = 0; i < names.Length; i++)
                 {
                     string v;
-                    if (line.TryGetValue(names[i], out v) || i < names.Length - 1)
+                    if (line.TryGetValue(names[i], out v) && v != string.Empty || i < names.Length - 1)
                         item[keys[i]] = v ?? string.Empty;
                 }
                 return item;

@@ -192,7 +192,9 @@ namespace YYTK
                 KPRQ = inv.Kprq.ToString("yyyy-MM-dd HH:mm:ss"), fhr = inv.Fhr, kpr = inv.Kpr, skr = inv.Skr,
                 gfmc = inv.Gfmc, gfsh = inv.Gfsh, gfdzdh = inv.Gfdzdh, gfyhzh = inv.Gfyhzh, je = inv.Je, se = inv.Se,
                 xfmc = inv.Xfmc, xfsh = inv.Xfsh, xfdzdh = inv.Xfdzdh, xfyhzh = inv.Xfyhzh, tqm = inv.Jym.Substring(0, 4),
-                Mxxx = items
+                blueFpdm = inv.Yfpdm, blueFphm = inv.Yfphm, cllx = inv.Car["cllx"], cpxh = inv.Car["cpxh"], cd = inv.Car["cd"],
+                clsbdh = inv.Car["clsbdh"], fdjhm = inv.Car["fdjhm"], jkzmsh = inv.Car["jkzmsh"], sjdh = inv.Car["sjdh"], xcrs = inv.Car["xcrs"],
+                dw = inv.Car["dw"], hgzh = inv.Car["hgzh"], Mxxx = items
             };
         }
     }

@@ -7,7 +7,7 @@ static const char *SCHEMA =
     "create table if not exists device(k primary key, v);"
     "insert or ignore into device values('nsrsbh','91320100MA1TEST01X'),('nsrmc','测试税控盘公司'),('skpbh','661000000001'),"
     "('kpjh','0'),('swjgdm','13201000000'),('swjgmc','测试税务局'),('fplxdm','004007026'),('qylx','01'),('blxx','00000700'),"
-    "('skpkl','88888888'),('certpwd','12345678'),('lxkpsc','72'),('lxzsljje','100000.00'),('dzkpxe','99999.99');"
+    "('skpkl','88888888'),('certpwd','12345678'),('lxkpsc','72'),('lxzsljje','1000000.00'),('dzkpxe','99999.99');"
     "create table if not exists stock(fplxdm, fpdm, qshm, zzhm, fpfs, syfs, lgrq, lgry);"
     "insert into stock select * from (values('004','3200194130','00000001','00000050',50,50,'20240101','管理员'),"
     "('007','3200194320','00000001','00000050',50,50,'20240101','管理员'),('026','032001900111','00000001','00000050',50,50,'20240101','管理员'))"
@@ -52,8 +52,17 @@ static void fpkj(sqlite3 *db, const char *input)
     char *fplxdm = tag(input, "fplxdm"), *fpdm = tag(input, "fpdm"), *fphm = tag(input, "fphm");
     char *kplx = tag(input, "kplx"), *jshj = tag(input, "jshj"), *yfpdm = tag(input, "yfpdm"), *yfphm = tag(input, "yfphm");
     char cdm[32], chm[16], kprq[16], buf[256], skm[80], jym[40];
+    /* 离线限制（状态库 device 的 lxkpsc 小时、lxzsljje 元）：该票种最早一张未上传发票已超时长，或未上传金额加本张超限额时拒开 */
+    const char *lx[] = { fplxdm, jshj };
+    char *overtime = q1(db, "select count(*) from fp where fplxdm=? and scbz='0' and (julianday('now','localtime') - julianday(substr(kprq,1,4)||'-'||"
+                            "substr(kprq,5,2)||'-'||substr(kprq,7,2)||' '||substr(kprq,9,2)||':'||substr(kprq,11,2)||':'||substr(kprq,13,2))) * 24"
+                            " >= (select cast(v as real) from device where k='lxkpsc')", 1, lx);
+    char *overamount = q1(db, "select total(case when cast(jshj as real) > 0 then cast(jshj as real) end) + cast(?2 as real)"
+                              " > (select cast(v as real) from device where k='lxzsljje') from fp where fplxdm=?1 and scbz='0'", 2, lx);
     if (!current(db, fplxdm, cdm, chm)) fail("09D103", "发票已用完");
     else if (strcmp(cdm, fpdm) || strcmp(chm, fphm)) fail("09D108", "开票信息中的发票号码、代码不合法");
+    else if (atoi(overtime)) fail("09d11f", "超过离线开票限定时长");
+    else if (atoi(overamount)) fail("09d121", "超过离线开票限定金额");
     else {
         const char *blue[] = { yfpdm, yfphm };
         char *bluezt = q1(db, "select fpzt from fp where fpdm=? and fphm=?", 2, blue);
@@ -75,7 +84,7 @@ static void fpkj(sqlite3 *db, const char *input)
         }
         free(bluezt);
     }
-    free(fplxdm); free(fpdm); free(fphm); free(kplx); free(jshj); free(yfpdm); free(yfphm);
+    free(fplxdm); free(fpdm); free(fphm); free(kplx); free(jshj); free(yfpdm); free(yfphm); free(overtime); free(overamount);
 }
 
 /* 查询条件：发票代码 + 号码 + 号码 */

@@ -26,7 +26,7 @@ namespace Business.Tests
             Assert.True(mq.Start());
             try
             {
-                TestEnv.Publish("NewInvoice", new { fpqqlsh = lsh, fpjz = "0", fplx = 1, data = TestEnv.InvoiceXml("购方甲", "100.00", "13.00") });
+                TestEnv.Publish("NewInvoice", new { fpqqlsh = lsh, fpjz = "0", fplx = 1, data = TestEnv.InvoiceXml(1, "购方甲", "100.00", "13.00") });
                 var msg = Assert.Single(TestEnv.Returned(lsh));
 
                 Assert.Equal(ContextEnum.InvoiceReturnResult.ToString(), (string)msg["Context"]["type"]);
@@ -53,7 +53,7 @@ namespace Business.Tests
         {
             var next = AbstractTaxDevice.GetTaxDevice().GetCurFpInfo(FPLX.PaperComon);
             var lsh = TestEnv.NewSerial();
-            var request = new { fpqqlsh = lsh, fpjz = "1", fplx = 3, data = TestEnv.InvoiceXml("购方乙", "50.00", "6.50") };
+            var request = new { fpqqlsh = lsh, fpjz = "1", fplx = 3, data = TestEnv.InvoiceXml(3, "购方乙", "50.00", "6.50") };
 
             TestEnv.Send("NewInvoice", request);
 

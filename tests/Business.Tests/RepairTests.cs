@@ -12,6 +12,7 @@ namespace Business.Tests
 {
     /// <summary>
     /// C9 数据修复：开票中超过一分钟的申请，在航信开票软件数据库中找到则按开具成功处理，找不到则按未开出回传失败；
+    /// 数据库中没有、税控设备上按预览代码号码查到且与请求报文一致的也按开具成功处理；
     /// 开票前：同一流水号再次下发时先修复，已开出的不再开具
     /// </summary>
     [Collection("Business")]
@@ -25,8 +26,8 @@ namespace Business.Tests
             var ts = DateTime.Now.AddMinutes(-2).ToString("yyyy-MM-dd HH:mm:ss");
             Db.GetInstance().InsertInvoiceApply(new[]
             {
-                new InvoiceApply { Fpqqlsh = found, Fpjz = "0", Fplx = 1, Status = InvoiceApplyEnum.开票中.ToString(), Data = TestEnv.InvoiceXml("购方丁", "10.00", "1.30"), Ts = ts },
-                new InvoiceApply { Fpqqlsh = missing, Fpjz = "0", Fplx = 1, Status = InvoiceApplyEnum.开票中.ToString(), Data = TestEnv.InvoiceXml("购方戊", "10.00", "1.30"), Ts = ts }
+                new InvoiceApply { Fpqqlsh = found, Fpjz = "0", Fplx = 1, Status = InvoiceApplyEnum.开票中.ToString(), Data = TestEnv.InvoiceXml(1, "购方丁", "10.00", "1.30"), Ts = ts },
+                new InvoiceApply { Fpqqlsh = missing, Fpjz = "0", Fplx = 1, Status = InvoiceApplyEnum.开票中.ToString(), Data = TestEnv.InvoiceXml(1, "购方戊", "10.00", "1.30"), Ts = ts }
             });
             TaxSoftwareDb.Add(found, "032002000999", "00000077", DateTime.Now);
 
@@ -46,12 +47,31 @@ namespace Business.Tests
         }
 
         [Fact]
+        public void InProcessRequest_IssuedOnDeviceOnly_RepairedFromDevice()
+        {
+            var lsh = TestEnv.NewSerial();
+            var data = TestEnv.InvoiceXml(1, "购方庚", "20.00", "2.60");
+            var device = AbstractTaxDevice.GetTaxDevice();
+            var pre = device.GetCurFpInfo(FPLX.EinvoiceCommon);
+            // 设备已开出而结果未回写：税控软件数据库里没有这张发票
+            device.OpenInvoice(data, FPLX.EinvoiceCommon);
+            Db.GetInstance().InsertInvoiceApply(new[] { new InvoiceApply { Fpqqlsh = lsh, Fpjz = "0", Fplx = 1, Status = InvoiceApplyEnum.开票中.ToString(), Data = data,
+                PreFPDM = pre.InvTypeCode, PreFPHM = pre.InvNum, Ts = DateTime.Now.AddMinutes(-2).ToString("yyyy-MM-dd HH:mm:ss") } });
+
+            DataRepair.DoRepair();
+
+            var content = XDocument.Parse((string)TestEnv.Returned(lsh).Single()["Data"]["Content"]);
+            Assert.Equal("0000", content.Descendants("RETURNCODE").Single().Value);
+            Assert.Equal(pre.InvNum, content.Descendants("FP_HM").Single().Value);
+            Assert.Equal(pre.InvTypeCode, Db.GetInstance().GetInvoiceHisByFpqqlsh(lsh).Fpdm);
+        }
+
+        [Fact]
         public void RepeatedRequest_AlreadyInTaxSoftwareDb_ReportedWithoutIssuingAgain()
         {
             var lsh = TestEnv.NewSerial();
-            // 电子发票请求的报文（修复时按它比对已开出的发票）
-            var data = "<business><REQUEST_COMMON_FPKJ><COMMON_FPKJ_FPT><GMF_MC>购方己</GMF_MC><HJJE>10.00</HJJE><HJSE>1.30</HJSE></COMMON_FPKJ_FPT>"
-                + "<COMMON_FPKJ_XMXXS><COMMON_FPKJ_XMXX><XMMC>服务费</XMMC><XMJE>10.00</XMJE><SE>1.30</SE></COMMON_FPKJ_XMXX></COMMON_FPKJ_XMXXS></REQUEST_COMMON_FPKJ></business>";
+            // 修复时按电子发票请求的报文比对已开出的发票
+            var data = TestEnv.InvoiceXml(1, "购方己", "10.00", "1.30");
             Db.GetInstance().InsertInvoiceApply(new[] { new InvoiceApply { Fpqqlsh = lsh, Fpjz = "0", Fplx = 1, Status = InvoiceApplyEnum.开票中.ToString(), Data = data, Ts = DateTime.Now.AddMinutes(-2).ToString("yyyy-MM-dd HH:mm:ss") } });
             TaxSoftwareDb.Add(lsh, "032002000999", "00000078", DateTime.Now);
             var next = AbstractTaxDevice.GetTaxDevice().GetCurFpInfo(FPLX.EinvoiceCommon);

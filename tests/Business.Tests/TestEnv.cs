@@ -217,13 +217,23 @@ namespace Business.Tests
         }
 
         /// <summary>
-        /// 开票请求的明细xml（税控设备按节点名读取）
+        /// 程序下发的开票请求报文（一行明细）：电子发票 business/REQUEST_COMMON_FPKJ，纸质发票（3、4）Kp/Fpxx/Fpsj/Fp，
+        /// 机动车发票（5）business/body
         /// </summary>
-        public static string InvoiceXml(string gmfMc, string hjje, string hjse)
+        public static string InvoiceXml(int fplx, string gmfMc, string hjje, string hjse)
         {
-            return "<business><body><gmfMc>" + gmfMc + "</gmfMc><gmfNsrsbh>91310000MA1FL0001X</gmfNsrsbh><hjje>" + hjje + "</hjje><hjse>" + hjse
-                + "</hjse><kpr>张三</kpr><items><item><xmmc>服务费</xmmc><xmsl>1</xmsl><xmdj>" + hjje + "</xmdj><xmje>" + hjje
-                + "</xmje><sl>0.13</sl><se>" + hjse + "</se><spbm>3040201</spbm></item></items></body></business>";
+            if (fplx == 5)
+                return "<business><body><sfzhm></sfzhm><gfdwmc>" + gmfMc + "</gfdwmc><gfdwsbh>91310000MA1FL0001X</gfdwsbh><jshj>" + (decimal.Parse(hjje) + decimal.Parse(hjse))
+                    + "</jshj><kpr>张三</kpr><bhsj>" + hjje + "</bhsj><zzsse>" + hjse + "</zzsse><cllx>轿车</cllx><cpxh>SVW7</cpxh><zzssl>0.13</zzssl>"
+                    + "<spbm>1090305010000000000</spbm><cd>上海</cd><clsbdh>LSVAA4182E2000001</clsbdh><xcrs>5</xcrs></body></business>";
+            if (fplx == 3 || fplx == 4)
+                return "<Kp><Version>2.0</Version><Fpxx><Zsl>1</Zsl><Fpsj><Fp><Djh>1</Djh><Gfmc>" + gmfMc + "</Gfmc><Gfsh>91310000MA1FL0001X</Gfsh><Kpr>张三</Kpr>"
+                    + "<Spxx><Sph><Xh>1</Xh><Spmc>服务费</Spmc><Jldw>次</Jldw><Spbm>3040201</Spbm><Slv>0.13</Slv><Dj>" + hjje + "</Dj><Sl>1</Sl><Je>" + hjje
+                    + "</Je><Se>" + hjse + "</Se></Sph></Spxx></Fp></Fpsj></Fpxx></Kp>";
+            return "<business><REQUEST_COMMON_FPKJ><COMMON_FPKJ_FPT><KPLX>0</KPLX><GMF_NSRSBH>91310000MA1FL0001X</GMF_NSRSBH><GMF_MC>" + gmfMc + "</GMF_MC>"
+                + "<KPR>张三</KPR><HJJE>" + hjje + "</HJJE><HJSE>" + hjse + "</HJSE></COMMON_FPKJ_FPT><COMMON_FPKJ_XMXXS><COMMON_FPKJ_XMXX><XMMC>服务费</XMMC>"
+                + "<SPBM>3040201</SPBM><DW>次</DW><XMSL>1</XMSL><XMDJ>" + hjje + "</XMDJ><XMJE>" + hjje + "</XMJE><SL>0.13</SL><SE>" + hjse
+                + "</SE></COMMON_FPKJ_XMXX></COMMON_FPKJ_XMXXS></REQUEST_COMMON_FPKJ></business>";
         }
 
         /// <summary>
@@ -240,7 +250,7 @@ namespace Business.Tests
         public static InvoiceHis Issue(string fpjz, int fplx)
         {
             var lsh = NewSerial();
-            Send("NewInvoice", new { fpqqlsh = lsh, fpjz, fplx, data = InvoiceXml("购方丙", "80.00", "10.40") });
+            Send("NewInvoice", new { fpqqlsh = lsh, fpjz, fplx, data = InvoiceXml(fplx, "购方丙", "80.00", "10.40") });
             Returned(lsh);
             return peldavik.windows.dzfp.DB.Db.GetInstance().GetInvoiceHisByFpqqlsh(lsh);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using peldavik.windows.dzfp.Contract.Models;
 using Xunit;
 
 // 设备替身的状态文件和环境变量是进程共享的，测试依次执行
@@ -53,11 +54,31 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
                 "stock.PT=3200201130,1001,50,20240105", "stock.ZY=3200201140,2001,20,20240105", "stock.DZ=032002000111,1,100,20240105");
         }
 
-        public static string Request(string gmfMc, string hjje, string hjse, string xmsl)
+        /// <summary>
+        /// 程序按票种下发的开票请求（一行明细）：电子、卷式 business/REQUEST_COMMON_FPKJ，纸质 Kp/Fpxx/Fpsj/Fp，
+        /// 机动车、二手车 business/body
+        /// </summary>
+        public static string Request(FPLX fplx, string gmfMc, string hjje, string hjse, string xmsl)
         {
-            return "<business><body><gmfMc>" + gmfMc + "</gmfMc><gmfNsrsbh>91310000MA1FL0001X</gmfNsrsbh><hjje>" + hjje + "</hjje><hjse>" + hjse
-                + "</hjse><kpr>张三</kpr><bz>测试</bz><items><item><xmmc>服务费</xmmc><xmsl>" + xmsl + "</xmsl><xmdj>50</xmdj><xmje>" + hjje
-                + "</xmje><sl>0.13</sl><se>" + hjse + "</se><spbm>3040201</spbm><dw>次</dw><ggxh>A</ggxh></item></items></body></business>";
+            switch (fplx)
+            {
+                case FPLX.PT:
+                case FPLX.ZY:
+                case FPLX.CPYPT:
+                    return "<Kp><Version>2.0</Version><Fpxx><Zsl>1</Zsl><Fpsj><Fp><Gfmc>" + gmfMc + "</Gfmc><Gfsh>91310000MA1FL0001X</Gfsh><Kpr>张三</Kpr><Bz>测试</Bz>"
+                        + "<Spxx><Sph><Spmc>服务费</Spmc><Ggxh>A</Ggxh><Jldw>次</Jldw><Spbm>3040201</Spbm><Slv>0.13</Slv><Dj>50</Dj><Sl>" + xmsl + "</Sl><Je>" + hjje
+                        + "</Je><Se>" + hjse + "</Se></Sph></Spxx></Fp></Fpsj></Fpxx></Kp>";
+                case FPLX.JDC:
+                    return "<business><body><gfdwmc>" + gmfMc + "</gfdwmc><gfdwsbh>91310000MA1FL0001X</gfdwsbh><kpr>张三</kpr><bhsj>" + hjje + "</bhsj><zzsse>" + hjse
+                        + "</zzsse><cllx>轿车</cllx><cpxh>SVW7</cpxh><zzssl>0.13</zzssl><clsbdh>LSVAA4182E2000001</clsbdh></body></business>";
+                case FPLX.ESC:
+                    return "<business><body><gfmc>" + gmfMc + "</gfmc><gfdm>91310000MA1FL0001X</gfdm><clsbdh>LSVAA4182E2000001</clsbdh><cllx>轿车</cllx><cpxh>SVW7</cpxh></body></business>";
+                default:
+                    return "<business><REQUEST_COMMON_FPKJ><COMMON_FPKJ_FPT><KPLX>0</KPLX><GMF_NSRSBH>91310000MA1FL0001X</GMF_NSRSBH><GMF_MC>" + gmfMc + "</GMF_MC><KPR>张三</KPR>"
+                        + "<BZ>测试</BZ><HJJE>" + hjje + "</HJJE><HJSE>" + hjse + "</HJSE></COMMON_FPKJ_FPT><COMMON_FPKJ_XMXXS><COMMON_FPKJ_XMXX><XMMC>服务费</XMMC><GGXH>A</GGXH>"
+                        + "<SPBM>3040201</SPBM><DW>次</DW><XMSL>" + xmsl + "</XMSL><XMDJ>50</XMDJ><XMJE>" + hjje + "</XMJE><SL>0.13</SL><SE>" + hjse
+                        + "</SE></COMMON_FPKJ_XMXX></COMMON_FPKJ_XMXXS></REQUEST_COMMON_FPKJ></business>";
+            }
         }
 
         public void Dispose()

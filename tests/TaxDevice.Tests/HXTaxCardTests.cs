@@ -31,7 +31,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             card.InitSetting(new TaxCardSetting(DeviceHome.CertPassword, string.Empty));
             Assert.True(card.IsInited());
 
-            var fp = card.OpenInvoice(DeviceHome.Request("购方甲", "100.00", "13.00", "2"), FPLX.PT);
+            var fp = card.OpenInvoice(DeviceHome.Request(FPLX.PT, "购方甲", "100.00", "13.00", "2"), FPLX.PT);
 
             Assert.Equal("3200201130", fp.FPDM);
             Assert.Equal("00001001", fp.FPHM);
@@ -81,7 +81,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
         public void ReadBackByContractType(FPLX fplx)
         {
             card.InitSetting(new TaxCardSetting(DeviceHome.CertPassword, string.Empty));
-            var fp = card.OpenInvoice(DeviceHome.Request("购方乙", "10.00", "0.60", "1"), fplx);
+            var fp = card.OpenInvoice(DeviceHome.Request(fplx, "购方乙", "10.00", "0.60", "1"), fplx);
 
             Assert.Equal(fp.FPHM, card.GetFpFromDevice(fp.FPDM, fp.FPHM, fplx).FPHM);
             Assert.Null(card.GetFpFromDevice(fp.FPDM, fp.FPHM, fplx == FPLX.ZY ? FPLX.PT : FPLX.ZY));

@@ -64,7 +64,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             helper.TaxcardPwd.CaPassword = DeviceHome.CertPassword;
             Assert.Same(device, AbstractTaxDevice.GetTaxDevice());
             Assert.True(device.IsInited());
-            var fp = AbstractTaxDevice.GetTaxDevice().OpenInvoice(DeviceHome.Request("购方戊", "30.00", "3.90", "1"), FPLX.DZZP);
+            var fp = AbstractTaxDevice.GetTaxDevice().OpenInvoice(DeviceHome.Request(FPLX.DZZP, "购方戊", "30.00", "3.90", "1"), FPLX.DZZP);
             Assert.Equal("032002000111", fp.FPDM);
             Assert.Equal(DateTime.MinValue, device.GetFirstOffLineInv().OffTime);
         }
@@ -141,7 +141,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             var key = new HXServerKey();
             key.InitSetting(new TaxCardSetting());
 
-            var fp = key.OpenInvoice(DeviceHome.Request("购方己", "80.00", "10.40", "1"), FPLX.FPLX_ZZSPTFP);
+            var fp = key.OpenInvoice(DeviceHome.Request(FPLX.PT, "购方己", "80.00", "10.40", "1"), FPLX.FPLX_ZZSPTFP);
             Assert.Equal("3200201130", fp.FPDM);
             Assert.Equal("00001001", fp.FPHM);
             Assert.Equal("499000000009", fp.JQBH);
@@ -151,7 +151,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
             Assert.True(key.WasteInvioce(FPLX.FPLX_JSFP, fp.FPDM, fp.FPHM));
             Assert.Contains("<CODE>0000</CODE>", key.UploadXXB("<FPXT><INPUT><RedInvReqBill><ReqBillNo>1</ReqBillNo></RedInvReqBill></INPUT></FPXT>"));
 
-            var ex = Assert.Throws<Exception>(() => key.OpenInvoice(DeviceHome.Request("购方己", "80.00", "10.40", "1"), FPLX.FPLX_ESCFP));
+            var ex = Assert.Throws<Exception>(() => key.OpenInvoice(DeviceHome.Request(FPLX.ESC, "购方己", "80.00", "10.40", "1"), FPLX.FPLX_ESCFP));
             Assert.StartsWith("暂不支持此票种开票：", ex.Message);
         }
     }

@@ -34,7 +34,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
         {
             Init(home.Folder);
 
-            var fp = ukey.OpenInvoice(DeviceHome.Request("购方丙", "200.00", "26.00", "4"), FPLX.FP_ZZS_PT);
+            var fp = ukey.OpenInvoice(DeviceHome.Request(FPLX.PT, "购方丙", "200.00", "26.00", "4"), FPLX.FP_ZZS_PT);
 
             Assert.Equal("3200201130", fp.FPDM);
             Assert.Equal("00001001", fp.FPHM);
@@ -69,7 +69,7 @@ namespace peldavik.windows.dzfp.TaxDevice.Tests
         {
             Init(Path.Combine(home.Folder, "missing"));
 
-            var ex = Assert.Throws<DatabaseException>(() => ukey.OpenInvoice(DeviceHome.Request("购方丁", "50.00", "6.50", "1"), FPLX.FP_ZZS_ZY));
+            var ex = Assert.Throws<DatabaseException>(() => ukey.OpenInvoice(DeviceHome.Request(FPLX.ZY, "购方丁", "50.00", "6.50", "1"), FPLX.FP_ZZS_ZY));
 
             Assert.Equal("3200201140", ex.Fpxx.FPDM);
             Assert.Equal(FPLX.FP_ZZS_ZY, ex.Fpxx.Fplx);

@@ -118,7 +118,7 @@ namespace CryptService
 
         private object Answer(string path, System.Collections.Specialized.NameValueCollection form)
         {
-            if (form["dwProvType"] != Cert.ProvType)
+            if (form["dwProvType"] != TaxCert.SM2ProvType)
             {
                 return new { code = "-1", msg = "证书容器不存在" };
             }

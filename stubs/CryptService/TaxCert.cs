@@ -16,7 +16,6 @@ namespace CryptService
 
         public string Nsrsbh { get; set; }
         public string Password { get; set; }
-        public string ProvType { get; set; } = SM2ProvType;
 
         /// <summary>
         /// 客户端问候：证书税号和随机数

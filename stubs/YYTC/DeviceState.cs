@@ -2,7 +2,7 @@
 // for vendor assemblies not in the repo: the state of one tax device. It is read from <TAXDEVICE_HOME>/<NAME>.ini
 // (the program folder when unset; key=value lines: nsrsbh, skpbh, jqbh, skpkl, certPassword, swjgdm, swjgmc,
 // offlineHours, offlineLimit, invLimit and one blank-invoice volume per channel, stock.<CHANNEL>=fpdm,first
-// number,count,yyyyMMdd) and then kept in memory: numbers given out, issued, voided, printed and uploaded
+// number,count,yyyyMMdd) and then kept in memory: numbers given out, issued, voided and uploaded
 // invoices, red-letter forms.
 using System;
 using System.Collections.Generic;
@@ -32,7 +32,6 @@ namespace YYTC
             public Dictionary<string, string> Car = new Dictionary<string, string>();
             public List<Dictionary<string, string>> Items = new List<Dictionary<string, string>>();
             public bool Wasted, Uploaded;
-            public int Printed;
         }
 
         /// <summary>明细行的项目与各格式中的节点名（电子发票|纸质发票）</summary>
@@ -212,7 +211,7 @@ namespace YYTC
 
         public void Print(string channel, string fpdm, string fphm)
         {
-            Issued(channel, fpdm, fphm).Printed++;
+            Issued(channel, fpdm, fphm);
         }
 
         public void StartUpload()

@@ -2,8 +2,6 @@ using Newtonsoft.Json;
 using Quobject.SocketIoClientDotNet.Client;
 using peldavik.windows.dzfp.Business.IM.MessageHandler;
 using peldavik.windows.dzfp.Business.MessageHandler;
-using peldavik.windows.dzfp.Contract.Models;
-using peldavik.windows.dzfp.GatherEinvoice;
 using peldavik.windows.dzfp.Net.IM;
 using peldavik.windows.dzfp.Net.IM.Message;
 using peldavik.windows.dzfp.Net.IM.MessageData;

@@ -25,8 +25,6 @@ namespace peldavik.windows.dzfp.Net.MQ
 
         public List<string> ErrorMsg { get; set; } = new List<string>();
 
-        public bool IsRunning => channel != null && channel.IsOpen;
-
         /// <param name="received">消息接收主处理方法，如 ReceiveMsgFactory.Consumer_Received</param>
         public RabbitMqService(Action<Dictionary<string, object>> received)
         {

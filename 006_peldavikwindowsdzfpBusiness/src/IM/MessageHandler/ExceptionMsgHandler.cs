@@ -1,6 +1,5 @@
 using System;
 using peldavik.windows.dzfp.Net.IM.Message;
-using peldavik.windows.dzfp.Net.IM;
 using Quobject.SocketIoClientDotNet.Client;
 using peldavik.windows.dzfp.Common;
 

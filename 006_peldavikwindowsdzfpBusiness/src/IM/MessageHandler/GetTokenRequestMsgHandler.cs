@@ -1,7 +1,5 @@
 using System;
-using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.GatherEinvoice;
-using peldavik.windows.dzfp.Net.IM;
 using peldavik.windows.dzfp.Net.IM.Message;
 using peldavik.windows.dzfp.Net.IM.MessageData;
 using Quobject.SocketIoClientDotNet.Client;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using peldavik.windows.dzfp.Common;
-using peldavik.windows.dzfp.Net.IM;
 using peldavik.windows.dzfp.Net.IM.Message;
-using peldavik.windows.dzfp.Net.IM.MessageData;
 using Quobject.SocketIoClientDotNet.Client;
 using Newtonsoft.Json;
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Quobject.SocketIoClientDotNet.Client;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.GatherEinvoice;
-using peldavik.windows.dzfp.Net.IM;
 using peldavik.windows.dzfp.Net.IM.MessageData;
 
 namespace peldavik.windows.dzfp.Business.IM.MessageHandler

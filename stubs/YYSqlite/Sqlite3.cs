@@ -21,8 +21,10 @@ namespace YYSqlite
             "create table if not exists zzs_fpkj_qd(fpdm, fphm, fpmxxh, fphxz, spmc, ggxh, jldw, spsl, spdj, je, sl, se, scbm, mslx, yhzc);" +
             "create table if not exists jdc_fpkj(fpdm, fphm, kprq, zfrq, zfr, fpzt, zzssl, bhsj, zzsse, jshj, cllx, cpxh, cd, cjhm, fdjhm, jkzmsh, sjdh, xcrs, dw, bz, skm, ghdw, gfnsrsbh, zjhm, " +
             "skpbh, xf_dz, xf_nsrmc, xf_nsrsbh, xf_khyh, xf_zh, xf_dh, yfpdm, yfphm, hgzh, scbm, zgswjg_dm, zgswjg_mc, xsdjbh);" +
-            "create table if not exists ESC_FPKJ(fpdm, fphm, yylxdm, skpbh, kprq, zfrq, zfr, fpzt, skm, gf_dw, gf_dm, gf_dz, gf_dh, xf_dw, xf_dm, xf_dz, xf_dh, cphm, djzh, cllx, clsbh, cpxh, " +
-            "zrdclgls_mc, jshj, jy_pm_mc, jy_pm_dz, jy_pm_sbh, jy_pm_yh_zh, jy_pm_dh, esc_mc, esc_sbh, esc_dz, esc_yh_zh, esc_dh, kpr, bz, xsdjbh);" +
+            "create table if not exists ESC_FPKJ(fpdm, fphm, yylxdm, skpbh, kprq, skm, gf_dw, gf_dm, gf_dz, gf_dh, xf_dw, xf_dm, xf_dz, xf_dh, cphm, djzh, cllx, clsbh, cpxh, " +
+            "zrdclgls_mc, jshj, jy_pm_mc, jy_pm_dz, jy_pm_sbh, jy_pm_yh_zh, jy_pm_dh, esc_mc, esc_sbh, esc_dz, esc_yh_zh, esc_dh, kpr, bz, mflx, kpbs, cgs_wspzhm, zzsbz, " +
+            "yk_fpdm, yk_fphm, yxse, ysl, yse, wszmbs, zzs_wspzhm, wyxse, wysl, wyse, yfpdm, yfphm, zfbz, zfrq, zfsj, zfr, qmz, qmcs, swjg_dm, swjg_mc, ssyf, fpzt, bbh, " +
+            "spbm, scbm, mslx, yhzcbz, yhzc, bsq, bsbz, dybz, djbz, wkbz, xfbz, kz1, kz2, kz3, kz4, kz5, kz6, kpfnsrsbh, xsdjbh);" +
             "create table if not exists fpsczt(fpdm, fphm, fplxdm, scbz, primary key(fpdm, fphm));";
 
         private static SQLiteConnection open(string directory, string nsrsbh, string dbName)

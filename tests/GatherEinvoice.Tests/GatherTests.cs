@@ -214,12 +214,7 @@ namespace peldavik.windows.dzfp.GatherEinvoice.Tests
             using (var conn = new SQLiteConnection("Data Source=" + file))
             {
                 conn.Open();
-                // 开票软件的二手车发票表（日期存为文本）
-                Execute(conn, "drop table ESC_FPKJ");
-                Execute(conn, "create table ESC_FPKJ (FPDM, FPHM, YYLXDM, SKPBH, KPRQ, SKM, GF_DW, GF_DM, GF_DZ, GF_DH, XF_DW, XF_DM, XF_DZ, XF_DH, CPHM, DJZH, CLLX, CLSBH, CPXH, "
-                    + "ZRDCLGLS_MC, JSHJ, JY_PM_MC, JY_PM_DZ, JY_PM_SBH, JY_PM_YH_ZH, JY_PM_DH, ESC_MC, ESC_SBH, ESC_DZ, ESC_YH_ZH, ESC_DH, KPR, BZ, MFLX, KPBS, CGS_WSPZHM, ZZSBZ, "
-                    + "YK_FPDM, YK_FPHM, YXSE, YSL, YSE, WSZMBS, ZZS_WSPZHM, WYXSE, WYSL, WYSE, YFPDM, YFPHM, ZFBZ, zfrq, ZFSJ, ZFR, QMZ, QMCS, SWJG_DM, SWJG_MC, SSYF, FPZT, BBH, "
-                    + "SPBM, SCBM, MSLX, YHZCBZ, YHZC, BSQ, BSBZ, DYBZ, DJBZ, WKBZ, XFBZ, KZ1, KZ2, KZ3, KZ4, KZ5, KZ6, KPFNsrsbh)");
+                // 二手车发票表由开票软件数据库组件建出（日期存为文本）
                 foreach (var row in new[] { new[] { "00004001", "2024-05-12 10:00:00", "0" }, new[] { "00004002", "2024-05-13 10:00:00", "1" }, new[] { "00004003", "2024-06-01 10:00:00", "0" } })
                 {
                     Execute(conn, "insert into ESC_FPKJ (FPDM, FPHM, KPRQ, SKM, GF_DW, GF_DM, CLLX, CLSBH, CPXH, JSHJ, ESC_MC, ESC_SBH, ESC_DZ, ESC_DH, KPR, ZFBZ, SCBM) "

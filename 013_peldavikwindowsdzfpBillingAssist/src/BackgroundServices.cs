@@ -44,9 +44,8 @@ namespace peldavik.windows.dzfp.BillingAssistant
             services = new CompositeService(new List<IService>
             {
                 mq,
-                // 两个IM服务不自带错误列表，启动失败时服务组要汇总
-                new InstantMessageService { ErrorMsg = new List<string>() },
-                new OutPutInstantMessageService(AppConfigHelper.GetInstance().Setting?.EquipmentCodeList) { ErrorMsg = new List<string>() },
+                new InstantMessageService(),
+                new OutPutInstantMessageService(AppConfigHelper.GetInstance().Setting?.EquipmentCodeList),
                 new EinvoiceFileListenerService(mq),
                 new PaperFileListenerService(mq)
             });

@@ -61,7 +61,7 @@ namespace peldavik.windows.dzfp.Business.IM
         }
 
         public bool IsRunning => commandServer.IsRunning;
-        public List<string> ErrorMsg { get; set; }
+        public List<string> ErrorMsg { get; set; } = new List<string>();
         public bool Stop()
         {
             commandServer.Stop();

@@ -96,7 +96,7 @@ namespace peldavik.windows.dzfp.Business.IM
                 return commandServer.IsRunning;
             }
         }
-        public List<string> ErrorMsg { get; set; }
+        public List<string> ErrorMsg { get; set; } = new List<string>();
 
         /// <summary>
         /// Always returns true; failures inside commandServer.Stop propagate as exceptions.

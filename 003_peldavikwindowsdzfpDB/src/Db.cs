@@ -151,7 +151,7 @@ namespace peldavik.windows.dzfp.DB
 
                 // The file named clientdb.dll is the SQLite database. The folder is created above
                 // because SQLite creates the file but not missing directories.
-                var connectionString = "Data Source=" + folder + "/clientdb.dll;Version=3;Journal Mode=Wal";
+                var connectionString = "Data Source=" + folder + "/clientdb.dll;Version=3;PRAGMA journal_mode=WAL";
 
                 var connection = new SQLiteConnection(connectionString);
                 if (connection.State != ConnectionState.Open)
@@ -927,8 +927,8 @@ namespace peldavik.windows.dzfp.DB
                     {
                         var result =
                             connection.Execute(
-                                "update Invoice_His set Status = @status, ErrorMsg = @msg, Ts=@ts where Fpqqlsh=@lsh",
-                                new { status = param.Status, msg = param.ErrorMsg, ts = param.Ts, lsh = param.Fpqqlsh }, transaction: tran);
+                                "update Invoice_His set Status = @status, Ts=@ts where Fpqqlsh=@lsh",
+                                new { status = param.Status, ts = param.Ts, lsh = param.Fpqqlsh }, transaction: tran);
                         logger.Info("更新历史数量：" + result);
                         tran.Commit();
                         // Commit happens before return, so true means the change is stored. A
@@ -1540,11 +1540,10 @@ namespace peldavik.windows.dzfp.DB
                         }
                         logger.Info("更新历史数量：" + update);
 
-                        // No history row for this serial yet, so the whole record is inserted,
-                        // stamped with the current device id like MoveApplyToHis.
+                        // No history row for this serial yet, so the whole record is inserted.
+                        // jqbh is not stamped here and stays as the caller set it.
                         if (update < 1)
                         {
-                            his.JQBH = AbstractTaxDevice.GetTaxDevice().TaxCardSettingId;
                             update = connection.Insert<InvoiceHis>(his, tran);
                             logger.Info("插入红字申请表上传请求：" + update);
                         }

@@ -54,7 +54,9 @@ namespace EVNOLIO
                     offSet = i * maxLength;
                 }
 
-                return outStream.ToArray();
+                // GetBuffer returns the stream's whole internal array, which can be longer than
+                // the bytes written.
+                return outStream.GetBuffer();
             }
         }
 

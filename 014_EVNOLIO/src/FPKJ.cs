@@ -272,7 +272,6 @@ namespace EVNOLIO
 
             // This loop repeats only for the "continue" cases below. Any other outcome breaks,
             // returns or throws.
-            int retry = 0;
             while (true)
             {
                 try
@@ -304,11 +303,11 @@ namespace EVNOLIO
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
                             // Codes 09c000 and 096a80 are treated as transient and the same
-                            // request is resent, at most 10 times as in Skpc.Operate.
-                            if ((BusinessMsg.Contains("09c000") || 
+                            // request is resent, with no limit on retries.
+                            if (BusinessMsg.Contains("09c000") || 
                                 BusinessMsg.Contains("096a80") || 
                                 BusinessCode.Contains("09c000") || 
-                                BusinessCode.Contains("096a80")) && retry++ < 10)
+                                BusinessCode.Contains("096a80"))
                             {
                                 continue;
                             }
@@ -391,7 +390,7 @@ namespace EVNOLIO
 			skpc.AddNode("cjhm", fpxx.clsbdh);
             skpc.AddNode("jshj", fpxx.jshj);
             skpc.AddNode("xhdwmc", fpxx.xfmc);
-            skpc.AddNode("nsrsbh", fpxx.xfsh);
+            skpc.AddNode("nshsbh", fpxx.xfsh);
             skpc.AddNode("dh", fpxx.xfdh);
             skpc.AddNode("zh", fpxx.xfzh);
             skpc.AddNode("dz", fpxx.xfdz);
@@ -427,7 +426,6 @@ namespace EVNOLIO
             skpc.AddNode("slsm_3", "0");
             skpc.AddNode("cjhmjyz", fpxx.jmmx);
 
-            int retry = 0;
             while (true)
             {
                 try
@@ -453,10 +451,10 @@ namespace EVNOLIO
                         {
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
-                            if ((BusinessMsg.Contains("09c000") ||
+                            if (BusinessMsg.Contains("09c000") ||
                                 BusinessMsg.Contains("096a80") ||
                                 BusinessCode.Contains("09c000") ||
-                                BusinessCode.Contains("096a80")) && retry++ < 10)
+                                BusinessCode.Contains("096a80"))
                             {
                                 continue;
                             }
@@ -563,7 +561,6 @@ namespace EVNOLIO
             skpc.AddNode("qmcs", fpxx.qmcs);
             skpc.AddNode("slsm_3", "0");
 
-            int retry = 0;
             while (true)
             {
                 try
@@ -588,10 +585,10 @@ namespace EVNOLIO
                         {
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
-                            if ((BusinessMsg.Contains("09c000") ||
+                            if (BusinessMsg.Contains("09c000") ||
                                 BusinessMsg.Contains("096a80") ||
                                 BusinessCode.Contains("09c000") ||
-                                BusinessCode.Contains("096a80")) && retry++ < 10)
+                                BusinessCode.Contains("096a80"))
                             {
                                 continue;
                             }

@@ -135,14 +135,14 @@ static void fpcx(sqlite3 *db, const char *input)
                 fprintf(out, "<fpqmsj>%s,%s,%s,%s,%s,%s</fpqmsj>", fpdm, fphm, kprq, sqlite3_column_text(st, 8), xf, gf);
                 free(xf); free(gf);
             } else {
-                char *swjgdm = dev(db, "swjgdm"), *swjgmc = dev(db, "swjgmc");
-                /* 税控盘的记录在前，开具时的请求内容在后（同名节点取前者） */
+                char *swjgdm = dev(db, "swjgdm"), *swjgmc = dev(db, "swjgmc"), *nsrsbh = dev(db, "nsrsbh");
+                /* 税控盘的记录在前（销方税号是盘的纳税人），开具时的请求内容在后（同名节点取前者） */
                 fprintf(out, "<fpxx count=\"1\"><group xh=\"1\"><fpdm>%s</fpdm><fphm>%s</fphm><fpzt>%s</fpzt><scbz>%s</scbz><kprq>%.8s</kprq><kpsj>%s</kpsj>"
-                        "<skm>%s</skm><jym>%.20s</jym><zfrq>%s</zfrq><zfr>%s</zfr><qmz>%s</qmz><ykfsje>%s</ykfsje><ssyf>%.6s</ssyf><swjgdm>%s</swjgdm><swjgmc>%s</swjgmc>%s</group></fpxx>",
+                        "<skm>%s</skm><jym>%.20s</jym><zfrq>%s</zfrq><zfr>%s</zfr><qmz>%s</qmz><ykfsje>%s</ykfsje><ssyf>%.6s</ssyf><swjgdm>%s</swjgdm><swjgmc>%s</swjgmc><nsrsbh>%s</nsrsbh>%s</group></fpxx>",
                         fpdm, fphm, sqlite3_column_text(st, 0), sqlite3_column_text(st, 1), kprq, kprq + 8, skm, jym,
                         sqlite3_column_text(st, 3), sqlite3_column_text(st, 4), sqlite3_column_text(st, 5), sqlite3_column_text(st, 6), kprq,
-                        swjgdm, swjgmc, input0);
-                free(swjgdm); free(swjgmc);
+                        swjgdm, swjgmc, nsrsbh, input0);
+                free(swjgdm); free(swjgmc); free(nsrsbh);
             }
         }
         sqlite3_finalize(st);

@@ -8,7 +8,7 @@ using peldavik.windows.dzfp.BWDBReader;
 namespace BWDBReader.Tests
 {
     /// <summary>
-    /// D6：BWDBHelper.QueryTable 经 YYSqlite 读开票软件目录下纳税人、税控盘编号对应的库
+    /// BWDBHelper.QueryTable 经 YYSqlite 读开票软件目录下纳税人、税控盘编号对应的库
     /// </summary>
     public class BWDBHelperTests : IDisposable
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace BillingAssistant.Tests
 {
     /// <summary>
-    /// A4 首页统计：本地数据库的开票历史按类型与日期汇总
+    /// 首页统计：本地数据库的开票历史按类型与日期汇总
     /// </summary>
     [Collection("Business")]
     public class ChartTests

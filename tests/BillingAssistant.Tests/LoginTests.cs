@@ -16,7 +16,7 @@ using Xunit;
 namespace BillingAssistant.Tests
 {
     /// <summary>
-    /// A3 登录：授权校验（对平台替身一律拒绝），以及授权之后的步骤：登录、开票点与MQ/socket地址、保存账号
+    /// 登录：授权校验（对平台替身一律拒绝），以及授权之后的步骤：登录、开票点与MQ/socket地址、保存账号
     /// </summary>
     [Collection("Business")]
     public class LoginTests

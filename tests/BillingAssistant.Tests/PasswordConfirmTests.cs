@@ -8,7 +8,7 @@ using Xunit;
 namespace BillingAssistant.Tests
 {
     /// <summary>
-    /// A2 口令确认：税务UKey替身（航信金税盘没有设备口令）校验设备口令，错误的口令被拒绝，未检测到设备时提示重新插拔
+    /// 口令确认：税务UKey替身（航信金税盘没有设备口令）校验设备口令，错误的口令被拒绝，未检测到设备时提示重新插拔
     /// </summary>
     [Collection("Business")]
     public class PasswordConfirmTests : System.IDisposable

@@ -10,7 +10,7 @@ using Xunit;
 namespace BillingAssistant.Tests
 {
     /// <summary>
-    /// A6 回传失败的结果消息经 HTTP 重发，平台接受后标记为成功；平台拒收的仍为失败
+    /// 回传失败的结果消息经 HTTP 重发，平台接受后标记为成功；平台拒收的仍为失败
     /// </summary>
     [Collection("Business")]
     public class ResendTests

@@ -12,7 +12,7 @@ using Xunit;
 namespace BillingAssistant.Tests
 {
     /// <summary>
-    /// A4 登录后启动后台服务：队列上的指令与输出通道的指令都到达同一个分发入口（ReceiveMsgFactory）
+    /// 登录后启动后台服务：队列上的指令与输出通道的指令都到达同一个分发入口（ReceiveMsgFactory）
     /// </summary>
     [Collection("Business")]
     public class ServiceStartTests : IDisposable

@@ -7,7 +7,7 @@ using Xunit;
 namespace BillingAssistant.Tests
 {
     /// <summary>
-    /// A1 启动（窗口之外的步骤）：识别设备类型，InitlizeBaseDevice 把进程内唯一的设备交给业务层
+    /// 启动（窗口之外的步骤）：识别设备类型，InitlizeBaseDevice 把进程内唯一的设备交给业务层
     /// </summary>
     [Collection("Business")]
     public class StartTests

@@ -13,7 +13,7 @@ using Xunit;
 namespace Business.Tests
 {
     /// <summary>
-    /// B4 开票结果文件监听：文件 -> 本地库 + MQ回传，文件移到 _bak
+    /// 开票结果文件监听：文件 -> 本地库 + MQ回传，文件移到 _bak
     /// </summary>
     [Collection("Business")]
     public class FileListenerTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace Business.Tests
 {
     /// <summary>
-    /// C8 采集一个月已开发票并上传；采集失败报告 GatherFail
+    /// 采集一个月已开发票并上传；采集失败报告 GatherFail
     /// </summary>
     [Collection("Business")]
     public class GatherTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace Business.Tests
 {
     /// <summary>
-    /// C1 开票：指令 -> 开票前检查 -> 设备开具 -> 开票历史 -> 回传结果 -> 库存
+    /// 开票：指令 -> 开票前检查 -> 设备开具 -> 开票历史 -> 回传结果 -> 库存
     /// </summary>
     [Collection("Business")]
     public class IssueTests

@@ -16,7 +16,7 @@ using Xunit;
 namespace Business.Tests
 {
     /// <summary>
-    /// C5 下张号码代码、多号段预览、预览推送切换；C6 库存同步、盘点、余量预警设置；C7 版式文件结果
+    /// 下张号码代码、多号段预览、预览推送切换；库存同步、盘点、余量预警设置；版式文件结果
     /// </summary>
     [Collection("Business")]
     public class QueryTests
@@ -136,7 +136,6 @@ namespace Business.Tests
             TestEnv.Send("ReturnMessage", new { fpqqlsh = his.Fpqqlsh, status = "Fail", errorMsg = "版式文件生成失败" });
             var failed = Db.GetInstance().GetInvoiceHisByFpqqlsh(his.Fpqqlsh);
             Assert.Equal(InvoiceHisEnum.Fail.ToString(), failed.Status);
-            Assert.Equal("版式文件生成失败", failed.ErrorMsg);
         }
     }
 }

@@ -9,7 +9,7 @@ using Xunit;
 namespace Business.Tests
 {
     /// <summary>
-    /// C4 红字信息表：上传、按编号下载、按时间下载、撤销
+    /// 红字信息表：上传、按编号下载、按时间下载、撤销
     /// </summary>
     [Collection("Business")]
     public class RedInfoTests

@@ -12,7 +12,7 @@ using Xunit;
 namespace Business.Tests
 {
     /// <summary>
-    /// B5 日志归档；B6 服务组的启动、停止与错误收集
+    /// 日志归档；服务组的启动、停止与错误收集
     /// </summary>
     [Collection("Business")]
     public class ServiceTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace Business.Tests
 {
     /// <summary>
-    /// C3 作废纸质发票；C2 单张打印、销货清单、批量打印
+    /// 作废纸质发票；单张打印、销货清单、批量打印
     /// </summary>
     [Collection("Business")]
     public class VoidAndPrintTests

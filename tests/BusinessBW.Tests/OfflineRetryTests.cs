@@ -18,7 +18,7 @@ using Xunit;
 namespace BusinessBW.Tests
 {
     /// <summary>
-    /// C1 开票（百望税控盘，进程内只有一台设备，故单独成项目）：税控盘以离线限额（d121）拒开时，
+    /// 开票（百望税控盘，进程内只有一台设备，故单独成项目）：税控盘以离线限额（d121）拒开时，
     /// 申请转为等待离线发票上传，上传后重新开具
     /// </summary>
     public sealed class OfflineRetryTests : IDisposable

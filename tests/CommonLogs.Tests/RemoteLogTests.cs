@@ -15,7 +15,7 @@ using Xunit;
 namespace CommonLogs.Tests
 {
     /// <summary>
-    /// E3：错误日志经程序的 NLog 配置写入 PeldaVikLogs 目标，由 LogReporter 以 Json POST 到日志服务
+    /// 错误日志经程序的 NLog 配置写入 PeldaVikLogs 目标，由 LogReporter 以 Json POST 到日志服务
     /// </summary>
     public class RemoteLogTests
     {

@@ -9,7 +9,7 @@ using EVNOLIO.Print;
 namespace DranoRia.Tests
 {
     /// <summary>
-    /// D4：DranoRia（BW 税控服务器钥匙）对 NISEC_SKSC 代替品，每个测试一个临时状态库
+    /// DranoRia（BW 税控服务器钥匙）对 NISEC_SKSC 代替品，每个测试一个临时状态库
     /// </summary>
     public class DranoRiaTests : IDisposable
     {

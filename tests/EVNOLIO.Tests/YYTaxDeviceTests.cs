@@ -9,7 +9,7 @@ using YYSqlite;
 namespace EVNOLIO.Tests
 {
     /// <summary>
-    /// D2：BW税控盘经 YYTaxDevice（BWTaxCard 的调用方式）对 skpc/NisecSslNet 代替品
+    /// BW税控盘经 YYTaxDevice（BWTaxCard 的调用方式）对 skpc/NisecSslNet 代替品
     /// </summary>
     public class YYTaxDeviceTests : IClassFixture<BwDeviceFixture>
     {

@@ -67,7 +67,7 @@ namespace peldavik.windows.dzfp.FPStock.Tests
     }
 
     /// <summary>
-    /// C6 空白票：读设备库存、开票后扣减、余量不足预警、同步到平台
+    /// 空白票：读设备库存、开票后扣减、余量不足预警、同步到平台
     /// </summary>
     public class FPStockTests : IClassFixture<StockEnv>
     {

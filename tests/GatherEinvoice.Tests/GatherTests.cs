@@ -10,7 +10,7 @@ using Xunit;
 namespace peldavik.windows.dzfp.GatherEinvoice.Tests
 {
     /// <summary>
-    /// C8 采集一个月的已开发票并分批上传到平台
+    /// 采集一个月的已开发票并分批上传到平台
     /// </summary>
     [Collection("gather")]
     public class GatherTests

@@ -5,7 +5,7 @@ using Xunit;
 namespace peldavik.windows.dzfp.GatherEinvoice.Tests
 {
     /// <summary>
-    /// E1 经管道服务取得证书应答，登录税局并把 token 发给平台
+    /// 经管道服务取得证书应答，登录税局并把 token 发给平台
     /// </summary>
     [Collection("gather")]
     public class PipeTokenTests
@@ -54,7 +54,7 @@ namespace peldavik.windows.dzfp.GatherEinvoice.Tests
     }
 
     /// <summary>
-    /// E2 平台接口：升级检查、税局地址、页面版本、实时通道标志、token 过期与移除
+    /// 平台接口：升级检查、税局地址、页面版本、实时通道标志、token 过期与移除
     /// </summary>
     [Collection("gather")]
     public class PrivateApiTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace HXDBReader.Tests
 {
     /// <summary>
-    /// D6（航信）：按发票请求流水号在开票软件的发票库中找已开发票，供开票前和单据修复使用
+    /// 航信：按发票请求流水号在开票软件的发票库中找已开发票，供开票前和单据修复使用
     /// </summary>
     public class ModelDataTests : IDisposable
     {

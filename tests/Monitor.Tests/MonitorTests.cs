@@ -8,7 +8,7 @@ using Xunit;
 namespace peldavik.windows.dzfp.Monitor.Tests
 {
     /// <summary>
-    /// C9 数据修复的触发（RepairMonitor 的计时），E4 设备拔出的通知
+    /// 数据修复的触发（RepairMonitor 的计时），设备拔出的通知
     /// </summary>
     [Collection("monitor")]
     public class MonitorTests

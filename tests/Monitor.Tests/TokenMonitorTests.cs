@@ -7,7 +7,7 @@ using Xunit;
 namespace peldavik.windows.dzfp.Monitor.Tests
 {
     /// <summary>
-    /// E1 token 监控：取页面版本，token 过期时经本地密码服务登录税局，并把 token 发给平台
+    /// token 监控：取页面版本，token 过期时经本地密码服务登录税局，并把 token 发给平台
     /// </summary>
     [Collection("monitor")]
     public class TokenMonitorTests

@@ -14,7 +14,7 @@ using Xunit;
 namespace Net.Tests
 {
     /// <summary>
-    /// B2 主通道与 B3 开票输出通道：socket.io 替身下发的指令经 MessageDispatchServer 到达处理器，ack 回到服务端
+    /// 主通道与开票输出通道：socket.io 替身下发的指令经 MessageDispatchServer 到达处理器，ack 回到服务端
     /// </summary>
     [Collection("net")]
     public class ImChannelTests : IClassFixture<ImFixture>

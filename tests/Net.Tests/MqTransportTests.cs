@@ -18,7 +18,7 @@ using Xunit;
 namespace Net.Tests
 {
     /// <summary>
-    /// B1 的传输：真实的 RabbitMQ（test.sh 启动）上，指令队列 -> 接收方法，回传 -> 回传队列，发送失败 -> Invoice_ReturnMsg
+    /// 消息队列的传输：真实的 RabbitMQ（test.sh 启动）上，指令队列 -> 接收方法，回传 -> 回传队列，发送失败 -> Invoice_ReturnMsg
     /// </summary>
     [Collection("net")]
     public class MqTransportTests : IDisposable

@@ -6,7 +6,7 @@ using Xunit;
 namespace peldavik.windows.dzfp.TaxDevice.Tests
 {
     /// <summary>
-    /// D3 航信金税盘：开票、作废、库存、口令校验
+    /// 航信金税盘：开票、作废、库存、口令校验
     /// </summary>
     public class HXTaxCardTests : IDisposable
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace peldavik.windows.dzfp.TaxDevice.Tests
 {
     /// <summary>
-    /// D1 设备选择（设置和已安装的税控软件），D5 税控软件设置，航信服务器版
+    /// 设备选择（设置和已安装的税控软件），税控软件设置，航信服务器版
     /// </summary>
     public class TaxDeviceTests : IDisposable
     {

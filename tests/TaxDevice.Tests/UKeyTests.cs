@@ -7,7 +7,7 @@ using Xunit;
 namespace peldavik.windows.dzfp.TaxDevice.Tests
 {
     /// <summary>
-    /// D3 税务UKey：开票、作废、库存、离线、口令校验
+    /// 税务UKey：开票、作废、库存、离线、口令校验
     /// </summary>
     public class UKeyTests : IDisposable
     {

@@ -583,7 +583,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
             string skpkl = settingHelper.TaxcardPwd.TaxPWD;
 
 
-            var result = AbstractTaxDevice.GetDeviceType() == Contract.Enums.DeviceType.HXTaxcard ? CheckNsrsbh.HXCheckNsrsbh() : CheckNsrsbh.BWCheckNsrsbh(settingHelper.TaxcardPwd.TaxPWD);
+            var result = CheckNsrsbh.BWCheckNsrsbh(settingHelper.TaxcardPwd.TaxPWD);
             if (!String.IsNullOrEmpty(result))
             {
                 this.ErrorMsg = "税号校验失败，原因：" + result;

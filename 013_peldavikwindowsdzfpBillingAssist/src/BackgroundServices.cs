@@ -49,14 +49,18 @@ namespace peldavik.windows.dzfp.BillingAssistant
                 new EinvoiceFileListenerService(mq),
                 new PaperFileListenerService(mq)
             });
-            var started = services.Start();
+            IsRunning = services.Start();
+            if (!IsRunning)
+            {
+                // 启动失败的原因在 ErrorMsg 中，监控、重发和上线通知都不启动
+                return false;
+            }
             tokenMonitor.Start();
             NoticeEventClass.RestartTokenMonitor = tokenMonitor.Restart;
             repairMonitor.Start();
             sendReturnMsg.Do();
-            IsRunning = true;
             hooks.OnServiceOnline(LifeCycleArgs.Empty);
-            return started;
+            return true;
         }
 
         public void Stop()

@@ -11,7 +11,7 @@ namespace Platform
         public const string SwitchCorpPath = "invoiceclient-web/clientapp/switch-corp";
 
         /// <summary>
-        /// 多公司账号可选的公司（CordID, CorpCode, CorpName）
+        /// 多公司账号可选的公司（corpId, corpCode, corpName，按程序读取的键）
         /// </summary>
         public JArray Corps { get; set; } = new JArray();
 
@@ -33,7 +33,7 @@ namespace Platform
                 }
                 foreach (var corp in Corps)
                 {
-                    if ((string)corp["CordID"] == cordId)
+                    if ((string)corp["corpId"] == cordId)
                     {
                         lock (SwitchedCorps)
                         {

@@ -4,11 +4,13 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using Business.Tests;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Platform;
 using peldavik.windows.dzfp.BillingAssistant.Exceptions;
 using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Contract.Event;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Net.Rest;
 using Xunit;
@@ -99,6 +101,65 @@ namespace BillingAssistant.Tests
             var account = Assert.Single(ConfigFileHelper.ReadConfig<List<AccountInfo>>("AccountInfo.json"));
             Assert.Equal(Account, account.UserName);
             Assert.Equal("saved", account.Password);
+        }
+
+        [Fact]
+        public void AfterLicence_LoginScheduleRunsToItsEnd_AndReachesDoLogon()
+        {
+            var helper = AppConfigHelper.GetInstance();
+            helper.NetAddr = NetConfigHelper.GetMapFile("NetConfig.txt");
+            var vm = NewLogin();
+            var logons = 0;
+            LogonEvent.OnLogon onLogon = () => ++logons > 0;
+            // 启动时（ViewModelLocator）创建的事件管理器
+            EventMgr.GEventMgr.loginEvent.OnLogonEvent += onLogon;
+            var pubkey = NetHelper.HttpWebRequestByGet<PubKeyParam>(helper.GetBaseUrl() + "/" + helper.NetAddr["loginPubkey"].Url).Datas;
+            var encrypt = typeof(LoginViewModel).GetMethod("EncryptBeforeLogin", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                // 授权校验（CheckPwd）之后：LoginWorker_DoWork 自己的登录步骤与 Done，由程序的 LoginTaskSchedule 依次执行
+                var closure = typeof(LoginViewModel).GetNestedTypes(BindingFlags.NonPublic)
+                    .Single(t => t.GetField("<>4__this") != null && t.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Any(m => m.Name.StartsWith("<LoginWorker_DoWork>")));
+                var state = Activator.CreateInstance(closure);
+                var args = new DoWorkEventArgs(null);
+                closure.GetField("<>4__this").SetValue(state, vm);
+                closure.GetField("e").SetValue(state, args);
+                closure.GetField("module").SetValue(state, pubkey.Modules);
+                closure.GetField("exponent").SetValue(state, pubkey.Exponent);
+                closure.GetField("loginMsg").SetValue(state, new LoginMsg { Srcapp = "client_app", Account = Account, Password = (string)encrypt.Invoke(vm, new object[] { pubkey.Modules, pubkey.Exponent, Password }) });
+                var steps = closure.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Where(m => m.Name.StartsWith("<LoginWorker_DoWork>")).OrderBy(m => m.Name).ToList();
+                var schedule = Activator.CreateInstance(typeof(LoginViewModel).Assembly.GetType("peldavik.windows.dzfp.BillingAssistant.Views.LoginTaskSchedule"), true);
+                foreach (var step in steps.Where(m => m.ReturnType == typeof(LoginResult)))
+                {
+                    schedule.GetType().GetMethod("Append").Invoke(schedule, new object[] { step.CreateDelegate(typeof(Func<LoginResult>), state) });
+                }
+                schedule.GetType().GetMethod("Done").Invoke(schedule, new object[] { steps.Single(m => m.ReturnType == typeof(void)).CreateDelegate(typeof(Action<LoginResult>), state) });
+
+                schedule.GetType().GetMethod("Start").Invoke(schedule, null);
+
+                Assert.Equal(true, args.Result);
+                Assert.Equal(1, logons);
+                Assert.Contains(helper.Token, TestEnv.Platform.Tokens);
+            }
+            finally
+            {
+                EventMgr.GEventMgr.loginEvent.OnLogonEvent -= onLogon;
+            }
+        }
+
+        [Fact]
+        public void SwitchCorp_ListedCompanySucceeds_OtherFails()
+        {
+            var helper = AppConfigHelper.GetInstance();
+            helper.NetAddr = NetConfigHelper.GetMapFile("NetConfig.txt");
+            TestEnv.Platform.Tokens.Add("corp-token");
+            TestEnv.Platform.Corps = JArray.Parse("[{\"corpId\":\"corp-A\",\"corpCode\":\"A\",\"corpName\":\"甲公司\"}]");
+            var switchUrl = helper.GetBaseUrl() + "/" + helper.NetAddr["swithcCorp"].Url + "?token=corp-token";
+
+            // 程序按 CorpInfo 读公司列表，按 CordID 切换
+            var corp = Assert.Single(NetHelper.HttpWebRequestByGet<List<CorpInfo>>(helper.GetBaseUrl() + "/" + helper.NetAddr["getCorpList"].Url + "?token=corp-token").Datas);
+            Assert.Equal("0000", NetHelper.HttpWebRequestByPost<SwitchCorpResult>(switchUrl, JsonConvert.SerializeObject(new { CordID = corp.CordID })).Code);
+            Assert.Equal("4004", NetHelper.HttpWebRequestByPost<SwitchCorpResult>(switchUrl, JsonConvert.SerializeObject(new { CordID = "corp-B" })).Code);
         }
 
         [Fact]

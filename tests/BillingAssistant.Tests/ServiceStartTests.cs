@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text;
 using Business.Tests;
 using peldavik.windows.dzfp.BillingAssistant;
+using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common.Print;
+using peldavik.windows.dzfp.Contract.Models;
 using RabbitMQ.Client;
 using Xunit;
 
@@ -15,19 +19,27 @@ namespace BillingAssistant.Tests
     /// 登录后启动后台服务：队列上的指令与输出通道的指令都到达同一个分发入口（ReceiveMsgFactory）
     /// </summary>
     [Collection("Business")]
-    public class ServiceStartTests : IDisposable
+    public class ServiceStartTests : IDisposable, IClassFixture<SocketIoStandIn>
     {
+        private readonly SocketIoStandIn socketIo;
         private readonly string queue = "app-tests-in-" + Guid.NewGuid().ToString("N");
         private readonly IConnection connection;
         private readonly IModel channel;
         private readonly BackgroundServices services = new BackgroundServices();
 
-        public ServiceStartTests()
+        public ServiceStartTests(SocketIoStandIn socketIo)
         {
             TestEnv.Init();
-            AppConfigHelper.GetInstance().MqUri = "amqp://guest:guest@127.0.0.1:5672/?queue=" + queue;
-            // 两个IM通道连的是配置中的外部地址，本测试不启动它们（没有设备号时不连接）
-            AppConfigHelper.GetInstance().Setting.EquipmentCode = null;
+            this.socketIo = socketIo;
+            var config = AppConfigHelper.GetInstance();
+            config.MqUri = "amqp://guest:guest@127.0.0.1:5672/?queue=" + queue;
+            // 两个IM通道连 socket.io 替身，结果文件监听临时目录
+            config.NetAddr = NetConfigHelper.GetMapFile("NetConfig.txt");
+            config.NetAddr["instantMessageAddress"].Domain = socketIo.Url;
+            config.SocketAddress = socketIo.Url + "/output-client";
+            config.Token = "app-token";
+            config.ConfigFile["OutputFolder"] = Path.Combine(TestEnv.Root, "output", "einvoice");
+            config.ConfigFile["PaperOutputFolder"] = Path.Combine(TestEnv.Root, "output", "paper");
             connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@127.0.0.1:5672/") }.CreateConnection();
             channel = connection.CreateModel();
         }
@@ -39,7 +51,6 @@ namespace BillingAssistant.Tests
             connection.Close();
             NoticeEventClass.RestartPreviewMonitor = () => { };
             PreviewGlobalValue.previewType = "";
-            AppConfigHelper.GetInstance().Setting.EquipmentCode = TestEnv.EquipmentCode;
         }
 
         [Fact]
@@ -70,6 +81,50 @@ namespace BillingAssistant.Tests
             channel.BasicPublish("", queue, null, Encoding.UTF8.GetBytes(body));
             System.Threading.Thread.Sleep(500);
             Assert.Equal(2, restarted);
+        }
+
+        [Fact]
+        public void SavedStation_WritesSettingFile_AndOutputChannelConnectsAfterStart()
+        {
+            var config = AppConfigHelper.GetInstance();
+            var before = new InvoiceSetting();
+            config.Setting.CopyAttributeTo(before);
+            var stations = config.Billingstations;
+            config.Billingstations = new List<Billingstation>
+            {
+                new Billingstation { Stationcode = "KPD09", Name = "九号开票点", Taxmeches = new List<Taxmech> { new Taxmech { Mechcode = "661000000009", Nsrsbh = "91320100TD0000009A" } } }
+            };
+            try
+            {
+                Assert.False(ConfigFileHelper.ExistConfig());
+                // 税控设置卡片：选择开票点后保存
+                var card = new SettingCardViewModel { SelectedStation = config.Billingstations[0] };
+                Assert.True(card.Save());
+                Assert.True(ConfigFileHelper.ExistConfig());
+                Assert.Equal("KPD09", ConfigFileHelper.ReadConfig<InvoiceSetting>(ConfigFileHelper.SettingFile).BillstationCode);
+
+                // 之后启动的输出通道为开票点的设备连上
+                Assert.True(services.Start());
+                Assert.True(TestEnv.WaitFor(() => socketIo.Clients().Any(c => (string)c["nsp"] == "/output-client" && (string)c["skpbh"] == "661000000009")));
+            }
+            finally
+            {
+                services.Stop();
+                File.Delete(ConfigFileHelper.ConfigFolder() + ConfigFileHelper.SettingFile);
+                before.CopyAttributeTo(config.Setting);
+                config.Billingstations = stations;
+            }
+        }
+
+        [Fact]
+        public void BrokerUnreachable_StartFailsWithReason_AndIsNotRunning()
+        {
+            AppConfigHelper.GetInstance().MqUri = "amqp://guest:guest@127.0.0.1:1/?queue=" + queue;
+
+            Assert.False(services.Start());
+
+            Assert.False(services.IsRunning);
+            Assert.StartsWith("连接消息队列失败", Assert.Single(services.ErrorMsg));
         }
     }
 }

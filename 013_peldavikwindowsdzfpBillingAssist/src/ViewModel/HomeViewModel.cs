@@ -77,7 +77,8 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
             NoticeEventClass.RefreshInvoice = () => Messenger.Default.Send("", "UpdatePrintLogs");
             NoticeEventClass.StopServices = msg =>
             {
-                StopServices();
+                // 在IM的处理中调用：停止服务会关闭连接，放到界面线程上，让处理先回复平台
+                Application.Current.Dispatcher.BeginInvoke(new Action(StopServices));
                 ShowPopMsg(msg, "提示");
             };
 

@@ -1,6 +1,7 @@
 using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
 using peldavik.windows.dzfp.Business.TaxCardService;
+using peldavik.windows.dzfp.Contract.Event;
 using peldavik.windows.dzfp.TaxDevice;
 
 namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
@@ -18,6 +19,8 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
         static ViewModelLocator()
         {
             ServiceLocator.SetLocatorProvider(() => SimpleIoc.Default);
+            // 登录等插件事件挂在全局事件管理器上（登录成功时 EventMgr.GEventMgr.loginEvent.DoLogon），启动时创建
+            EventMgr.GetInstance();
             SimpleIoc.Default.Register<HomeViewModel>();
             SimpleIoc.Default.Register<LoginViewModel>();
             SimpleIoc.Default.Register<PasswordConfirmViewModel>();

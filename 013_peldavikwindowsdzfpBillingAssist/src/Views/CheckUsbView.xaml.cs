@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using NLog;
+using peldavik.windows.dzfp.Business.TaxCardService;
 using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views
@@ -32,7 +33,8 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                 try
                 {
                     ViewModelLocator.InitlizeBaseDevice();
-                    return null;
+                    // 没有插 Key 时初始化不报错，Key 号为空
+                    return string.IsNullOrEmpty(ServiceDataContext.TaxDevice.TaxCardSettingId) ? "" : null;
                 }
                 catch (Exception ex)
                 {

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Drawing.Printing;
 using NLog;
 using ComboBox = System.Windows.Controls.ComboBox;
 using UserControl = System.Windows.Controls.UserControl;
+using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
 {
@@ -16,6 +18,13 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
         public BwSettingCard()
         {
             InitializeComponent();
+            // 先填入已安装的打印机，再绑定设置，已保存的打印机才能选中
+            printerComboBoxes.AddRange(PrintGroup.PrinterComboBoxes);
+            foreach (var comboBox in printerComboBoxes)
+            {
+                comboBox.ItemsSource = PrinterSettings.InstalledPrinters;
+            }
+            DataContext = new SettingCardViewModel();
         }
 
     }

@@ -1,6 +1,8 @@
 using System.Windows.Controls;
 using NLog;
 using System.Collections.Generic;
+using System.Drawing.Printing;
+using peldavik.windows.dzfp.BillingAssistant.ViewModel;
 
 namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
 {
@@ -15,6 +17,13 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views.CardSetting
         public UkeySettingCard()
         {
             InitializeComponent();
+            // 先填入已安装的打印机，再绑定设置，已保存的打印机才能选中
+            printerComboBoxes.AddRange(PrintGroup.PrinterComboBoxes);
+            foreach (var comboBox in printerComboBoxes)
+            {
+                comboBox.ItemsSource = PrinterSettings.InstalledPrinters;
+            }
+            DataContext = new SettingCardViewModel();
         }
     }
 }

@@ -636,6 +636,8 @@ namespace peldavik.windows.dzfp.GatherEinvoice
             {
                 logger.Info("发送Token失败：SendToken ret != 0");
             }
+            else
+                AppConfigHelper.GetInstance().AuthToken = token; //停止token监控时据此移除
             return resultCode;
         }
         #endregion

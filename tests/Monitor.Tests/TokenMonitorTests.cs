@@ -51,6 +51,19 @@ namespace peldavik.windows.dzfp.Monitor.Tests
             Assert.Equal("still-valid", env.Platform.MechTokens[MonitorEnv.Nsrsbh].Item1);
         }
 
+        /// <summary>
+        /// 发给平台的 token 在停止监控时从平台移除
+        /// </summary>
+        [Fact]
+        public void StopRemovesTheSentTokenAtThePlatform()
+        {
+            PrivateApi.SendToken("to-remove");
+
+            new TokenMonitor().Stop();
+
+            Assert.Empty(env.Platform.MechTokens);
+        }
+
         [Fact]
         public void WrongCertPasswordGetsNoToken()
         {

@@ -4,6 +4,7 @@ using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Net.IM.Message;
 using Quobject.SocketIoClientDotNet.Client;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace peldavik.windows.dzfp.Business.IM.MessageHandler
 {
@@ -24,7 +25,8 @@ namespace peldavik.windows.dzfp.Business.IM.MessageHandler
             {
                 Dictionary<string, object> dictionary = new Dictionary<string, object>();
                 dictionary.Add("context", JsonConvert.SerializeObject(message.Context));
-                dictionary.Add("data", JsonConvert.SerializeObject(message.Data));
+                //字符串指令原样交出（与MQ相同）
+                dictionary.Add("data", message.Data?.Type == JTokenType.String ? (string)message.Data : JsonConvert.SerializeObject(message.Data));
                 NoticeEventClass.ConsumerReceived(dictionary);
 
                 // The ack is sent after consumption whether or not it succeeded. Failures are only

@@ -13,7 +13,7 @@ using peldavik.windows.dzfp.Net.MQ;
 namespace peldavik.windows.dzfp.BillingAssistant
 {
     /// <summary>
-    /// 登录后的后台服务：MQ接收、主IM与开票输出IM、开票结果文件监听、token监控、数据修复监控、失败回返消息重发
+    /// 登录后的后台服务：MQ接收、主IM与开票输出IM、开票结果文件监听、token监控、数据修复监控、代码号码预览推送、失败回返消息重发
     /// </summary>
     public class BackgroundServices
     {
@@ -23,6 +23,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
         private readonly ReceiveMsgFactory receiver = new ReceiveMsgFactory();
         private readonly TokenMonitor tokenMonitor = new TokenMonitor();
         private readonly RepairMonitor repairMonitor = new RepairMonitor();
+        private readonly PreviewMonitor previewMonitor = new PreviewMonitor();
         private readonly SendReturnMsgByHttp sendReturnMsg = new SendReturnMsgByHttp();
         private readonly CompositeHooks hooks = new CompositeHooks();
         private CompositeService services;
@@ -53,6 +54,8 @@ namespace peldavik.windows.dzfp.BillingAssistant
             tokenMonitor.Start();
             NoticeEventClass.RestartTokenMonitor = tokenMonitor.Restart;
             repairMonitor.Start();
+            previewMonitor.Start();
+            NoticeEventClass.RestartPreviewMonitor = previewMonitor.Restart;
             sendReturnMsg.Do();
             IsRunning = true;
             hooks.OnServiceOnline(LifeCycleArgs.Empty);
@@ -68,6 +71,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
             services.Stop();
             tokenMonitor.Stop();
             repairMonitor.Stop();
+            previewMonitor.Stop();
             sendReturnMsg.Stop();
             IsRunning = false;
             hooks.OnServiceStoped(LifeCycleArgs.Empty);

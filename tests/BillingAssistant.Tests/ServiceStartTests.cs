@@ -46,9 +46,10 @@ namespace BillingAssistant.Tests
         public void AfterStart_QueuedCommandReachesDispatcher()
         {
             var restarted = 0;
-            NoticeEventClass.RestartPreviewMonitor = () => restarted++;
 
             services.Start();
+            // 启动时预览推送的重启指向 PreviewMonitor，这里换成计数
+            NoticeEventClass.RestartPreviewMonitor = () => restarted++;
 
             Assert.True(services.IsRunning);
             var body = "{\"context\":{\"id\":\"c1\",\"type\":\"UpdatePreviewMonitor\",\"nsrsbh\":\"" + TestEnv.Nsrsbh + "\"},\"data\":\"Y\"}";

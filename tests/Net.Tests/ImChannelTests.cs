@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using peldavik.windows.dzfp.Business.Receive;
 using peldavik.windows.dzfp.Common;
+using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Common.Print;
 using peldavik.windows.dzfp.Contract.Models;
+using peldavik.windows.dzfp.Monitor.monitor;
 using CryptService;
 using Platform;
 using Quobject.SocketIoClientDotNet.Client;
@@ -178,6 +183,46 @@ namespace Net.Tests
             Assert.Equal(ImFixture.Skpbh, context.EquipmentCode);
             Assert.Equal("LSH-OUT-1", (string)JObject.Parse((string)msg["data"])["fpqqlsh"]);
             Assert.NotNull(JObject.Parse(ack));
+        }
+
+        /// <summary>
+        /// 输出通道下发 "Y"（单号段预览推送）后，预览推送把设备当前的代码号码发给平台
+        /// </summary>
+        [Fact]
+        public void PreviewPushSwitchedOnOverOutputChannel_PlatformGetsDeviceCurrentCodeAndNumber()
+        {
+            // 航信金税盘替身，一卷普通发票：下一张为 3200201130 / 00001001
+            var home = Path.Combine(ConfigFileHelper.Folder, "device");
+            Directory.CreateDirectory(Path.Combine(home, "HX"));
+            File.WriteAllText(Path.Combine(home, "HX", "HX.ini"), "TaxCode=" + ImFixture.Nsrsbh);
+            File.WriteAllLines(Path.Combine(home, "YYTC.ini"), new[] { "nsrsbh=" + ImFixture.Nsrsbh, "skpbh=" + ImFixture.Skpbh, "certPassword=" + ImFixture.CaPassword, "stock.PT=3200201130,1001,200,20240105" });
+            Environment.SetEnvironmentVariable("TAXDEVICE_HOME", home);
+            var config = AppConfigHelper.GetInstance();
+            config.Setting.SoftFolder = Path.Combine(home, "HX");
+            config.TaxcardPwd = new TaxcardPWDSetting { CaPassword = ImFixture.CaPassword };
+            config.NetAddr["getFpdmServiceExist"] = new NetAddrItem { Url = im.Platform.BaseUrl + "/" + PlatformServer.PreviewStatusPath };
+            config.NetAddr["sendFpdmInfo"] = new NetAddrItem { Url = im.Platform.BaseUrl + "/" + PlatformServer.PreviewInfoPath };
+            PreviewGlobalValue.previewType = "";
+            var monitor = new PreviewMonitor();
+            monitor.Start();
+            NoticeEventClass.RestartPreviewMonitor = monitor.Restart;
+            NoticeEventClass.ConsumerReceived = new ReceiveMsgFactory().Consumer_Received;
+            try
+            {
+                im.Emit("/output-client", new { context = new { id = "pv-1", messageType = "invoice-output", type = "UpdatePreviewMonitor" }, messageType = "invoice-output", data = "Y" });
+
+                JObject preview = null;
+                Assert.True(TestEnv.WaitFor(() => { lock (im.Platform.Previews) { return im.Platform.Previews.TryGetValue(ImFixture.Nsrsbh, out preview); } }));
+                Assert.Equal("PreviewHmdmResultPush", (string)preview["type"]);
+                var current = preview["previewTransferDtoList"].Single(d => (string)d["fplx"] == "3")["previewTransferItemDto"];
+                Assert.Equal("3200201130", (string)current["fpdm"]);
+                Assert.Equal("00001001", (string)current["fphm"]);
+            }
+            finally
+            {
+                monitor.Stop();
+                PreviewGlobalValue.previewType = "";
+            }
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using peldavik.windows.dzfp.Common;
+using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Enums;
+using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
 using peldavik.windows.dzfp.Net.MQ;
 using Xunit;
@@ -52,6 +54,23 @@ namespace Business.Tests
 
             Assert.Equal("4", (string)TestEnv.Returned(his.Fpqqlsh, 3)[2]["Data"]["status"]);
             Assert.Equal(InvoiceHisEnum.PRINT_FAILED.ToString(), Db.GetInstance().GetInvoiceHisByFpqqlsh(his.Fpqqlsh).Status);
+        }
+
+        /// <summary>
+        /// 打印在打印日志中记下结果、发票与登录用户
+        /// </summary>
+        [Fact]
+        public void Print_WritesPrintLogWithItsResult()
+        {
+            var his = TestEnv.IssuePaper();
+            ConfigFileHelper.SaveConfig("userinfo.json", new UserInfo { Usercode = "张三" });
+
+            TestEnv.Send("PrintPreview", new { fpqqlsh = his.Fpqqlsh, fpjz = "1", fplx = 3, data = new JObject { ["fpDm"] = his.Fpdm, ["fpHm"] = his.Fphm, ["qdbz"] = "0" }.ToString() });
+
+            var log = Db.GetInstance().GetAllPrintLogs().Single(l => l.fpqqlsh == his.Fpqqlsh);
+            Assert.Equal(InvoiceHisEnum.已发送打印.ToString(), log.status);
+            Assert.Equal(his.Fphm, log.fphm);
+            Assert.Equal("张三", log.userName);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
+using peldavik.windows.dzfp.Contract.Enums;
 using peldavik.windows.dzfp.Contract.Interfaces;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Contract.Models.PrintModel;
@@ -41,6 +42,7 @@ namespace peldavik.windows.dzfp.Business.Print
                 // item must be given, because its FpDm and FpHm are used directly; null fails here
                 // and is rethrown.
                 AbstractTaxDevice.GetTaxDevice().PrintInvioce(fplx, item.FpDm, item.FpHm);
+                PinvoicePrintProcessor.SavePrintLog(item.Fpqqlsh, item.FpDm, item.FpHm, InvoiceHisEnum.已发送打印, "");
 
                 List<EnvoiceHis> printSuccessList = new List<EnvoiceHis>();
                 printSuccessList.Add(new EnvoiceHis() { fpDm = item.FpDm, fpHm = item.FpHm });
@@ -63,6 +65,7 @@ namespace peldavik.windows.dzfp.Business.Print
             {
                 logger.Error($"Message: {ex.Message} StackTrace: {ex.StackTrace} InnerException: {ex.InnerException}");
                 IsPrintBusy = false;
+                PinvoicePrintProcessor.SavePrintLog(item.Fpqqlsh, item.FpDm, item.FpHm, InvoiceHisEnum.发送打印请求失败, ex.Message);
                 // The rethrow keeps only the message; the original stack and type are logged above
                 // and then lost.
                 throw new Exception(ex.Message);
@@ -115,6 +118,7 @@ namespace peldavik.windows.dzfp.Business.Print
                 AbstractTaxDevice device = AbstractTaxDevice.GetTaxDevice();
                 logger.Info(string.Format("{0}销货清单打印，流水号：{1}", FPLXExtern.GetName(fplx), apply.Fpqqlsh));
                 device.PrintQD((FPLX)apply.Fplx, item.FpDm, item.FpHm);
+                PinvoicePrintProcessor.SavePrintLog(item.Fpqqlsh, item.FpDm, item.FpHm, InvoiceHisEnum.已发送打印, "");
                 // On success IsPrintBusy stays true; only the failure path clears it.
                 return true;
             }
@@ -122,6 +126,7 @@ namespace peldavik.windows.dzfp.Business.Print
             {
                 IsPrintBusy = false;
                 logger.Error(ex.Message);
+                PinvoicePrintProcessor.SavePrintLog(item.Fpqqlsh, item.FpDm, item.FpHm, InvoiceHisEnum.发送打印请求失败, ex.Message);
                 return false;
             }
         }

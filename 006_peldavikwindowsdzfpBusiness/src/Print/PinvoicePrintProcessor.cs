@@ -79,6 +79,7 @@ namespace peldavik.windows.dzfp.Business.Print
                 FPLX fplx = (FPLX)apply.Fplx;
                 logger.Info($"{FPLXExtern.GetName(fplx)}打印");
                 AbstractTaxDevice.GetTaxDevice().PrintInvioce(fplx, invalidInvoiceParam.FpDm, invalidInvoiceParam.FpHm);
+                SavePrintLog(apply.Fpqqlsh, invalidInvoiceParam.FpDm, invalidInvoiceParam.FpHm, InvoiceHisEnum.已发送打印, "");
                 PrintResult result = new PrintResult
                 {
                     fpqqlsh = apply.Fpqqlsh,
@@ -96,6 +97,7 @@ namespace peldavik.windows.dzfp.Business.Print
             {
                 logger.Error($"Message: {ex.Message} StackTrace: {ex.StackTrace} InnerException: {ex.InnerException}");
                 IsPrintBusy = false;
+                SavePrintLog(apply.Fpqqlsh, invalidInvoiceParam.FpDm, invalidInvoiceParam.FpHm, InvoiceHisEnum.发送打印请求失败, ex.Message);
                 PrintResult result = new PrintResult
                 {
                     fpqqlsh = apply.Fpqqlsh,
@@ -214,15 +216,35 @@ namespace peldavik.windows.dzfp.Business.Print
                 BackupInputFile(apply, PrintInvoiceORSalesList.打印销货清单);
                 logger.Info(string.Format("{0}销货清单打印，流水号：{1}", FPLXExtern.GetName(fplx), apply.Fpqqlsh));
                 device.PrintQD((FPLX)apply.Fplx, invalidInvoiceParam.FpDm, invalidInvoiceParam.FpHm);
+                SavePrintLog(apply.Fpqqlsh, invalidInvoiceParam.FpDm, invalidInvoiceParam.FpHm, InvoiceHisEnum.已发送打印, "");
                 IsPrintBusy = false;
                 return true;
             }
             catch (Exception ex)
             {
                 IsPrintBusy = false;
+                SavePrintLog(apply.Fpqqlsh, invalidInvoiceParam.FpDm, invalidInvoiceParam.FpHm, InvoiceHisEnum.发送打印请求失败, ex.Message);
                 throw new Exception(ex.Message);
             }
         }
+        /// <summary>
+        /// 记录打印日志（操作员为登录用户），刷新界面
+        /// </summary>
+        internal static void SavePrintLog(string fpqqlsh, string fpdm, string fphm, InvoiceHisEnum status, string errorMsg)
+        {
+            Db.GetInstance().InsertPrintLog(new PrintLogModel
+            {
+                fpqqlsh = fpqqlsh,
+                fpdm = fpdm,
+                fphm = fphm,
+                userName = ConfigFileHelper.ReadConfig<UserInfo>("userinfo.json")?.Usercode,
+                status = status.ToString(),
+                errorMsg = errorMsg,
+                ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
+            });
+            NoticeEventClass.RefreshInvoice();
+        }
+
         /// <summary>
         /// Writes apply.Data to Documents\GardeVo\invoice as {type name}{print
         /// kind}{Fpqqlsh}.json. A repeated Fpqqlsh overwrites the earlier file. Errors are logged

@@ -34,14 +34,14 @@ namespace peldavik.windows.dzfp.BillingAssistant
 
         public BackgroundServices()
         {
-            NoticeEventClass.ConsumerReceived = receiver.Consumer_Received;
+            NoticeEventClass.ConsumerReceived = Received;
             hooks.Append(new StatusReportHook());
             repairMonitor.PropertyChanged += (s, e) => DataRepair.DoRepair();
         }
 
         public bool Start()
         {
-            var mq = new RabbitMqService(receiver.Consumer_Received);
+            var mq = new RabbitMqService(Received);
             services = new CompositeService(new List<IService>
             {
                 mq,
@@ -60,6 +60,19 @@ namespace peldavik.windows.dzfp.BillingAssistant
             IsRunning = true;
             hooks.OnServiceOnline(LifeCycleArgs.Empty);
             return started;
+        }
+
+        /// <summary>
+        /// 指令交给接收入口；开票后打印失败时停止服务，以免后面的发票没有纸质联
+        /// </summary>
+        private void Received(Dictionary<string, object> messageObj)
+        {
+            receiver.Consumer_Received(messageObj);
+            if (NoticeEventClass.ShouldStopService)
+            {
+                NoticeEventClass.ShouldStopService = false;
+                NoticeEventClass.StopServices("发票打印失败，服务已停止，请检查打印机后重新启动服务");
+            }
         }
 
         public void Stop()

@@ -1,7 +1,9 @@
 using System;
+using System.Data.SQLite;
 using System.Linq;
 using Business.Tests;
 using peldavik.windows.dzfp.BillingAssistant.ViewModel;
+using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.DB;
 using Xunit;
@@ -18,6 +20,13 @@ namespace BillingAssistant.Tests
         {
             TestEnv.Init();
             ViewModelLocator.InitlizeBaseDevice();
+            // 统计只算本测试写入的历史：清掉其他测试开出的发票
+            using (var connection = new SQLiteConnection("Data Source=" + ConfigFileHelper.ConfigFolder() + "/clientdb.dll"))
+            using (var command = new SQLiteCommand("delete from Invoice_His; delete from Invoice_Apply", connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
         }
 
         private static void His(string fpqqlsh, string fplx, string ts)

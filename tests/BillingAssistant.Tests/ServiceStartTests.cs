@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Business.Tests;
 using peldavik.windows.dzfp.BillingAssistant;
+using peldavik.windows.dzfp.Business.Print;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common.Print;
@@ -71,6 +72,32 @@ namespace BillingAssistant.Tests
             channel.BasicPublish("", queue, null, Encoding.UTF8.GetBytes(body));
             System.Threading.Thread.Sleep(500);
             Assert.Equal(2, restarted);
+        }
+
+        /// <summary>
+        /// 开票后自动打印失败时，接收入口停止服务并说明原因
+        /// </summary>
+        [Fact]
+        public void FailedAutoPrint_StopsServicesWithTheReason()
+        {
+            string reason = null;
+            NoticeEventClass.StopServices = msg => reason = msg;
+            AppConfigHelper.GetInstance().Setting.PrintSetting.bPrint = true;
+            // 打印机忙，开票后的打印失败
+            PinvoicePrintProcessor.IsPrintBusy = true;
+            try
+            {
+                NoticeEventClass.ConsumerReceived(TestEnv.Message("NewInvoice", new { fpqqlsh = TestEnv.NewSerial(), fpjz = "1", fplx = 3, data = TestEnv.InvoiceXml(3, "购方丙", "80.00", "10.40") }));
+
+                Assert.StartsWith("发票打印失败", reason);
+                Assert.False(NoticeEventClass.ShouldStopService);
+            }
+            finally
+            {
+                PinvoicePrintProcessor.IsPrintBusy = false;
+                AppConfigHelper.GetInstance().Setting.PrintSetting.bPrint = false;
+                NoticeEventClass.StopServices = msg => { };
+            }
         }
     }
 }

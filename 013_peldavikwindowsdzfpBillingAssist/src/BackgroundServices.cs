@@ -13,7 +13,7 @@ using peldavik.windows.dzfp.Net.MQ;
 namespace peldavik.windows.dzfp.BillingAssistant
 {
     /// <summary>
-    /// 登录后的后台服务：MQ接收、主IM与开票输出IM、开票结果文件监听、token监控、数据修复监控、失败回返消息重发
+    /// 登录后的后台服务：MQ接收、主IM与开票输出IM、开票结果文件监听、token监控、数据修复监控、代码号码预览推送、失败回返消息重发
     /// </summary>
     public class BackgroundServices
     {
@@ -23,6 +23,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
         private readonly ReceiveMsgFactory receiver = new ReceiveMsgFactory();
         private readonly TokenMonitor tokenMonitor = new TokenMonitor();
         private readonly RepairMonitor repairMonitor = new RepairMonitor();
+        private readonly PreviewMonitor previewMonitor = new PreviewMonitor();
         private readonly SendReturnMsgByHttp sendReturnMsg = new SendReturnMsgByHttp();
         private readonly CompositeHooks hooks = new CompositeHooks();
         private CompositeService services;
@@ -33,14 +34,14 @@ namespace peldavik.windows.dzfp.BillingAssistant
 
         public BackgroundServices()
         {
-            NoticeEventClass.ConsumerReceived = receiver.Consumer_Received;
+            NoticeEventClass.ConsumerReceived = Received;
             hooks.Append(new StatusReportHook());
             repairMonitor.PropertyChanged += (s, e) => DataRepair.DoRepair();
         }
 
         public bool Start()
         {
-            var mq = new RabbitMqService(receiver.Consumer_Received);
+            var mq = new RabbitMqService(Received);
             services = new CompositeService(new List<IService>
             {
                 mq,
@@ -58,9 +59,24 @@ namespace peldavik.windows.dzfp.BillingAssistant
             tokenMonitor.Start();
             NoticeEventClass.RestartTokenMonitor = tokenMonitor.Restart;
             repairMonitor.Start();
+            previewMonitor.Start();
+            NoticeEventClass.RestartPreviewMonitor = previewMonitor.Restart;
             sendReturnMsg.Do();
             hooks.OnServiceOnline(LifeCycleArgs.Empty);
             return true;
+        }
+
+        /// <summary>
+        /// 指令交给接收入口；开票后打印失败时停止服务，以免后面的发票没有纸质联
+        /// </summary>
+        private void Received(Dictionary<string, object> messageObj)
+        {
+            receiver.Consumer_Received(messageObj);
+            if (NoticeEventClass.ShouldStopService)
+            {
+                NoticeEventClass.ShouldStopService = false;
+                NoticeEventClass.StopServices("发票打印失败，服务已停止，请检查打印机后重新启动服务");
+            }
         }
 
         public void Stop()
@@ -72,6 +88,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
             services.Stop();
             tokenMonitor.Stop();
             repairMonitor.Stop();
+            previewMonitor.Stop();
             sendReturnMsg.Stop();
             IsRunning = false;
             hooks.OnServiceStoped(LifeCycleArgs.Empty);

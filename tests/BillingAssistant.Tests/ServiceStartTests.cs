@@ -6,6 +6,7 @@ using System.Text;
 using Business.Tests;
 using peldavik.windows.dzfp.BillingAssistant;
 using peldavik.windows.dzfp.BillingAssistant.ViewModel;
+using peldavik.windows.dzfp.Business.Print;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Common.Print;
@@ -57,9 +58,10 @@ namespace BillingAssistant.Tests
         public void AfterStart_QueuedCommandReachesDispatcher()
         {
             var restarted = 0;
-            NoticeEventClass.RestartPreviewMonitor = () => restarted++;
 
             services.Start();
+            // 启动时预览推送的重启指向 PreviewMonitor，这里换成计数
+            NoticeEventClass.RestartPreviewMonitor = () => restarted++;
 
             Assert.True(services.IsRunning);
             var body = "{\"context\":{\"id\":\"c1\",\"type\":\"UpdatePreviewMonitor\",\"nsrsbh\":\"" + TestEnv.Nsrsbh + "\"},\"data\":\"Y\"}";
@@ -125,6 +127,32 @@ namespace BillingAssistant.Tests
 
             Assert.False(services.IsRunning);
             Assert.StartsWith("连接消息队列失败", Assert.Single(services.ErrorMsg));
+        }
+
+        /// <summary>
+        /// 开票后自动打印失败时，接收入口停止服务并说明原因
+        /// </summary>
+        [Fact]
+        public void FailedAutoPrint_StopsServicesWithTheReason()
+        {
+            string reason = null;
+            NoticeEventClass.StopServices = msg => reason = msg;
+            AppConfigHelper.GetInstance().Setting.PrintSetting.bPrint = true;
+            // 打印机忙，开票后的打印失败
+            PinvoicePrintProcessor.IsPrintBusy = true;
+            try
+            {
+                NoticeEventClass.ConsumerReceived(TestEnv.Message("NewInvoice", new { fpqqlsh = TestEnv.NewSerial(), fpjz = "1", fplx = 3, data = TestEnv.InvoiceXml(3, "购方丙", "80.00", "10.40") }));
+
+                Assert.StartsWith("发票打印失败", reason);
+                Assert.False(NoticeEventClass.ShouldStopService);
+            }
+            finally
+            {
+                PinvoicePrintProcessor.IsPrintBusy = false;
+                AppConfigHelper.GetInstance().Setting.PrintSetting.bPrint = false;
+                NoticeEventClass.StopServices = msg => { };
+            }
         }
     }
 }

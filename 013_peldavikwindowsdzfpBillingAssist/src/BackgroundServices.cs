@@ -53,7 +53,8 @@ namespace peldavik.windows.dzfp.BillingAssistant
             IsRunning = services.Start();
             if (!IsRunning)
             {
-                // 启动失败的原因在 ErrorMsg 中，监控、重发和上线通知都不启动
+                // 启动失败的原因在 ErrorMsg 中；已启动的服务（如队列接收）再停掉，监控、重发和上线通知都不启动
+                services.Stop();
                 return false;
             }
             tokenMonitor.Start();

@@ -118,15 +118,29 @@ namespace BillingAssistant.Tests
             }
         }
 
+        /// <summary>
+        /// 队列已连上而后面的IM因没有设备号启动失败：启动返回失败，队列上不留接收者
+        /// </summary>
         [Fact]
-        public void BrokerUnreachable_StartFailsWithReason_AndIsNotRunning()
+        public void NoDeviceCode_StartFails_AndLeavesNoQueueConsumer()
         {
-            AppConfigHelper.GetInstance().MqUri = "amqp://guest:guest@127.0.0.1:1/?queue=" + queue;
+            var setting = AppConfigHelper.GetInstance().Setting;
+            var equipmentCode = setting.EquipmentCode;
+            var equipmentCodeList = setting.EquipmentCodeList;
+            setting.EquipmentCode = "";
+            setting.EquipmentCodeList = null;
+            try
+            {
+                Assert.False(services.Start());
 
-            Assert.False(services.Start());
-
-            Assert.False(services.IsRunning);
-            Assert.StartsWith("连接消息队列失败", Assert.Single(services.ErrorMsg));
+                Assert.False(services.IsRunning);
+                Assert.Equal(0u, channel.ConsumerCount(queue));
+            }
+            finally
+            {
+                setting.EquipmentCode = equipmentCode;
+                setting.EquipmentCodeList = equipmentCodeList;
+            }
         }
 
         /// <summary>

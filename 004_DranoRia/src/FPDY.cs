@@ -55,7 +55,7 @@ namespace DranoRia
                 // The name is escaped because it goes straight into the XML text; the document id
                 // 2016 differs from the request id.
                 var content = string.Format("<?xml version=\"1.0\" encoding=\"gbk\"?><business id=\"2016\" comment=\"发票打印\"><body><PrinterName>{0}</PrinterName></body></business>", System.Security.SecurityElement.Escape(printername));
-                File.WriteAllText(path, content);
+                File.WriteAllText(path, content, System.Text.Encoding.GetEncoding("gbk"));
             }
         }
     }

@@ -139,7 +139,8 @@ namespace DranoRia.Tests
                 YBJSZ.Operate("026", "10", "5");
                 FPDY.Operate(Kpzdbs, "026", fpxx.fpdm, fpxx.fphm, "票据打印机");
 
-                Assert.Contains("票据打印机", File.ReadAllText(saved), StringComparison.Ordinal);
+                // 按文件声明的 gbk 读回打印机名
+                Assert.Contains("票据打印机", File.ReadAllText(saved, System.Text.Encoding.GetEncoding("gbk")), StringComparison.Ordinal);
                 // 再次打印会按 Windows 路径读回 printer.xml，这里先删掉
                 File.Delete(saved);
                 var ex = Assert.ThrowsAny<Exception>(() => FPDY.Operate(Kpzdbs, "026", fpxx.fpdm, "99999999", "票据打印机"));

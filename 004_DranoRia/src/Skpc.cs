@@ -181,9 +181,11 @@ namespace DranoRia
                         // Released in finally so that a parse failure or a business error does not
                         // leave the mutex held.
                         ReleaseMutex(mutex);
+                        CloseHandle(mutex);
                     }
                     break;
                 default:
+                    CloseHandle(mutex);
                     throw new Exception("WaitForSingleObject returns " + mutexWaitResult);
             }
         }
@@ -194,6 +196,8 @@ namespace DranoRia
         static extern UInt32 WaitForSingleObject(IntPtr hHandle, UInt32 dwMilliseconds);
         [DllImport("kernel32.dll")]
         static extern bool ReleaseMutex(IntPtr hMutex);
+        [DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr hObject);
 
         internal XmlNode GetNode(string name)
         {

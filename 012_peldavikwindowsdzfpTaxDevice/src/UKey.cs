@@ -31,6 +31,9 @@ namespace peldavik.windows.dzfp.TaxDevice
         [DllImport("kernel32.dll")]
         static extern bool ReleaseMutex(IntPtr hMutex);
 
+        [DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr hObject);
+
         [DllImport("TaxUkeyBase.dll", EntryPoint = "UK_OpenApp", CallingConvention = CallingConvention.Cdecl)]
         static extern int UK_OpenApp(Byte n, byte[] result);
 
@@ -123,14 +126,16 @@ namespace peldavik.windows.dzfp.TaxDevice
                             }
                             finally
                             {
-                                // The mutex is released even if UK_OpenApp throws; the handle
-                                // itself is never closed.
+                                // The mutex is released and its handle closed even if UK_OpenApp
+                                // throws.
                                 ReleaseMutex(handle);
+                                CloseHandle(handle);
                             }
                             // A non-zero UK_OpenApp result leaves the cache empty and returns the
                             // empty field, so the next access tries again.
                             break;
                         default:
+                            CloseHandle(handle);
                             throw new Exception("WaitForSingleObject returns " + result);
                     }
 

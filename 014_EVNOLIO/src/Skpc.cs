@@ -28,6 +28,8 @@ namespace EVNOLIO
         extern static uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
         [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
         extern static bool ReleaseMutex(IntPtr hMutex);
+        [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
+        extern static bool CloseHandle(IntPtr hObject);
 
         /// <summary>
         /// This object is never locked in the shown code; serialization across threads and
@@ -277,9 +279,11 @@ namespace EVNOLIO
                         // The mutex is released on both success and failure, so the next waiter is
                         // never blocked by an exception here.
                         ReleaseMutex(handle);
+                        CloseHandle(handle);
                     }
                     break;
                 default:
+                    CloseHandle(handle);
                     throw new Exception($"WaitForSingleObject returns {wres}");
             }
         }
@@ -373,8 +377,10 @@ namespace EVNOLIO
                     finally
                     {
                         ReleaseMutex(handle);
+                        CloseHandle(handle);
                     }
                 default:
+                    CloseHandle(handle);
                     throw new Exception($"WaitForSingleObject returns {wres}");
             }
         }
@@ -441,8 +447,10 @@ namespace EVNOLIO
                     finally
                     {
                         ReleaseMutex(handle);
+                        CloseHandle(handle);
                     }
                 default:
+                    CloseHandle(handle);
                     throw new Exception($"WaitForSingleObject returns {wres}");
             }
         }
@@ -542,8 +550,10 @@ namespace EVNOLIO
                     finally
                     {
                         ReleaseMutex(handle);
+                        CloseHandle(handle);
                     }
                 default:
+                    CloseHandle(handle);
                     throw new Exception($"WaitForSingleObject returns {wres}");
             }
         }

@@ -1,4 +1,4 @@
-/* 代替品：kernel32.dll 的命名互斥量 CreateMutex / WaitForSingleObject / ReleaseMutex（014、004、012 UKey 用）。
+/* 代替品：kernel32.dll 的命名互斥量 CreateMutex / WaitForSingleObject / ReleaseMutex / CloseHandle（014、004、012 UKey 用）。
  * 同名返回同一把可重入的 pthread 互斥量（进程内），与 Windows 命名互斥量一样可由持有线程重复等待。 */
 #include <pthread.h>
 #include <string.h>
@@ -37,4 +37,10 @@ unsigned int WaitForSingleObject(void *handle, unsigned int ms)
 int ReleaseMutex(void *handle)
 {
     return pthread_mutex_unlock(&((struct named *)handle)->m) == 0;
+}
+
+/* 同名互斥量在进程内一直保留，关闭句柄不释放它 */
+int CloseHandle(void *handle)
+{
+    return 1;
 }

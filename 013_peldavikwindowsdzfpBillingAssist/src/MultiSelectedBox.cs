@@ -481,6 +481,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
         }
         void textEdit_TextChanged(object sender, TextChangedEventArgs e)
         {
+            SetFiltedView();
             // Typing opens the popup and clearing the text closes it.
             if (!string.IsNullOrEmpty(textEdit.Text))
             {

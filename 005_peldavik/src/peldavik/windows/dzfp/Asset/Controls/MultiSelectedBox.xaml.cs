@@ -183,7 +183,7 @@ namespace peldavik.windows.dzfp.Asset.Controls
                                                 // System namespace are searched; string (base
                                                 // Object) and int (base ValueType) both qualify. The
                                                 // loop stops at the first property that matches.
-                                                if (prop.PropertyType.BaseType.Namespace == "System")
+                                                if (prop.PropertyType.BaseType != null && prop.PropertyType.BaseType.Namespace == "System")
                                                 {
                                                     var v = prop.GetValue(o, null);
                                                     if (v != null)
@@ -440,6 +440,7 @@ namespace peldavik.windows.dzfp.Asset.Controls
 
         void textEdit_TextChanged(object sender, TextChangedEventArgs e)
         {
+            SetFiltedView();
             if (!string.IsNullOrEmpty(textEdit.Text))
             {
                 OpenPopupView();

@@ -24,8 +24,11 @@ namespace peldavik.windows.dzfp.Asset
             dicControl[name].Visibility = Visibility.Visible;
 
             ComponentDispatcher.PushModal();
+            DispatcherFrame previousFrame = _dispatcherFrame;
             _dispatcherFrame = new DispatcherFrame();
             Dispatcher.PushFrame(_dispatcherFrame);
+            _dispatcherFrame = previousFrame;
+            ComponentDispatcher.PopModal();
         }
 
         public static void AddHost(ShowWindowDialog host, string name)

@@ -42,10 +42,11 @@ namespace Net.Tests
             var command = Command("vat-check", new
             {
                 url = im.Platform.BaseUrl + "/" + PlatformServer.VatCheckPath,
-                Headers = new JObject { { "Content-Type", "application/x-www-form-urlencoded" }, { "User-Agent", "relay-test" }, { "X-Check", "7" } },
+                Headers = new JObject { { "Content-Type", "application/x-www-form-urlencoded" }, { "User-Agent", "relay-test" }, { "X-Check", "7" }, { "Content-Length", "31" } },
                 Body = "fpdm=031001900111&fphm=12345678"
             }, "relay-1");
 
+            // 不能逐个设置的请求头（Content-Length）被跳过，照样转发并 ack
             var ack = JObject.Parse(im.Emit("/", command));
 
             Assert.Equal("relay-1", (string)ack["context"]["id"]);

@@ -83,8 +83,7 @@ namespace peldavik.windows.dzfp.Business.Parser
                         var idx1 = str.IndexOf('[');
                         var idx2 = str.IndexOf(']');
                         // The timestamp between '[' and ']' is reformatted as yyyyMMddHHmmss. A
-                        // missing bracket or a bad date throws, and the catch then returns a
-                        // partly filled result, not null.
+                        // missing bracket or a bad date throws, and the catch then returns null.
                         result.Kprq = DateTime.Parse(str.Substring(idx1 + 1, idx2 - idx1 - 1)).ToString("yyyyMMddHHmmss");
                         break;
                     }
@@ -122,7 +121,7 @@ namespace peldavik.windows.dzfp.Business.Parser
                 if (result.Returncode != null && result.Returncode.Equals("1"))
                 {
                     // With fewer than two fields this index is out of range, and the catch returns
-                    // the result without code or number.
+                    // null.
                     result.FpDm = strs[strs.Length - 2];
                     result.FpHm = strs[strs.Length - 1];
                 }
@@ -130,6 +129,7 @@ namespace peldavik.windows.dzfp.Business.Parser
             catch (Exception ex)
             {
                 logger.Error($"Message: {ex.Message}{Environment.NewLine}StackTrace: {ex.StackTrace}{Environment.NewLine}InnerException: {ex.InnerException}");
+                return null;
             }
             return result;
         }
@@ -199,6 +199,7 @@ namespace peldavik.windows.dzfp.Business.Parser
             catch (Exception ex)
             {
                 logger.Error($"Message: {ex.Message}{Environment.NewLine}StackTrace: {ex.StackTrace}{Environment.NewLine}InnerException: {ex.InnerException}");
+                return null;
             }
             return result;
         }

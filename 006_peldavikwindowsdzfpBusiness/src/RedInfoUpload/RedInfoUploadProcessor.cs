@@ -348,7 +348,7 @@ namespace peldavik.windows.dzfp.Business.RedInfoUpload
                 {
                     InvalidInvoiceResult result = BuildResult(model.Fpqqlsh, returncode, msg, fpdm, fphm);
                     string returnXml = CreateContent(result.Fpqqlsh, result.Code, result.Msg);
-                    ProcessWhenFailed(context, result, resultXml);
+                    ProcessWhenFailed(context, result, string.IsNullOrEmpty(resultXml) ? returnXml : resultXml);
 
                 }
                 return true;

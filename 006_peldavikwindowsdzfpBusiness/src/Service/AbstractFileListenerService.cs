@@ -107,9 +107,16 @@ namespace peldavik.windows.dzfp.Business.Service
                 {
                     // Handled files are moved to the backup folder, so each later pass sees only
                     // new or failed ones; files that keep failing are retried every pass.
-                    foreach (var file in Directory.GetFiles(folder))
+                    try
                     {
-                        ProcessOneFile(folder, Path.GetFileName(file));
+                        foreach (var file in Directory.GetFiles(folder))
+                        {
+                            ProcessOneFile(folder, Path.GetFileName(file));
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error("Message: " + e.Message + " StackTrace: " + e.StackTrace + " InnerException: " + e.InnerException);
                     }
 
                     // Polling pause of two seconds between scans.
@@ -217,6 +224,7 @@ namespace peldavik.windows.dzfp.Business.Service
                 }
 
                 int tryCount = 0;
+                bool moved = false;
                 var sourceFile = path + Path.DirectorySeparatorChar + filename;
                 var targetFile = targetPath + Path.DirectorySeparatorChar + filename;
 
@@ -238,6 +246,7 @@ namespace peldavik.windows.dzfp.Business.Service
                         {
                             File.Move(sourceFile, targetFile);
                         }
+                        moved = true;
                         break;
                     }
                     catch (IOException e)
@@ -251,9 +260,9 @@ namespace peldavik.windows.dzfp.Business.Service
                     }
                 }
 
-                // The path is returned even when every try failed; the caller checks File.Exists
+                // Null is returned when every try failed; the caller checks it and File.Exists
                 // before it goes on.
-                return targetFile;
+                return moved ? targetFile : null;
             }
             catch (Exception e)
             {

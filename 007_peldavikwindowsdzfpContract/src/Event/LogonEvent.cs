@@ -82,12 +82,13 @@ namespace peldavik.windows.dzfp.Contract.Event
             }
             catch(Exception e)
             {
-                // Any exception is logged and swallowed, so control falls through and the logon
-                // counts as successful.
+                // Any exception is logged and swallowed, and the logon
+                // counts as failed.
                 logger.Error("Message: " + e.Message + Environment.NewLine + "StackTrace: " + e.StackTrace + Environment.NewLine + "InnerException: " + (e.InnerException == null ? "" : e.InnerException.ToString()));
+                return false;
             }
 
-            // True when every hook returned true, and also after an exception.
+            // True when every hook returned true.
             return true;
         }
 

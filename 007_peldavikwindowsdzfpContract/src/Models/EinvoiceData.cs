@@ -116,7 +116,7 @@ namespace peldavik.windows.dzfp.Contract.Models
         /// fpHm
         /// </summary>
         [JsonProperty("fpHm")]
-        public string fpHm { get { return _fphm; } set { _fphm = value.PadLeft(8, '0'); } }
+        public string fpHm { get { return _fphm; } set { _fphm = value?.PadLeft(8, '0'); } }
         /// <summary>
         /// fphxz
         /// </summary>
@@ -242,7 +242,7 @@ namespace peldavik.windows.dzfp.Contract.Models
         /// fpHm
         /// </summary>
         [JsonProperty("fpHm")]
-        public string fpHm { get { return _fphm; } set { _fphm = value.PadLeft(8, '0'); } }
+        public string fpHm { get { return _fphm; } set { _fphm = value?.PadLeft(8, '0'); } }
         /// <summary>
         /// fpMw
         /// </summary>

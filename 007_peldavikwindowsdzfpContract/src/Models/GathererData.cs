@@ -25,7 +25,7 @@ namespace peldavik.windows.dzfp.Contract.Models
         /// fpHm
         /// </summary>
         [JsonProperty("fpHm")]
-        public string fpHm { get { return _fphm; } set { _fphm = value.PadLeft(8, '0'); } }
+        public string fpHm { get { return _fphm; } set { _fphm = value?.PadLeft(8, '0'); } }
         /// <summary>
         /// fphxz
         /// </summary>
@@ -151,7 +151,7 @@ namespace peldavik.windows.dzfp.Contract.Models
         /// fpHm
         /// </summary>
         [JsonProperty("fpHm")]
-        public string fpHm { get { return _fphm; } set { _fphm = value.PadLeft(8, '0'); } }
+        public string fpHm { get { return _fphm; } set { _fphm = value?.PadLeft(8, '0'); } }
         /// <summary>
         /// fpMw
         /// </summary>

@@ -214,15 +214,18 @@ namespace peldavik.windows.dzfp.GatherEinvoice
 
         }
         /// <summary>
-        /// Appends without clearing and without the lock, so repeated calls make the list grow and
-        /// earlier entries run first.
+        /// Replaces the strategy list with the local-host and pipe-line paths, under the
+        /// certificate lock, so concurrent callers do not interleave list changes.
         /// </summary>
         public static void GetToken()
         {
-            TokenActionList.Add(() => { return new TokenLocalHost().GetToken(); });
-            TokenActionList.Add(() => { return new TokenPipeLine().GetToken(); });
-            //然后获取token
-            StartTokenAction();
+            lock (EVNOLIO.YYTaxDevice.CertLock) {
+                TokenActionList.Clear();
+                TokenActionList.Add(() => { return new TokenLocalHost().GetToken(); });
+                TokenActionList.Add(() => { return new TokenPipeLine().GetToken(); });
+                //然后获取token
+                StartTokenAction();
+            }
         }
 
         /// <summary>

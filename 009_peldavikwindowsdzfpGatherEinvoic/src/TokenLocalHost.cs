@@ -207,6 +207,7 @@ namespace peldavik.windows.dzfp.GatherEinvoice
                     string clientPacket = ClientAuthFromLocalhost(pwd, key2, alg);
                     if (string.IsNullOrEmpty(clientPacket))
                     {
+                        Messenger.Default.Send<bool>(false, "ChangeAuth");
                         return false;   
                     }
                      return SeconLoginTax(taxCode, clientPacket, key3,alg,2);

@@ -102,11 +102,12 @@ namespace peldavik.windows.dzfp.GatherEinvoice
 
         protected override void GetMonthSql()
         {
-            // Builds selectMXSQL and selectQDSQL. Also leaves the auto query in Sql when the type
-            // below is rejected.
+            // Builds selectMXSQL and selectQDSQL. A rejected type below gets a query that returns
+            // no rows.
             GetAutoSql();
             if (!HXInvoiceType.Keys.Contains(this.InvoiceType))
             {
+                Sql = selectMXSQL + " and 1 = 0";
                 GatherInoviceData.logger.Info("暂无请求的发票类型，采集到0条数据");
                 return;
             }
@@ -415,10 +416,11 @@ namespace peldavik.windows.dzfp.GatherEinvoice
         {
             GetCommonSql();
 
-            // An invoice type missing from the table leaves FPKJSQL with no where clause. The
-            // query then reads every invoice with no date or type filter.
+            // An invoice type missing from the table gives FPKJSQL a where clause that matches no
+            // invoice.
             if (!BWinvoiceType.Keys.Contains(this.InvoiceType))
             {
+                FPKJSQL = FPKJSQL + " where 1 = 0";
                 GatherInoviceData.logger.Info("暂无请求的发票类型，采集到0条数据");
                 return;
             }

@@ -175,6 +175,8 @@ namespace peldavik.windows.dzfp.GatherEinvoice.Tests
             var batches = env.Platform.EinvoiceBatches.Where(b => (string)b["gatherSerial"] == "serial-bw").ToList();
             Assert.Equal(new[] { 50, 6 }, batches.Select(b => b["datas"].Count()));
             Assert.Equal(new[] { false, true }, batches.Select(b => (bool)b["isLast"]));
+            // 类型表里没有的发票类型：一张也不采集
+            Assert.Empty(new GatherNormalBW(dir, start, start.AddMonths(1).AddSeconds(-1), GatherEnv.Nsrsbh, "661234567899", 15).GetEinvoiceDatas());
         }
 
         [Fact]
@@ -250,6 +252,8 @@ namespace peldavik.windows.dzfp.GatherEinvoice.Tests
             Assert.Equal("4", special.fplx);
             Assert.Equal("1", special.fpjz);
             Assert.Equal("Y", special.zfbz);
+            // 类型表里没有的发票类型：一张也不采集
+            Assert.Empty(new GatherHXNormalInvoice(env.SoftFolder, start, start.AddMonths(1).AddSeconds(-1), GatherEnv.Nsrsbh, GatherEnv.Jqbh, 15).GetEinvoiceDatas());
         }
 
         [Fact]

@@ -93,7 +93,6 @@ namespace peldavik.windows.dzfp.BillingAssistant
                         if (fileClientDb != null)
                         {
                             File.Copy(fileClientDb.FullName, di.FullName + "clidendback.dll");
-                            File.Delete(di.FullName + "clidendback.dll");
                         }
                     }
                 }

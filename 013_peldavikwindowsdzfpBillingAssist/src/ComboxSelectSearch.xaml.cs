@@ -257,7 +257,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
                         {
                             // 检查当前属性是否匹配搜索路径中的任意部分
                             if (seachpath.Where(a => a.Split('.')[1] == item.Name).Count() > 0 &&
-                                item.GetValue(subObj, null).ToString().Contains(textBox.Text))
+                                (item.GetValue(subObj, null)?.ToString()?.Contains(textBox.Text) ?? false))
                             {
                                 return true;
                             }
@@ -270,7 +270,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
                         {
                             // 检查当前属性是否匹配搜索路径中的任意部分
                             if (seachpath.Where(a => a == item.Name).Count() > 0 &&
-                                item.GetValue(x, null).ToString().Contains(textBox.Text))
+                                (item.GetValue(x, null)?.ToString()?.Contains(textBox.Text) ?? false))
                             {
                                 return true; // 任一字段匹配则保留该元素
                             }

@@ -108,12 +108,12 @@ namespace peldavik.windows.dzfp.BillingAssistant
             {
                 var index = Source.ToList().IndexOf(popupView.SelectedItem);
                 SearchText.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(DisplayName) { Source = Source.ToList()[index], Mode = System.Windows.Data.BindingMode.OneWay });
-                // The DisplayName property must exist and be non-null, otherwise ShowText
+                // The DisplayName property must exist, otherwise ShowText
                 // assignment throws; nothing catches it here.
                 selectedItem = Source.ToList()[index];
 
                 // 确保这里的逻辑只传递相关属性的值给ShowText
-                ShowText = selectedItem.GetType().GetProperty(DisplayName).GetValue(selectedItem, null).ToString();
+                ShowText = selectedItem.GetType().GetProperty(DisplayName).GetValue(selectedItem, null)?.ToString();
 
                 popupContent.IsOpen = false;
             }
@@ -164,11 +164,11 @@ namespace peldavik.windows.dzfp.BillingAssistant
                         if (seachpath.Where(a => a == item.Name).Count() > 0)
                         {
                             // 检查属性值是否包含搜索文本
-                            if (item.GetValue(x, null).ToString().Contains(textBox.Text))
+                            if (item.GetValue(x, null)?.ToString()?.Contains(textBox.Text) == true)
                             {
                                 return true;
                             }
-                            return false;
+                            continue;
                         }
                     }
                     return false;

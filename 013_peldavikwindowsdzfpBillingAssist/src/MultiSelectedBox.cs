@@ -86,15 +86,15 @@ namespace peldavik.windows.dzfp.BillingAssistant
                 {
                     var mBox = d as MultiSelectedBox;
                     List<object> list = new List<object>();
-                    // The new value must be an IEnumerable<object>; a null value or a sequence of
-                    // value types makes this foreach throw.
-                    foreach (var item in e.NewValue as IEnumerable<object>)
+                    // The new value is read as an IEnumerable<object>; a null value or a sequence of
+                    // value types is treated as empty.
+                    foreach (var item in (e.NewValue as IEnumerable<object>) ?? Enumerable.Empty<object>())
                     {
                         list.Add(item);
                     }
-                    // Requires items to be an ObservableCollection<object> at this point; any
-                    // other type makes the cast yield null and ToList throw.
-                    var param = Tuple.Create((mBox.items as ObservableCollection<object>).ToList(), mBox.popupView.SelectedValue);
+                    // Any enumerable items are copied into a list at this point; a null items
+                    // counts as empty.
+                    var param = Tuple.Create((mBox.items ?? Enumerable.Empty<object>()).Cast<object>().ToList(), mBox.popupView.SelectedValue);
                     if (mBox.ValitionSelected == null || mBox.ValitionSelected(param))
                     {
                         mBox.SetSelectedItems(list);
@@ -255,8 +255,8 @@ namespace peldavik.windows.dzfp.BillingAssistant
                                         foreach (var propertyInfo in propertyInfoArray)
                                         {
                                             // BaseType is null for interface-typed properties, so
-                                            // such a property would throw here.
-                                            if (propertyInfo.PropertyType.BaseType.Namespace == "System")
+                                            // such a property is skipped here.
+                                            if (propertyInfo.PropertyType.BaseType != null && propertyInfo.PropertyType.BaseType.Namespace == "System")
                                             {
                                                 object target1 = propertyInfo.GetValue(o, null);
                                                 if (target1 != null)
@@ -335,10 +335,10 @@ namespace peldavik.windows.dzfp.BillingAssistant
             {
                 // Builds a new list and reassigns items rather than adding in place, so the change
                 // goes through the dependency property and bindings see a new collection.
-                var param = Tuple.Create((items as IEnumerable<object>).ToList(), popupView.SelectedValue);
+                var param = Tuple.Create((items ?? Enumerable.Empty<object>()).Cast<object>().ToList(), popupView.SelectedValue);
                 if (ValitionSelected == null || ValitionSelected(param))
                 {
-                    var selectedItems = items as IEnumerable<object>;
+                    var selectedItems = (items ?? Enumerable.Empty<object>()).Cast<object>();
                     var newItems = selectedItems.ToList(); ;
                     newItems.Add(popupView.SelectedValue);
                     items = newItems;
@@ -375,14 +375,14 @@ namespace peldavik.windows.dzfp.BillingAssistant
             if (itemsSource == null)
                 return;
 
-            // Replaces contents in place, so items must be a List<object>; when items is null the
+            // Replaces contents in place, so items must be an IList; when items is null the
             // call does nothing.
             if (items != null)
             {
-                (items as List<object>).Clear();
+                (items as IList).Clear();
                 foreach (var item in itemsSource)
                 {
-                    (items as List<object>).Add(GenerateBoxItem(item));
+                    (items as IList).Add(GenerateBoxItem(item));
                 }
             }
         }
@@ -535,7 +535,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
 
         private void cb_New_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            (items as ObservableCollection<object>).Clear();
+            (items as IList).Clear();
         }
 
         private void popupView_MouseDown(object sender, MouseButtonEventArgs e)

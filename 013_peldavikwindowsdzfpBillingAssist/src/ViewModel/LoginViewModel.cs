@@ -393,7 +393,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.ViewModel
             AccountInfo account = new AccountInfo();
             UserInfo userInfo = ConfigFileHelper.ReadConfig<UserInfo>("userinfo.json");
             account.UserName = userInfo.Usercode;
-            account.Password = userInfo.Password;
+            account.Password = userInfo.RememberPassword ? userInfo.Password : string.Empty;
             if (UserCounts == null)
             {
                 UserCounts = new List<AccountInfo>();

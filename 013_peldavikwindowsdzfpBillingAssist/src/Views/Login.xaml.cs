@@ -180,7 +180,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
             AccountInfo account = new AccountInfo();
             UserInfo userinfo = ConfigFileHelper.ReadConfig<UserInfo>("userinfo.json");
             account.UserName = userinfo.Usercode;
-            account.Password = userinfo.Password;
+            account.Password = userinfo.RememberPassword ? userinfo.Password : string.Empty;
             bool bExist = UserCounts.Any(x => x.UserName == account.UserName);
 
             if (!bExist)

@@ -162,10 +162,17 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                     LoginInfoValidationException ex = (LoginInfoValidationException)e.Error;
                     ErrorMessage.Text = ex.ExceptionMsg;
                 }
-                if (e.Error is LoginFailedException)
+                else if (e.Error is LoginFailedException)
                 {
                     LoginFailedException ex = (LoginFailedException)e.Error;
                     ErrorMessage.Text = ex.ExceptionMsg;
+                }
+                else
+                {
+                    logger.Error("Login Message: " + e.Error.Message
+                          + Environment.NewLine + "StackTrace: " + e.Error.StackTrace
+                          + Environment.NewLine + "InnerException: " + e.Error.InnerException?.ToString());
+                    ErrorMessage.Text = e.Error.Message;
                 }
                 return;
             }
@@ -247,7 +254,8 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                 if (param.Restart && pwd.Length==0)
                 {
                     logger.Info("重启未记住密码，使用默认记录密码");
-                    pwd = PwdDefault;
+                    pwd = TextUtil.TryDecrypt(PwdDefault);
+                    plainPwd = pwd;
                 }
             }
             if (String.IsNullOrEmpty(userCode))

@@ -72,7 +72,10 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                 }
                 catch (Exception ex)
                 {
-                    throw ex;
+                    if (onLoginError == null)
+                        throw;
+                    onLoginError(ex);
+                    return;
                 }
             }
         }

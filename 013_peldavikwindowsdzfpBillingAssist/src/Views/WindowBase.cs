@@ -68,9 +68,9 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                     {
                         InertTaxdevice();
                     }
-                    // Removal of any device type, volumes included, shows the message and then
+                    // Removal of any device other than a volume shows the message and then
                     // ends the process with exit code 0.
-                    if (e.Behavior == DeviceBehavior.Device_Removed)
+                    if (e.DeviceType != SkpDeviceType.Device_Volume && e.Behavior == DeviceBehavior.Device_Removed)
                     {
                         DialogHelper.ShowOK("检测到税控设备拔出,即将退出助手", "提示");
                         logger.Info("检测到税控设备拔出,关闭助手");

@@ -33,7 +33,7 @@ namespace EVNOLIO
                         // count, e.g. start 100, count 50, 10 left gives 140. D8 pads it to eight
                         // digits, so 140 becomes "00000140".
                         int hm = int.Parse(fpd["qshm"]) + int.Parse(fpd["fpfs"]) - int.Parse(fpd["syfs"]);
-                        fphm = hm.ToString("D8");
+                        fphm = int.Parse(fpd["syfs"]) > 0 ? hm.ToString("D8") : "";
                         ifFindPF = true;
                         break;
                     }
@@ -43,8 +43,8 @@ namespace EVNOLIO
                     throw new Exception(string.Format("不存在预览的发票段（发票代码：{0}， 终止号码：{1}）", 
                         fpxx.previewFpdm, fpxx.previewFphmEnd));
                 }
-                // fphm is set from a D8 format whenever a segment matches, so this check only
-                // fires if no matching segment set it.
+                // fphm is left empty when the matching segment has no numbers remaining, so this
+                // check fires for a used-up segment.
                 if (string.IsNullOrEmpty(fphm))
                 {
                     throw new Exception("选择的发票段已用完");

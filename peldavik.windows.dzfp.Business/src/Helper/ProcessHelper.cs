@@ -11,8 +11,7 @@ namespace peldavik.windows.dzfp.Business.Helper
         /// </summary>
         public static bool CheckProcess(string processName)
         {
-            Process[] allProcesses = Process.GetProcessesByName(processName);
-            return allProcesses.Any();
+            return Process.GetProcessesByName(processName).Any();
         }
     }
 }

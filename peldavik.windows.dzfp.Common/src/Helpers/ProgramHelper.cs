@@ -44,8 +44,7 @@ namespace peldavik.windows.dzfp.Common.Helpers
 
         public static string GetOsName()
         {
-            var name = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", null) as string;
-            return name ?? Environment.OSVersion.Platform.ToString();
+            return Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", null) as string ?? Environment.OSVersion.Platform.ToString();
         }
 
         /// <summary>

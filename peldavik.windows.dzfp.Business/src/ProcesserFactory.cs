@@ -36,9 +36,9 @@ namespace peldavik.windows.dzfp.Business
 
         public static IReceiveMsg GetReceiveMsgProcesser(InvoiceApply invoiceApply, string EquipmentCode = "")
         {
-            // Type "5" is checked before Fpjz, so it always uses the motor-invoice helper, whether
+            // The motor type is checked before Fpjz, so it always uses the motor-invoice helper, whether
             // electronic or paper.
-            if ("5".Equals(invoiceApply.Fplx.ToString()))
+            if (invoiceApply.Fplx == (int)FPLX.PaperMotor)
             {
                 return new PaperMotorMsgV2(new MotorInvoiceResultHelper(EquipmentCode));
             }

@@ -133,23 +133,23 @@ namespace peldavik.windows.dzfp.TaxDevice
         {
             switch (contractFplx)
             {
-                case 1:
-                case 8:
+                case (int)FPLX.EinvoiceCommon:
+                case (int)FPLX.Paper_CPY_DZPT:
                     return 51;
-                case 2:
+                case (int)FPLX.EinvoiceSpecial:
                     return 52;
-                case 3:
-                case 10:
+                case (int)FPLX.PaperComon:
+                case (int)FPLX.Paper_CPY_PT:
                     return 2;
-                case 4:
-                case 11:
+                case (int)FPLX.PaperSpecial:
+                case (int)FPLX.Parper_CPY_ZY:
                     return 0;
-                case 5:
+                case (int)FPLX.PaperMotor:
                     return 12;
-                case 9:
-                case 12:
+                case (int)FPLX.Paper_CPY_JSFP:
+                case (int)FPLX.Parper_ZZPT_JP:
                     return 41;
-                case 15:
+                case (int)FPLX.PaperESC:
                     return 42;
                 default:
                     throw new Exception(string.Format("不支持此票种：{0}", contractFplx));

@@ -262,10 +262,10 @@ namespace EVNOLIO.Print
             return new List<string> { string.Format("update djxx set zt='1' where djbh={0} and fpdm={1} and fphm={2}", q(xsdjbh), q(fpdm), q(fphm)) };
         }
 
-        private List<string> getSaveZzsSql(bool b)
+        private List<string> getSaveZzsSql(bool deleteExisting)
         {
             List<string> list = new List<string>();
-            if (b)
+            if (deleteExisting)
             {
                 list.Add("delete from zzs_fpkj" + where);
                 list.Add("delete from zzs_fpkj_mx" + where);
@@ -296,14 +296,14 @@ namespace EVNOLIO.Print
             }
         }
 
-        public List<string> GetSaveDZSql(bool b)
+        public List<string> GetSaveDZSql(bool deleteExisting)
         {
-            return getSaveZzsSql(b);
+            return getSaveZzsSql(deleteExisting);
         }
 
-        public List<string> GetSavePTSql(bool b)
+        public List<string> GetSavePTSql(bool deleteExisting)
         {
-            return getSaveZzsSql(b);
+            return getSaveZzsSql(deleteExisting);
         }
 
         public List<string> GetSaveJDCSql()

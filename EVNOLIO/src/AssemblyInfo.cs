@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 
-// DranoRia（004）与本库共用 Print.Fpxx 的内部字段
+// DranoRia 与本库共用 Print.Fpxx 的内部字段
 [assembly: InternalsVisibleTo("DranoRia")]
 [assembly: InternalsVisibleTo("EVNOLIO.Tests")]
 [assembly: InternalsVisibleTo("DranoRia.Tests")]

@@ -1,5 +1,5 @@
-// Stand-in for the platform endpoints of invoice gathering, the tax-bureau token and the update check (009
-// PrivateApi, 011 TokenMonitor): gathered invoices taken in batches for the gather serials the platform opened,
+// Stand-in for the platform endpoints of invoice gathering, the tax-bureau token and the update check (GatherEinvoice
+// PrivateApi, Monitor TokenMonitor): gathered invoices taken in batches for the gather serials the platform opened,
 // gather failures, the tax address, the page version (ymbb), the real-time flag, the token store with its expiry
 // check and removal, and the latest client version. Paths as in Config/NetConfig.txt.
 using System;

@@ -1,5 +1,5 @@
-// Stand-in for the platform endpoints of the blank-invoice stock (008 FPStock): the stock sync and the inventory
-// upload, kept per tax number and tax device as sent; the code/number preview push (011 PreviewMonitor): whether the
+// Stand-in for the platform endpoints of the blank-invoice stock (FPStock): the stock sync and the inventory
+// upload, kept per tax number and tax device as sent; the code/number preview push (Monitor PreviewMonitor): whether the
 // push service is there, and the last push per tax number. Paths as in Config/NetConfig.txt.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-/* 代替品：BW 税控服务器钥匙接口 NISEC_SKSC.dll 的 PostAndRecvEx。读 004 DranoRia 发来的请求
+/* 代替品：BW 税控服务器钥匙接口 NISEC_SKSC.dll 的 PostAndRecvEx。读 DranoRia 发来的请求
  * （business@id 为业务号，body 下为字段），按状态库（环境变量 NISEC_SKSC_DB，默认 /tmp/nisec_sksc.db）里的
  * 钥匙信息、服务器参数、空白发票库存、已开发票和红字信息表作答，回复 GBK 编码的 business/body/{returncode, returnmsg, returndata}。 */
 #include "standin.h"

@@ -1,4 +1,4 @@
-/* 代替品：kernel32.dll 的命名互斥量 CreateMutex / WaitForSingleObject / ReleaseMutex / CloseHandle（014、004、012 UKey 用）。
+/* 代替品：kernel32.dll 的命名互斥量 CreateMutex / WaitForSingleObject / ReleaseMutex / CloseHandle（EVNOLIO、DranoRia、TaxDevice 的 UKey 用）。
  * 同名返回同一把可重入的 pthread 互斥量（进程内），与 Windows 命名互斥量一样可由持有线程重复等待。 */
 #include <pthread.h>
 #include <string.h>

@@ -1,4 +1,4 @@
-/* 代替品：BW税控盘接口 skpc.dll 的 OperateDisk。读 014 发来的请求XML（business@id/body/input），
+/* 代替品：BW税控盘接口 skpc.dll 的 OperateDisk。读 EVNOLIO 发来的请求XML（business@id/body/input），
  * 按状态库（环境变量 SKPC_DB，默认 /tmp/skpc_standin.db）里的税控盘信息、空白发票库存和已开发票作答，
  * 回复 GBK 编码的 business/body/output。 */
 #include "standin.h"

@@ -29,7 +29,6 @@ namespace peldavik.windows.dzfp.TaxDevice
         public override void InitSetting(TaxCardSetting setting)
         {
             var dic = new Dictionary<string, object>();
-            dic["password"] = setting.certPassword;
             dic["printerNamePT"] = setting.PTPrinterConfig.PrinterName;
             dic["printerNameZP"] = setting.ZPPrinterConfig.PrinterName;
             dic["printerNameJDC"] = setting.JDCPrinterConfig.PrinterName;
@@ -52,6 +51,8 @@ namespace peldavik.windows.dzfp.TaxDevice
             dic["printerTopMarginZPQD"] = setting.ZPQDrinterConfig.TopMargin;
             dic["IncludeTax"] = setting.ApplyTaxIncluded;
             logger.Info("dics:" + (JsonConvert.SerializeObject(dic)));
+            // The certificate password is added after the log line, so it is never logged.
+            dic["password"] = setting.certPassword;
             // The dictionary keys are the names the YYTC factory reads, so renaming a key silently
             // drops that setting. Every printer config on the setting must be non-null, because
             // each one is dereferenced above.

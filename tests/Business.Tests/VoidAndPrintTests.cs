@@ -1,5 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using peldavik.windows.dzfp.Business.Print;
 using peldavik.windows.dzfp.Common;
 using peldavik.windows.dzfp.Common.Helpers;
 using peldavik.windows.dzfp.Contract.Enums;
@@ -54,6 +55,20 @@ namespace Business.Tests
 
             Assert.Equal("4", (string)TestEnv.Returned(his.Fpqqlsh, 3)[2]["Data"]["status"]);
             Assert.Equal(InvoiceHisEnum.PRINT_FAILED.ToString(), Db.GetInstance().GetInvoiceHisByFpqqlsh(his.Fpqqlsh).Status);
+
+            // 另一打印进行中：本次打印失败，忙标志仍属进行中的打印
+            PinvoicePrintProcessor.IsPrintBusy = true;
+            try
+            {
+                TestEnv.Send("PrintPreview", new { fpqqlsh = his.Fpqqlsh, fpjz = "1", fplx = 3, data = new JObject { ["fpDm"] = his.Fpdm, ["fpHm"] = his.Fphm, ["qdbz"] = "0" }.ToString() });
+
+                Assert.Equal("4", (string)TestEnv.Returned(his.Fpqqlsh, 4)[3]["Data"]["status"]);
+                Assert.True(PinvoicePrintProcessor.IsPrintBusy);
+            }
+            finally
+            {
+                PinvoicePrintProcessor.IsPrintBusy = false;
+            }
         }
 
         /// <summary>

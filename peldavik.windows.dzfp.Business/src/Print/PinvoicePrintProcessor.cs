@@ -54,15 +54,16 @@ namespace peldavik.windows.dzfp.Business.Print
             EnvoiceHis envoiceHis = new EnvoiceHis() { fpDm = invalidInvoiceParam.FpDm, fpHm = invalidInvoiceParam.FpHm };
             List<EnvoiceHis> printSuccessList = new List<EnvoiceHis>();
             printSuccessList.Add(envoiceHis);
+            bool isPrinting = false;
             try
             {                
                 // A busy printer is treated as a failure: the catch below marks history
-                // PRINT_FAILED and reports status "4".
+                // PRINT_FAILED and reports status "4", and leaves the flag to the running print.
                 if (IsPrintBusy)
                 {
                     throw new Exception("有其他打印任务进行中");
                 }
-                IsPrintBusy = true;
+                IsPrintBusy = isPrinting = true;
                 InvoiceHis his = new InvoiceHis()
                 {
                     Fpqqlsh = apply.Fpqqlsh,
@@ -96,7 +97,10 @@ namespace peldavik.windows.dzfp.Business.Print
             catch (Exception ex)
             {
                 logger.Error($"Message: {ex.Message} StackTrace: {ex.StackTrace} InnerException: {ex.InnerException}");
-                IsPrintBusy = false;
+                if (isPrinting)
+                {
+                    IsPrintBusy = false;
+                }
                 SavePrintLog(apply.Fpqqlsh, invalidInvoiceParam.FpDm, invalidInvoiceParam.FpHm, InvoiceHisEnum.发送打印请求失败, ex.Message);
                 PrintResult result = new PrintResult
                 {

@@ -64,19 +64,18 @@ namespace peldavik.windows.dzfp.Business.Receive
                     return;
                 }
 
-                // A request serial that is already being issued is dropped, so a redelivered
-                // message cannot start a second issuance of the same invoice while the first is
-                // still running.
-                if (beOpengingfpqqlsh.Contains(fpqqlsh))
-                {
-                    logger.Info($"该发票请求：{fpqqlsh}正在进行开票中，本次请求停止");
-                    return;
-                }
-
-                // The in-progress list is shared by every caller of this instance, so adds and
-                // removals go through locklist.
+                // The in-progress list is shared by every caller of this instance, so the check,
+                // adds and removals go through locklist.
                 lock (locklist)
                 {
+                    // A request serial that is already being issued is dropped, so a redelivered
+                    // message cannot start a second issuance of the same invoice while the first
+                    // is still running.
+                    if (beOpengingfpqqlsh.Contains(fpqqlsh))
+                    {
+                        logger.Info($"该发票请求：{fpqqlsh}正在进行开票中，本次请求停止");
+                        return;
+                    }
                     beOpengingfpqqlsh.Add(fpqqlsh);
                 }
 

@@ -69,15 +69,16 @@ namespace DranoRia
             
             //再查询发票
             skpc.EditNode("ywlx", "1");  //查询
-            // The loop ends only once clzt reads 2 or 3, so a status that stays 0, 1 or anything
-            // else keeps it polling.
+            // The loop ends once clzt reads 2 or 3, or after 120 queries (about a minute); a
+            // status still pending then is reported as read.
+            int queries = 0;
             do
             {
                 skpc.Operate(true);
                 // Waits 500 ms after each query, so there are at most two status queries per
                 // second.
                 Thread.Sleep(500);  //延迟
-            } while (skpc.GetValue("clzt") != "2" && skpc.GetValue("clzt") != "3");
+            } while (skpc.GetValue("clzt") != "2" && skpc.GetValue("clzt") != "3" && ++queries < 120);
 
             //实例化查询操作结果字段保存服务器
             HZXXB hzxxb = new HZXXB();
@@ -153,8 +154,8 @@ namespace DranoRia
             StatusMC = doc.CreateElement("StatusMC");
             RedInvReqBill.AppendChild(StatusMC);            
 
-            // After the loop only 2 or 3 is expected. The other cases are kept for any other value
-            // read here.
+            // After the loop 2 or 3 is expected; the other cases report a request still pending
+            // when the polling stopped, or any other value read here.
             string clzt = skpc.GetValue("clzt");
             switch (clzt)
             {

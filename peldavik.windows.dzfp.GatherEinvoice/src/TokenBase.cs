@@ -80,8 +80,8 @@ namespace peldavik.windows.dzfp.GatherEinvoice
         }
 
         /// <summary>
-        /// Builds a raw form body by string concatenation. clientHello and alg are not URL-encoded,
-        /// so reserved characters in them would corrupt the body.
+        /// Builds a raw form body by string concatenation. clientHello is URL-encoded, so a base64
+        /// plus sign reaches the server as itself; alg is not encoded.
         /// </summary>
         public JObject FirstLoginTax(string clientHello, string alg)
         {
@@ -91,7 +91,7 @@ namespace peldavik.windows.dzfp.GatherEinvoice
 			//ymbb版本12以下的又大于1.2.4.15 修改 税控登录第一次的time的参数请求错误 
             ymbb = TaxMechToken.Ymbb;
             string reqUrl = "NSbsqWW/login.do";
-            string reqFromdata = "type=CLIENT-HELLO" + "&clientHello=" + clientHello + "&alg=" + alg + "&ymbb=" + ymbb;
+            string reqFromdata = "type=CLIENT-HELLO" + "&clientHello=" + Uri.EscapeDataString(clientHello) + "&alg=" + alg + "&ymbb=" + ymbb;
             return PostFromToTax(reqUrl, reqFromdata);
 
 
@@ -140,7 +140,7 @@ namespace peldavik.windows.dzfp.GatherEinvoice
             // currdate is Unix epoch milliseconds in UTC. The argument is ignored, and
             // DateTime.Now is used instead.
             var currDate = DateTimeToInt(DateTime.Now);
-            string requestbody = "type=CLIENT-AUTH" + "&clientAuthCode=" + clientAuthCode + "&serverRandom=" + serverRandom + "&alg=" + alg + "&password=&cert=" + nsrsbh + "&ymbb=" + ymbb + "&currdate=" + currDate;
+            string requestbody = "type=CLIENT-AUTH" + "&clientAuthCode=" + Uri.EscapeDataString(clientAuthCode) + "&serverRandom=" + Uri.EscapeDataString(serverRandom) + "&alg=" + alg + "&password=&cert=" + nsrsbh + "&ymbb=" + ymbb + "&currdate=" + currDate;
             string url = "NSbsqWW/login.do";
             var responseBody = PostFromToTax(url, requestbody);
             if (responseBody == null)

@@ -247,12 +247,12 @@ namespace peldavik.windows.dzfp.GatherEinvoice
             string requestbody ="";
             if (alg=="0")
             {
-                requestbody = "password=" + pwd + "&serverHello=" + serverhello +"&dwProvType=1";
+                requestbody = "password=" + pwd + "&serverHello=" + Uri.EscapeDataString(serverhello) +"&dwProvType=1";
 
             }
             else
             {
-                requestbody = "password=" + pwd + "&serverHello=" + serverhello +"&dwProvType=2050&strContainer=%2F%2FSM2%2FSM2CONTAINER0002";
+                requestbody = "password=" + pwd + "&serverHello=" + Uri.EscapeDataString(serverhello) +"&dwProvType=2050&strContainer=%2F%2FSM2%2FSM2CONTAINER0002";
             }
             ClientAuthResponse response = PostFromToLocalHost<ClientAuthResponse>(url,requestbody);
             if (response != null && response.code == "0")

@@ -55,7 +55,7 @@ namespace peldavik.windows.dzfp.Common.Logs
         /// <param name="logEvent"></param>
         protected override void Write(LogEventInfo logEvent)
         {
-            string logMessage = logEvent.Message;
+            string logMessage = logEvent.FormattedMessage;
             var holder = LogContext.Instance.Holder;
             // Time is taken when the target writes, not from the event's own timestamp, in local
             // time with millisecond precision.

@@ -41,7 +41,8 @@ namespace CommonLogs.Tests
                 LogManager.Configuration = config;
 
                 var received = listener.GetContextAsync();
-                LogManager.GetLogger("RemoteLogTests").Error("上传失败");
+                // 带参数的消息以填好参数后的文本上报
+                LogManager.GetLogger("RemoteLogTests").Error("上传失败：{0}", "网络超时");
                 Assert.Same(received, await Task.WhenAny(received, Task.Delay(TimeSpan.FromSeconds(20))));
 
                 var context = await received;
@@ -55,7 +56,7 @@ namespace CommonLogs.Tests
                 Assert.Equal("POST", context.Request.HttpMethod);
                 Assert.Equal("/log-service/log", context.Request.Url.AbsolutePath);
                 var json = JObject.Parse(body);
-                Assert.Equal("上传失败", (string)json["ExceptionMessage"]);
+                Assert.Equal("上传失败：网络超时", (string)json["ExceptionMessage"]);
                 Assert.Equal("3.2.1", (string)json["ClientVersion"]);
                 Assert.False(string.IsNullOrEmpty((string)json["EventTime"]));
                 Assert.Equal("3.2.1", Layout.FromString("${logversion}").Render(LogEventInfo.CreateNullEvent()));

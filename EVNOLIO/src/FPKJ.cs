@@ -272,6 +272,7 @@ namespace EVNOLIO
 
             // This loop repeats only for the "continue" cases below. Any other outcome breaks,
             // returns or throws.
+            int retry = 0;
             while (true)
             {
                 try
@@ -303,11 +304,11 @@ namespace EVNOLIO
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
                             // Codes 09c000 and 096a80 are treated as transient and the same
-                            // request is resent, with no limit on retries.
-                            if (BusinessMsg.Contains("09c000") || 
+                            // request is resent, at most 10 times as in Skpc.Operate.
+                            if ((BusinessMsg.Contains("09c000") || 
                                 BusinessMsg.Contains("096a80") || 
                                 BusinessCode.Contains("09c000") || 
-                                BusinessCode.Contains("096a80"))
+                                BusinessCode.Contains("096a80")) && retry++ < 10)
                             {
                                 continue;
                             }
@@ -426,6 +427,7 @@ namespace EVNOLIO
             skpc.AddNode("slsm_3", "0");
             skpc.AddNode("cjhmjyz", fpxx.jmmx);
 
+            int retry = 0;
             while (true)
             {
                 try
@@ -451,10 +453,10 @@ namespace EVNOLIO
                         {
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
-                            if (BusinessMsg.Contains("09c000") ||
+                            if ((BusinessMsg.Contains("09c000") ||
                                 BusinessMsg.Contains("096a80") ||
                                 BusinessCode.Contains("09c000") ||
-                                BusinessCode.Contains("096a80"))
+                                BusinessCode.Contains("096a80")) && retry++ < 10)
                             {
                                 continue;
                             }
@@ -561,6 +563,7 @@ namespace EVNOLIO
             skpc.AddNode("qmcs", fpxx.qmcs);
             skpc.AddNode("slsm_3", "0");
 
+            int retry = 0;
             while (true)
             {
                 try
@@ -585,10 +588,10 @@ namespace EVNOLIO
                         {
                             string BusinessMsg = ex.Data["BusinessMsg"].ToString().ToLower();
                             string BusinessCode = ex.Data["BusinessCode"].ToString().ToLower();
-                            if (BusinessMsg.Contains("09c000") ||
+                            if ((BusinessMsg.Contains("09c000") ||
                                 BusinessMsg.Contains("096a80") ||
                                 BusinessCode.Contains("09c000") ||
-                                BusinessCode.Contains("096a80"))
+                                BusinessCode.Contains("096a80")) && retry++ < 10)
                             {
                                 continue;
                             }

@@ -20,7 +20,8 @@ namespace Business.Tests
             TaxSoftwareDb.Add(TestEnv.NewSerial(), "032002000333", "00000303", new DateTime(2024, 6, 1, 10, 0, 0));
             TestEnv.Platform.GatherSerials.Add("serial-biz");
 
-            TestEnv.Send("GatherEinvoice", new { gatherSerial = "serial-biz", gatherDate = "2024-05-10" });
+            // 采集日期带时刻，采集的仍是整月
+            TestEnv.Send("GatherEinvoice", new { gatherSerial = "serial-biz", gatherDate = "2024-05-10 14:00:00" });
 
             var uploaded = TestEnv.Platform.EinvoiceBatches.Where(b => (string)b["gatherSerial"] == "serial-biz")
                 .SelectMany(b => b["datas"]).Select(d => (string)d["fpHm"]).OrderBy(h => h).ToList();

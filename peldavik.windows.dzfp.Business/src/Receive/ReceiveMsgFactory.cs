@@ -585,9 +585,9 @@ namespace peldavik.windows.dzfp.Business.Receive
 
                     DateTime beginTime;
                     DateTime gatherDateTime = Convert.ToDateTime(strgatherDate);
-                    // Moves the gather date to day 1 of its month and keeps its time of day. For
-                    // example, day 17 at 10:00 becomes day 1 at 10:00.
-                    DateTime dateTime = gatherDateTime.AddDays(-gatherDateTime.Day + 1).Add(gatherDateTime.TimeOfDay);
+                    // Moves the gather date to day 1 of its month at 00:00. For example, day 17 at
+                    // 10:00 becomes day 1 at 00:00.
+                    DateTime dateTime = gatherDateTime.AddDays(-gatherDateTime.Day + 1).Subtract(gatherDateTime.TimeOfDay);
                     if (string.IsNullOrEmpty(enddatestr))
                     {
                         // beginTime holds the end of the range: one month after the start, minus
